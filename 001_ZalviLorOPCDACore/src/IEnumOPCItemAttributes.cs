@@ -1,0 +1,18 @@
+/*
+ * Declares a COM-visible item-attribute enumerator with a fixed interface ID and IUnknown-only
+ * binding; PreserveSig keeps HRESULTs as return values instead of turning failures into
+ * exceptions.
+ */
+using System.Runtime.InteropServices;
+
+namespace ZalviLor.OPC.DA.Core
+{
+    [Guid("39C13A55-011E-11D0-9675-0020AFD8ADB3"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown), ComVisible(true)]
+    public interface IEnumOPCItemAttributes
+    {
+        [PreserveSig] int Next(int celt, out System.IntPtr ppItemArray, out int pceltFetched);
+        [PreserveSig] int Skip(int celt);
+        [PreserveSig] void Reset();
+        [PreserveSig] void Clone(out IEnumOPCItemAttributes ppEnum);
+    }
+}
