@@ -1,7 +1,7 @@
 /*
  * Persists the server's shared groups (those with owner handle 0) to an XML file and recreates
- * them at startup. It also declares the COM call-context and console-window interop, the tag data
- * source contract, the log levels and a self-contained admin page. RestoreFromDisk reads each
+ * them at startup. It also declares the COM call-context and console-window interop, the log
+ * levels and a self-contained admin page. RestoreFromDisk reads each
  * saved group, creates it, then adds its item ids through the client id that creation returns.
  * SaveToDisk snapshots the current groups and rewrites the whole file each time. Both catch every
  * exception and only log it, so a missing, corrupt or unwritable file never stops startup or
@@ -194,19 +194,6 @@ namespace ZalviLor.OPC.DAServer
         /// method reports a failing HRESULT.
         /// </summary>
         void IsImpersonating();
-    }
-    // 位号数据源。
-    internal interface ITagValueSource
-    {
-        string DisplayName { get; }
-        /// <summary>
-        /// Both reading and writing take the requested variant type along with the item id, so one
-        /// item can be served as different types depending on the caller's request.
-        /// </summary>
-        TagReading Read(string itemId, VarEnum varType);
-        void Write(string itemId, VarEnum varType, object value);
-        void Start();
-        void Stop();
     }
     /// <summary>
     /// The numeric values order the levels from Trace lowest to System highest, leaving a wide gap

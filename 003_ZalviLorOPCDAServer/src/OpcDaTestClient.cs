@@ -79,7 +79,7 @@ namespace ZalviLor.OPC.DAServer
             // RemovePublicGroup.
             int hr = server.AddGroup("SelfTestGroup", 1, 1000, 100, IntPtr.Zero, IntPtr.Zero,
                 CultureInfo.InvariantCulture.LCID,
-                ref groupHandle, ref revisedRate, ref groupInterface, ref groupObject);
+                out groupHandle, out revisedRate, ref groupInterface, out groupObject);
             report.Check("IOPCServer.AddGroup", hr == OpcHr.OK,
                 "HRESULT=0x" + hr.ToString("X8", CultureInfo.InvariantCulture));
             if (hr != OpcHr.OK)
@@ -110,8 +110,8 @@ namespace ZalviLor.OPC.DAServer
             // 添加位号：一个可写整数，一个时钟。
             var itemDefs = new[]
             {
-                new OpcItemDef { szAccessPath = string.Empty, szItemID = "Simulation.Counter", bActive = 1, hClient = 2001, vtRequestedDataType = (ushort)VarEnum.VT_I4, wReserved = 0, dwBlobSize = 0, pBlob = IntPtr.Zero },
-                new OpcItemDef { szAccessPath = string.Empty, szItemID = "Simulation.Clock.UtcNow", bActive = 1, hClient = 2002, vtRequestedDataType = (ushort)VarEnum.VT_DATE, wReserved = 0, dwBlobSize = 0, pBlob = IntPtr.Zero }
+                new OpcItemDef { szAccessPath = string.Empty, szItemID = "Simulation.Counter", bActive = 1, hClient = 2001, vtRequestedDataType = (short)VarEnum.VT_I4, wReserved = 0, dwBlobSize = 0, pBlob = IntPtr.Zero },
+                new OpcItemDef { szAccessPath = string.Empty, szItemID = "Simulation.Clock.UtcNow", bActive = 1, hClient = 2002, vtRequestedDataType = (short)VarEnum.VT_DATE, wReserved = 0, dwBlobSize = 0, pBlob = IntPtr.Zero }
             };
             OpcItemResult[] itemResults;
             int[] itemErrors;
@@ -270,14 +270,14 @@ namespace ZalviLor.OPC.DAServer
             int[] asyncErrors = null;
             // Requests an asynchronous read of the counter with transaction id 9001. transactionId
             // receives the server's cancel id, and the data arrives through the advised callback.
-            int asyncReadHr = asyncIo.Read(1, serverHandles, 9001, ref transactionId, ref asyncErrors);
+            int asyncReadHr = asyncIo.Read(1, serverHandles, 9001, out transactionId, out asyncErrors);
             report.Check("IOPCAsyncIO2.Read", asyncReadHr == OpcHr.OK,
                 "HRESULT=0x" + asyncReadHr.ToString("X8", CultureInfo.InvariantCulture));
 
             int refreshCancelId = 0;
             // Refresh2 from the device uses transaction id 9002 and also completes through the
             // callback.
-            int refreshHr = asyncIo.Refresh2(OpcDataSource.OPC_DS_DEVICE, 9002, ref refreshCancelId);
+            int refreshHr = asyncIo.Refresh2(OpcDataSource.OPC_DS_DEVICE, 9002, out refreshCancelId);
             report.Check("IOPCAsyncIO2.Refresh2", refreshHr == OpcHr.OK,
                 "HRESULT=0x" + refreshHr.ToString("X8", CultureInfo.InvariantCulture));
 
@@ -300,7 +300,7 @@ namespace ZalviLor.OPC.DAServer
                 short[] dataTypes = null;
                 // Requests the counter's property list. Each of the three arrays must have exactly
                 // propCount entries.
-                int qapHr = itemProps.QueryAvailableProperties("Simulation.Counter", ref propCount, ref propIds, ref descriptions, ref dataTypes);
+                int qapHr = itemProps.QueryAvailableProperties("Simulation.Counter", ref propCount, out propIds, out descriptions, out dataTypes);
                 bool qapOk = qapHr == OpcHr.OK && propCount > 0
                     && propIds != null && propIds.Length == propCount
                     && descriptions != null && descriptions.Length == propCount
@@ -318,7 +318,7 @@ namespace ZalviLor.OPC.DAServer
                 // Reads property id 2 of the counter. S_FALSE is accepted for the whole call as
                 // long as the single item error is OK, and the value must still be the 123 written
                 // earlier.
-                int getPropHr = itemProps.GetItemProperties("Simulation.Counter", 1, new[] { 2 }, ref propValues, ref propErrors);
+                int getPropHr = itemProps.GetItemProperties("Simulation.Counter", 1, new[] { 2 }, out propValues, out propErrors);
                 bool valueOk = (getPropHr == OpcHr.OK || getPropHr == OpcHr.S_FALSE)
                     && propErrors != null && propErrors[0] == OpcHr.OK
                     && propValues != null && propValues[0] != null
@@ -331,7 +331,7 @@ namespace ZalviLor.OPC.DAServer
                 IntPtr[] unknownDescriptions = null;
                 short[] unknownDataTypes = null;
                 // An unknown item must give HRESULT 0xC0040007 and leave the count at 0.
-                int unknownHr = itemProps.QueryAvailableProperties("No.Such.Item", ref unknownCount, ref unknownIds, ref unknownDescriptions, ref unknownDataTypes);
+                int unknownHr = itemProps.QueryAvailableProperties("No.Such.Item", ref unknownCount, out unknownIds, out unknownDescriptions, out unknownDataTypes);
                 report.Check("QueryAvailableProperties 未知位号返回 OPC_E_UNKNOWNITEMID",
                     unknownHr == unchecked((int)0xC0040007) && unknownCount == 0,
                     "HRESULT=0x" + unknownHr.ToString("X8", CultureInfo.InvariantCulture));
@@ -347,7 +347,7 @@ namespace ZalviLor.OPC.DAServer
                 IntPtr propertyListPtr = IntPtr.Zero;
                 // The returned block is read as two ints: the item error at offset 0 and the
                 // property count at offset 4.
-                int getPropByIdHr = browse.GetProperties(1, new[] { "Simulation.Counter" }, true, 0, new int[0], ref propertyListPtr);
+                int getPropByIdHr = browse.GetProperties(1, new[] { "Simulation.Counter" }, true, 0, new int[0], out propertyListPtr);
                 // -1 is used when no block came back, so the error test fails and the message
                 // prints FFFFFFFF.
                 int getPropItemError = propertyListPtr == IntPtr.Zero ? -1 : Marshal.ReadInt32(propertyListPtr);
@@ -359,7 +359,7 @@ namespace ZalviLor.OPC.DAServer
                 IntPtr unknownListPtr = IntPtr.Zero;
                 // For an unknown ID, the whole call must return S_FALSE while the item error in
                 // the block is 0xC0040007.
-                int unknownHr = browse.GetProperties(1, new[] { "No.Such.Item" }, false, 0, new int[0], ref unknownListPtr);
+                int unknownHr = browse.GetProperties(1, new[] { "No.Such.Item" }, false, 0, new int[0], out unknownListPtr);
                 int unknownItemError = unknownListPtr == IntPtr.Zero ? -1 : Marshal.ReadInt32(unknownListPtr);
                 report.Check("IOPCBrowse.GetProperties 未知位号记为 S_FALSE + OPC_E_UNKNOWNITEMID",
                     unknownHr == OpcHr.S_FALSE && unknownItemError == unchecked((int)0xC0040007),
@@ -374,7 +374,7 @@ namespace ZalviLor.OPC.DAServer
             // The group was created by AddGroup, so it must report private (0) before
             // MoveToPublic. RunAeHdaCore has already written 456 to the counter by this point,
             // which is why it runs after the property check that expects 123.
-            int stateHr = publicState.GetState(ref isPublic);
+            int stateHr = publicState.GetState(out isPublic);
             report.Check("IOPCPublicGroupStateMgt.GetState(私有组)", stateHr == OpcHr.OK && isPublic == 0,
                 "isPublic=" + isPublic.ToString(CultureInfo.InvariantCulture));
 
@@ -386,26 +386,26 @@ namespace ZalviLor.OPC.DAServer
 
             // A private lookup by name must now fail with OPC_E_PUBLIC. No later step reads
             // groupObject.
-            int publicLookupHr = server.GetGroupByName("SelfTestGroup", ref groupInterface, ref groupObject);
+            int publicLookupHr = server.GetGroupByName("SelfTestGroup", ref groupInterface, out groupObject);
             report.Check("公共化后 GetGroupByName 返回 OPC_E_PUBLIC", publicLookupHr == OpcHr.OPC_E_PUBLIC,
                 "HRESULT=0x" + publicLookupHr.ToString("X8", CultureInfo.InvariantCulture));
 
             object publicGroupObject = null;
             // The same name must be found through the public-group interface, using the same
             // requested IID.
-            int publicGetHr = publicGroups.GetPublicGroupByName("SelfTestGroup", ref groupInterface, ref publicGroupObject);
+            int publicGetHr = publicGroups.GetPublicGroupByName("SelfTestGroup", ref groupInterface, out publicGroupObject);
             report.Check("IOPCServerPublicGroups.GetPublicGroupByName", publicGetHr == OpcHr.OK,
                 "HRESULT=0x" + publicGetHr.ToString("X8", CultureInfo.InvariantCulture));
 
             // Both enumerators request IEnumString, and only their HRESULTs are checked.
             Guid enumIid = typeof(System.Runtime.InteropServices.ComTypes.IEnumString).GUID;
             object privateEnum = null;
-            int privateEnumHr = server.CreateGroupEnumerator((int)OpcEnumScope.OPC_ENUM_PRIVATE, ref enumIid, ref privateEnum);
+            int privateEnumHr = server.CreateGroupEnumerator((int)OpcEnumScope.OPC_ENUM_PRIVATE, ref enumIid, out privateEnum);
             report.Check("CreateGroupEnumerator(私有)", privateEnumHr == OpcHr.OK,
                 "HRESULT=0x" + privateEnumHr.ToString("X8", CultureInfo.InvariantCulture));
 
             object publicEnum = null;
-            int publicEnumHr = server.CreateGroupEnumerator((int)OpcEnumScope.OPC_ENUM_PUBLIC, ref enumIid, ref publicEnum);
+            int publicEnumHr = server.CreateGroupEnumerator((int)OpcEnumScope.OPC_ENUM_PUBLIC, ref enumIid, out publicEnum);
             report.Check("CreateGroupEnumerator(公共)", publicEnumHr == OpcHr.OK,
                 "HRESULT=0x" + publicEnumHr.ToString("X8", CultureInfo.InvariantCulture));
 
@@ -464,7 +464,7 @@ namespace ZalviLor.OPC.DAServer
             // Only the length of the IDs array is compared with the count, and at least two
             // categories are required. The description pointers are not read.
             int categoriesHr = eventServer.QueryEventCategories(7, ref categoryCount,
-                ref categoryIds, ref categoryDescPointers);
+                out categoryIds, out categoryDescPointers);
             report.Check("QueryEventCategories(ALL)", categoriesHr == OpcHr.OK && categoryCount >= 2
                 && categoryIds != null && categoryIds.Length == categoryCount,
                 "count=" + categoryCount.ToString());
@@ -478,8 +478,8 @@ namespace ZalviLor.OPC.DAServer
             // buffer time and maximum size. GetState below must return the same active flag and
             // handle.
             int createSubHr = eventServer.CreateEventSubscription(1, 1000, 0,
-                4321, ref subscriptionIid, ref subscriptionObject,
-                ref revisedBufferTime, ref revisedMaxSize);
+                4321, ref subscriptionIid, out subscriptionObject,
+                out revisedBufferTime, out revisedMaxSize);
             report.Check("CreateEventSubscription", createSubHr == OpcHr.OK && subscriptionObject != null,
                 "HRESULT=0x" + createSubHr.ToString("X8", CultureInfo.InvariantCulture));
 
@@ -516,9 +516,9 @@ namespace ZalviLor.OPC.DAServer
             IntPtr[] filterAreaPtrs = null, filterSourcePtrs = null;
             // Only the severity range is compared; the returned area and source pointer arrays are
             // not read.
-            int getFilterHr = subscriptionMgt.GetFilter(ref eventTypes, ref filterCategoryCount, ref filterCatIds,
-                ref lowFilter, ref highFilter, ref filterAreaCount, ref filterAreaPtrs,
-                ref filterSourceCount, ref filterSourcePtrs);
+            int getFilterHr = subscriptionMgt.GetFilter(out eventTypes, ref filterCategoryCount, out filterCatIds,
+                out lowFilter, out highFilter, ref filterAreaCount, out filterAreaPtrs,
+                ref filterSourceCount, out filterSourcePtrs);
             report.Check("GetFilter 回读严重度区间", getFilterHr == OpcHr.OK && lowFilter == 1 && highFilter == 1000,
                 "range=" + lowFilter.ToString() + ".." + highFilter.ToString());
 
@@ -552,7 +552,7 @@ namespace ZalviLor.OPC.DAServer
             object areaBrowserObject = null;
             // Requests an area browser by its IID. A null result or an object of another type
             // leaves areaBrowser null and skips the browser checks.
-            int areaBrowserHr = eventServer.CreateAreaBrowser(ref areaBrowserIid, ref areaBrowserObject);
+            int areaBrowserHr = eventServer.CreateAreaBrowser(ref areaBrowserIid, out areaBrowserObject);
             var areaBrowser = areaBrowserObject as IOPCEventAreaBrowser;
             report.Check("CreateAreaBrowser", areaBrowserHr == OpcHr.OK && areaBrowser != null,
                 "HRESULT=0x" + areaBrowserHr.ToString("X8", CultureInfo.InvariantCulture));
@@ -565,7 +565,7 @@ namespace ZalviLor.OPC.DAServer
                 // Enumerates with filter "*" from the position set above and fetches only the
                 // first name. IntPtr.Zero for the fetched count is allowed because one element is
                 // requested.
-                int areasHr = areaBrowser.BrowseOPCAreas(2, "*", ref areaEnum);
+                int areasHr = areaBrowser.BrowseOPCAreas(2, "*", out areaEnum);
                 string[] oneName = new string[1];
                 // -1 is used when no enumerator came back, so the check fails.
                 int nextHr = areaEnum == null ? -1 : areaEnum.Next(1, oneName, IntPtr.Zero);
@@ -575,7 +575,7 @@ namespace ZalviLor.OPC.DAServer
                 IntPtr qualifiedPointer = IntPtr.Zero;
                 // The returned name is CoTaskMem memory. It is freed below after being copied into
                 // a managed string.
-                int qualifiedHr = areaBrowser.GetQualifiedAreaName("ZalviLor", ref qualifiedPointer);
+                int qualifiedHr = areaBrowser.GetQualifiedAreaName("ZalviLor", out qualifiedPointer);
                 string qualifiedName = qualifiedPointer == IntPtr.Zero ? null : Marshal.PtrToStringUni(qualifiedPointer);
                 report.Check("GetQualifiedAreaName 返回根区域名", qualifiedHr == OpcHr.OK && qualifiedName == "ZalviLor",
                     "qualified=" + qualifiedName);
@@ -639,7 +639,7 @@ namespace ZalviLor.OPC.DAServer
             IntPtr aggregateIdsPointer = IntPtr.Zero, aggregateNamesPointer = IntPtr.Zero, aggregateDescPointers = IntPtr.Zero;
             // Aggregate ID 1 must be in the copied list. The names and descriptions are freed
             // without being read.
-            int aggregatesHr = hdaServer.GetAggregates(ref aggregateCount, ref aggregateIdsPointer, ref aggregateNamesPointer, ref aggregateDescPointers);
+            int aggregatesHr = hdaServer.GetAggregates(out aggregateCount, out aggregateIdsPointer, out aggregateNamesPointer, out aggregateDescPointers);
             int[] aggregateIds = CopyInt32Array(aggregateIdsPointer, aggregateCount);
             report.Check("GetAggregates 含 Interpolative", aggregatesHr == OpcHr.OK && aggregateIdsPointer != IntPtr.Zero
                 && Array.IndexOf(aggregateIds, 1) >= 0,
@@ -656,7 +656,7 @@ namespace ZalviLor.OPC.DAServer
             // Gets an HDA handle for the same counter with client handle 3001. The raw read below
             // must return 3001 in hClient.
             int itemsHr = hdaServer.GetItemHandles(1, new[] { "Simulation.Counter" }, clientHandles,
-                ref hdaServerHandles, ref hdaErrors);
+                out hdaServerHandles, out hdaErrors);
             report.Check("GetItemHandles", itemsHr == OpcHr.OK && hdaErrors != null && hdaErrors[0] == OpcHr.OK && hdaServerHandles[0] != 0,
                 "handle=" + (hdaServerHandles != null && hdaServerHandles.Length > 0 ? hdaServerHandles[0] : 0).ToString());
 
@@ -676,7 +676,7 @@ namespace ZalviLor.OPC.DAServer
             // The check requires at least one raw value in the window and the 3001 client handle
             // echoed back.
             int readRawHr = hdaSyncRead.ReadRaw(ref readStartTime, ref readEndTime, 0, 0, 1,
-                hdaServerHandles, ref readItemPointers, ref readHdaErrors);
+                hdaServerHandles, out readItemPointers, out readHdaErrors);
             // Only the first returned item is inspected. A count and handle of -1 mark a missing
             // result and fail the check.
             OpcHdaItemNative? readItem = DecodeHdaItem(readItemPointers);
@@ -695,7 +695,7 @@ namespace ZalviLor.OPC.DAServer
             // Requests a handle for the history series VM.Probe.OK, which is separate from the DA
             // counter, with client handle 3002.
             int getWriteHandlesHr = hdaServer.GetItemHandles(1, new[] { "VM.Probe.OK" }, new[] { 3002 },
-                ref hdaWriteHandles, ref hdaWriteErrors);
+                out hdaWriteHandles, out hdaWriteErrors);
             bool writableHandleOk = getWriteHandlesHr == OpcHr.OK && hdaWriteErrors != null
                 && hdaWriteErrors.Length != 0 && hdaWriteErrors[0] == OpcHr.OK
                 && hdaWriteHandles != null && hdaWriteHandles.Length != 0 && hdaWriteHandles[0] != 0;
@@ -722,7 +722,7 @@ namespace ZalviLor.OPC.DAServer
 
             int insertCapabilities = 0;
             // Capability bit 0x0001 must be set. The call's HRESULT is not checked.
-            hdaSyncUpdate.QueryCapabilities(ref insertCapabilities);
+            hdaSyncUpdate.QueryCapabilities(out insertCapabilities);
             report.Check("QueryCapabilities 含 Insert 能力", (insertCapabilities & 0x0001) != 0,
                 "cap=0x" + insertCapabilities.ToString("X", CultureInfo.InvariantCulture));
 
@@ -737,7 +737,7 @@ namespace ZalviLor.OPC.DAServer
             int[] beforeErrors = null;
             // countBefore becomes -1 if this read returns no item.
             hdaSyncRead.ReadRaw(ref innerStart, ref innerEnd, 0, 0, 1,
-                insertHandles, ref beforeItemPointers, ref beforeErrors);
+                insertHandles, out beforeItemPointers, out beforeErrors);
             OpcHdaItemNative? beforeItem = DecodeHdaItem(beforeItemPointers);
             int countBefore = beforeItem.HasValue ? beforeItem.Value.dwCount : -1;
 
@@ -748,7 +748,7 @@ namespace ZalviLor.OPC.DAServer
             // exactly one entry.
             int insertHr = hdaSyncUpdate.Insert(
                 1, insertHandles, new[] { nativeInsertTime }, new object[] { insertedValue },
-                new[] { 0xc0 }, ref insertErrors);
+                new[] { 0xc0 }, out insertErrors);
             report.Check("IOPCHDA_SyncUpdate.Insert", writableHandleOk && insertHr == OpcHr.OK
                 && insertErrors != null && insertErrors[0] == OpcHr.OK,
                 "HRESULT=0x" + insertHr.ToString("X8", CultureInfo.InvariantCulture)
@@ -770,7 +770,7 @@ namespace ZalviLor.OPC.DAServer
             OpcHdaItemNative[] afterItemPointers = null;
             int[] afterErrors = null;
             int readAfterHr = hdaSyncRead.ReadRaw(ref afterStart, ref afterEnd, 0, 0, 1,
-                insertHandles, ref afterItemPointers, ref afterErrors);
+                insertHandles, out afterItemPointers, out afterErrors);
             OpcHdaItemNative? afterItem = DecodeHdaItem(afterItemPointers);
             int countAfter = afterItem.HasValue ? afterItem.Value.dwCount : -1;
             // Requires exactly one more raw point, for example 0 before and 1 after. If both reads
@@ -794,7 +794,7 @@ namespace ZalviLor.OPC.DAServer
             int readProcessedHr = hdaSyncRead.ReadProcessed(
                 ref processedStart, ref processedEnd,
                 processedResultInterval, 1, hdaServerHandles, new[] { 3 },
-                ref processedItemPointers, ref processedHdaErrors);
+                out processedItemPointers, out processedHdaErrors);
             OpcHdaItemNative? processedItem = DecodeHdaItem(processedItemPointers);
             int processedCount = processedItem.HasValue ? processedItem.Value.dwCount : -1;
             report.Check("ReadProcessed(Average,1m) 产出聚合点", readProcessedHr == OpcHr.OK && processedHdaErrors != null
@@ -810,7 +810,7 @@ namespace ZalviLor.OPC.DAServer
             int zeroHr = hdaSyncRead.ReadProcessed(
                 ref processedStart, ref processedEnd,
                 zeroIntervalTime, 1, hdaServerHandles, new[] { 0 },
-                ref zeroItemPointers, ref zeroErrors);
+                out zeroItemPointers, out zeroErrors);
             OpcHdaItemNative? zeroItem = DecodeHdaItem(zeroItemPointers);
             int zeroCount = zeroItem.HasValue ? zeroItem.Value.dwCount : -1;
             report.Check("ReadProcessed(间隔 0=不重采样, aggregate=NONE) 返回原始点（HDA 规范语义）",
@@ -821,14 +821,14 @@ namespace ZalviLor.OPC.DAServer
             int[] hdaReleaseErrors = null;
             // Releases the counter's HDA handle. The series handle is released separately, and
             // only if it was obtained.
-            int releaseHr = hdaServer.ReleaseItemHandles(1, hdaServerHandles, ref hdaReleaseErrors);
+            int releaseHr = hdaServer.ReleaseItemHandles(1, hdaServerHandles, out hdaReleaseErrors);
             report.Check("ReleaseItemHandles", releaseHr == OpcHr.OK && hdaReleaseErrors != null && hdaReleaseErrors[0] == OpcHr.OK,
                 "HRESULT=0x" + releaseHr.ToString("X8", CultureInfo.InvariantCulture));
 
             int[] hdaWriteReleaseErrors = null;
             if (writableHandleOk)
             {
-                int releaseWriteHr = hdaServer.ReleaseItemHandles(1, hdaWriteHandles, ref hdaWriteReleaseErrors);
+                int releaseWriteHr = hdaServer.ReleaseItemHandles(1, hdaWriteHandles, out hdaWriteReleaseErrors);
                 report.Check("ReleaseItemHandles（历史序列句柄）", releaseWriteHr == OpcHr.OK
                     && hdaWriteReleaseErrors != null && hdaWriteReleaseErrors[0] == OpcHr.OK,
                     "HRESULT=0x" + releaseWriteHr.ToString("X8", CultureInfo.InvariantCulture));

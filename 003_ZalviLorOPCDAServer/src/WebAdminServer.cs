@@ -937,7 +937,7 @@ namespace ZalviLor.OPC.DAServer
         /// <summary>SSO 登录入口：跳转授权页；随机 state 经 Cookie 回带，供回调校验。</summary>
         private void HandleSsoStart(HttpListenerContext context)
         {
-            string state;
+            string state = null;
             // BuildAuthorizeUrl hands back the random state through its out parameter. A null URL,
             // or no SSO client at all, stops here with 400.
             string url = _sso != null ? _sso.BuildAuthorizeUrl(out state) : null;

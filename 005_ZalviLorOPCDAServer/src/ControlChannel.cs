@@ -63,7 +63,7 @@ namespace ZalviLor.OPC.DAServer
         // 自建安全描述符：DAServer 同时以 LocalSystem 与访客上下文（试用）运行，
         // 各进程对该命名管道都需要 FILE_READ_DATA + FILE_WRITE_DATA；显式授权 Authenticated Users
         // 与 SYSTEM，避免依赖管道新建时对父目录 ACL 的继承。失败则退回 .NET 默认安全描述符。
-        private static readonly PipeSecurity SharedPipeSecurity = BuildPipeSecurity();
+        private static PipeSecurity SharedPipeSecurity = BuildPipeSecurity();
 
         private static PipeSecurity BuildPipeSecurity()
         {
@@ -156,6 +156,11 @@ namespace ZalviLor.OPC.DAServer
                 catch (Exception) when (_cancellation.IsCancellationRequested)
                 {
                     break;
+                }
+                catch (PlatformNotSupportedException) when (SharedPipeSecurity != null)
+                {
+                    // 平台不支持管道访问规则（如 Mono）：同样退回默认安全描述符
+                    SharedPipeSecurity = null;
                 }
                 catch (Exception)
                 {
