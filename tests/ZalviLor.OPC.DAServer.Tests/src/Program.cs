@@ -31,6 +31,7 @@ namespace ZalviLor.OPC.DAServer.Tests
             Console.WriteLine();
 
             RunServerTests();
+            RunConsoleClientTests();
             RunExitWithClientTests();
 
             Console.WriteLine();
@@ -78,6 +79,49 @@ namespace ZalviLor.OPC.DAServer.Tests
 
                 Check("无客户端时 exit 直接停止服务器", Join(server.Request("CMD exit")) == string.Empty && server.WaitForExit(15000), server.Output);
                 Check("停止时模拟量状态落盘", File.Exists(Path.Combine(server.Directory, "opc-da-server-state.xml")) && File.ReadAllText(Path.Combine(server.Directory, "opc-da-server-state.xml")).Contains(">42<"));
+            }
+        }
+
+        // ------------------------------------------------------------------
+        // 命令行控制台 Selvirio.DA.Console：-c、附接面板的行模式、无服务器
+        // ------------------------------------------------------------------
+        private static void RunConsoleClientTests()
+        {
+            Section("命令行控制台：-c 的退出码、管道输入的附接模式、无服务器");
+            using (var server = ServerProcess.Start(null))
+            {
+                var ok = RunProgram("Selvirio.DA.Console.exe", "-c tag set Simulation.Counter 9", null);
+                Check("-c 成功命令退出码 0，并附打日志尾部", ok.Key == 0 && ok.Value.Contains("已写入 Simulation.Counter = 9"), ok.Value);
+                var err = RunProgram("Selvirio.DA.Console.exe", "-c tag set No.Such.Tag 1", null);
+                Check("-c 命令回 ERR 时退出码 1", err.Key == 1 && err.Value.StartsWith("ERR", StringComparison.Ordinal), err.Value);
+                var piped = RunProgram("Selvirio.DA.Console.exe", string.Empty, "tag set Simulation.Counter 11\nbogus\n");
+                Check("管道输入逐行发送命令并打印应答", piped.Key == 0 && piped.Value.Contains("ERR 未知命令: bogus") && TagValue(server, "Simulation.Counter") == "11", piped.Value);
+            }
+            var none = RunProgram("Selvirio.DA.Console.exe", "-c PING", null);
+            Check("无服务器时退出码 2，并说明服务未注册", none.Key == 2 && none.Value.Contains("服务未注册"), none.Value);
+        }
+
+        /// <summary>
+        /// Runs one of the programs beside this one under Mono and returns its exit code and its
+        /// output; input, when given, is written to its standard input and closed.
+        /// </summary>
+        internal static KeyValuePair<int, string> RunProgram(string exe, string arguments, string input, string workingDirectory = null)
+        {
+            using (var process = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + " " + arguments)
+            {
+                WorkingDirectory = workingDirectory ?? AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            }))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                process.StandardInput.Write(input ?? string.Empty);
+                process.StandardInput.Close();
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return new KeyValuePair<int, string>(process.ExitCode, output + error.Result);
             }
         }
 
