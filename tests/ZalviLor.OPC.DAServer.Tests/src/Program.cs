@@ -13,6 +13,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
@@ -32,6 +34,7 @@ namespace ZalviLor.OPC.DAServer.Tests
 
             RunServerTests();
             RunConsoleClientTests();
+            RunWebAdminTests();
             RunExitWithClientTests();
 
             Console.WriteLine();
@@ -99,6 +102,161 @@ namespace ZalviLor.OPC.DAServer.Tests
             }
             var none = RunProgram("Selvirio.DA.Console.exe", "-c PING", null);
             Check("无服务器时退出码 2，并说明服务未注册", none.Key == 2 && none.Value.Contains("服务未注册"), none.Value);
+        }
+
+        // ------------------------------------------------------------------
+        // WEB 管理：SSO 登录（OIDC 替身）、各页签接口、角色、会话与组持久化
+        // ------------------------------------------------------------------
+        private static void RunWebAdminTests()
+        {
+            Section("WEB 管理：登录、各页签、角色与会话、组定义重启后恢复");
+            const int port = 18181;
+            var sso = new Dictionary<string, string>
+            {
+                { "WebAuthMode", "SSO" },
+                { "SsoIssuer", "http://localhost:18190" },
+                { "SsoClientId", "selvirio-opc" },
+                { "SsoClientSecret", "stand-in-secret" },
+                { "SsoRedirectUri", "http://localhost:" + port + "/sso/callback" },
+            };
+            var provider = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "OidcProvider.exe") + " --Port 18190")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            });
+            string directory;
+            try
+            {
+                using (var server = ServerProcess.Start(sso))
+                {
+                    directory = server.Directory;
+                    var alice = SsoSignIn(port, "alice");
+                    var auth = WebGet(alice, port, "/api/authinfo");
+                    Check("SSO 登录经替身完成，首个账号为管理员", auth != null && (bool)auth["authenticated"] && (string)auth["user"] == "alice" && (string)auth["role"] == "admin", Json(auth));
+                    var status = WebGet(alice, port, "/api/status");
+                    Check("状态页：info/stats 与 pid", status != null && ((System.Collections.ArrayList)status["info"]).Contains("数据源 : HostState") && status["pid"].ToString() == server.Pid, Json(status));
+                    var clients = WebGet(alice, port, "/api/clients");
+                    Check("客户端页：列表为空", clients != null && ((System.Collections.ArrayList)clients["clients"]).Count == 0, Json(clients));
+
+                    var created = WebPost(alice, port, "/api/group/create", "{\"name\":\"Line1\",\"updateRate\":500,\"active\":true,\"owner\":0}");
+                    var handle = created != null ? Convert.ToInt32(created["handle"]) : 0;
+                    var added = WebPost(alice, port, "/api/group/additems", "{\"handle\":" + handle + ",\"items\":\"Simulation.Counter,Simulation.Random.Int32,No.Such.Tag\"}");
+                    var details = added != null ? (System.Collections.ArrayList)added["details"] : new System.Collections.ArrayList();
+                    Check("组页：建组并加位号，未知位号单独报错", created != null && (bool)created["ok"] && details.Count == 3 && Convert.ToInt32(((Dictionary<string, object>)details[2])["error"]) == unchecked((int)0xC0040007), Json(added));
+                    var items = GroupItems(alice, port, "Line1");
+                    var removed = WebPost(alice, port, "/api/group/removeitem", "{\"handle\":" + handle + ",\"item\":" + (items.Count > 1 ? ((Dictionary<string, object>)items[1])["handle"] : 0) + "}");
+                    Check("组页：移除一个位号", removed != null && (bool)removed["ok"] && GroupItems(alice, port, "Line1").Count == 1, Json(removed));
+                    var spare = WebPost(alice, port, "/api/group/create", "{\"name\":\"Spare\",\"updateRate\":1000,\"active\":true,\"owner\":0}");
+                    var deleted = WebPost(alice, port, "/api/group/delete", "{\"handle\":" + (spare != null ? spare["handle"] : 0) + ",\"force\":true}");
+                    Check("组页：删除组", deleted != null && (bool)deleted["ok"] && GroupItems(alice, port, "Spare") == null, Json(deleted));
+
+                    var written = WebPost(alice, port, "/api/tagwrite", "{\"itemId\":\"Simulation.Counter\",\"value\":\"314\"}");
+                    var tags = WebGet(alice, port, "/api/tags");
+                    Check("位号页：列表与写入", written != null && (bool)written["ok"] && Json(tags).Contains("\"itemId\":\"Simulation.Counter\",\"value\":\"314\""), Json(tags));
+                    var log = WebGet(alice, port, "/api/log?n=20");
+                    Check("日志页：最近日志行", log != null && ((System.Collections.ArrayList)log["lines"]).Count > 0, Json(log));
+                    var command = WebPost(alice, port, "/api/command", "{\"line\":\"bogus\"}");
+                    Check("命令页：错误行与日志尾部", command != null && !(bool)command["ok"] && Json(command["err"]).Contains("未知命令") && ((System.Collections.ArrayList)command["log"]).Count > 0, Json(command));
+                    var config = Json(WebGet(alice, port, "/api/config"));
+                    Check("配置页：列出设置，密钥打码", config.Contains("\"Key\":\"SsoIssuer\",\"Value\":\"http://localhost:18190\"") && config.Contains("\"Key\":\"SsoClientSecret\",\"Value\":\"******\"") && !config.Contains("stand-in-secret"), config);
+
+                    var bob = SsoSignIn(port, "bob");
+                    var bobAuth = WebGet(bob, port, "/api/authinfo");
+                    var refused = bob.PostAsync("http://localhost:" + port + "/api/tagwrite", new StringContent("{\"itemId\":\"Simulation.Counter\",\"value\":\"1\"}")).Result;
+                    Check("后登录账号为普通用户，写操作 403", bobAuth != null && (string)bobAuth["role"] == "user" && refused.StatusCode == HttpStatusCode.Forbidden, Json(bobAuth) + " " + refused.StatusCode);
+                    var anonymous = new HttpClient().GetAsync("http://localhost:" + port + "/api/status").Result;
+                    Check("无会话访问接口 401", anonymous.StatusCode == HttpStatusCode.Unauthorized, anonymous.StatusCode.ToString());
+                }
+
+                // Restart on the same files with two-second sessions.
+                sso["WebSessionMinutes"] = "0.034";
+                var restartSettings = ServerProcess.CreateServerDirectory(sso);
+                File.Copy(Path.Combine(restartSettings, "ZalviLor.OPC.DAServer.exe.config"), Path.Combine(directory, "ZalviLor.OPC.DAServer.exe.config"), true);
+                using (var server = ServerProcess.Start(null, directory))
+                {
+                    var bob = SsoSignIn(port, "bob");
+                    var bobAuth = WebGet(bob, port, "/api/authinfo");
+                    Check("重启后账号角色保持（bob 仍为普通用户）", bobAuth != null && (string)bobAuth["role"] == "user", Json(bobAuth));
+                    var items = GroupItems(bob, port, "Line1");
+                    Check("重启后公共组及其位号恢复", items != null && items.Count == 1 && (string)((Dictionary<string, object>)items[0])["itemId"] == "Simulation.Counter", Json(WebGet(bob, port, "/api/groups")));
+                    // The session cookie is sent by hand after the browser would have dropped it,
+                    // so the 401 comes from the server's own expiry.
+                    Thread.Sleep(2500);
+                    var stale = new HttpClient();
+                    stale.DefaultRequestHeaders.Add("Cookie", "selvirio_web_session=" + bob.DefaultRequestHeaders.GetValues("X-Test-Session").First());
+                    var expired = stale.GetAsync("http://localhost:" + port + "/api/status").Result;
+                    Check("会话过期后 401", expired.StatusCode == HttpStatusCode.Unauthorized, expired.StatusCode.ToString());
+                }
+            }
+            finally
+            {
+                provider.Kill();
+            }
+
+            using (var server = ServerProcess.Start(null))
+            {
+                var login = WebPost(new HttpClient(), port, "/api/login", "{\"user\":\"root\",\"pass\":\"secret\"}");
+                Check("操作系统账号登录在本机被拒，并说明原因", login != null && !(bool)login["ok"] && ((string)login["error"]).Contains("Windows 账号校验接口"), Json(login));
+            }
+        }
+
+        /// <summary>
+        /// Signs a user in through /sso/start, the stand-in's authorize (with login_hint naming
+        /// the user) and /sso/callback, following each redirect by hand; the client keeps the
+        /// cookies and carries its session id in an X-Test-Session header, which the server
+        /// ignores.
+        /// </summary>
+        private static HttpClient SsoSignIn(int port, string user)
+        {
+            var cookies = new CookieContainer();
+            var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, CookieContainer = cookies });
+            var location = client.GetAsync("http://localhost:" + port + "/sso/start").Result.Headers.Location;
+            if (location == null)
+            {
+                return client;
+            }
+            location = client.GetAsync(location.AbsoluteUri + "&login_hint=" + user).Result.Headers.Location;
+            if (location != null)
+            {
+                client.GetAsync(location).Wait();
+            }
+            var cookie = cookies.GetCookies(new Uri("http://localhost:" + port + "/"))["selvirio_web_session"];
+            client.DefaultRequestHeaders.Add("X-Test-Session", cookie != null ? cookie.Value : string.Empty);
+            return client;
+        }
+
+        private static System.Collections.ArrayList GroupItems(HttpClient client, int port, string name)
+        {
+            var groups = WebGet(client, port, "/api/groups");
+            foreach (Dictionary<string, object> group in groups != null ? (System.Collections.ArrayList)groups["groups"] : new System.Collections.ArrayList())
+            {
+                if ((string)group["name"] == name)
+                {
+                    return (System.Collections.ArrayList)group["items"];
+                }
+            }
+            return null;
+        }
+
+        private static Dictionary<string, object> WebGet(HttpClient client, int port, string path)
+        {
+            return Parse(client.GetAsync("http://localhost:" + port + path).Result);
+        }
+
+        private static Dictionary<string, object> WebPost(HttpClient client, int port, string path, string body)
+        {
+            return Parse(client.PostAsync("http://localhost:" + port + path, new StringContent(body, Encoding.UTF8, "application/json")).Result);
+        }
+
+        private static Dictionary<string, object> Parse(HttpResponseMessage response)
+        {
+            var text = response.Content.ReadAsStringAsync().Result;
+            return response.IsSuccessStatusCode ? new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text) : null;
+        }
+
+        private static string Json(object value)
+        {
+            return new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(value);
         }
 
         /// <summary>
