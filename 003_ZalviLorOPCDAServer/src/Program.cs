@@ -1,6 +1,6 @@
 /*
- * The server's start. Main hands a second launch over to the running instance and otherwise runs
- * the server: settings from App.config, the tag source and the Core, the COM class object, the
+ * The server's start. Main runs the command-line switches (each then exits), hands a second
+ * launch over to the running instance and otherwise runs the server: settings from App.config, the tag source and the Core, the COM class object, the
  * control pipe, the web admin and the activation listener, then the console dashboard on a
  * terminal or a wait for the shutdown event, and the stop in reverse order. It also holds the
  * local simulator behind the HostState source, with its flush timer, and the value conversions
@@ -16,6 +16,7 @@ using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
@@ -68,8 +69,33 @@ namespace ZalviLor.OPC.DAServer
         private static WebAdminServer _web;
         private static ExistingInstanceActivationListener _activationListener;
 
+        internal static WaitHandle ShutdownHandle
+        {
+            get { return ShutdownEvent; }
+        }
+
         private static int Main(string[] args)
         {
+            switch (args.Length > 0 ? args[0].ToLowerInvariant() : string.Empty)
+            {
+                case "/register":
+                    return RunSwitch("COM 注册", () =>
+                    {
+                        ComRegistration.Register();
+                        InteropRegistration.EnsureRegistered();
+                        ScriptGenerator.Generate();
+                    });
+                case "/unregister":
+                    return RunSwitch("COM 注销", ComRegistration.Unregister);
+                case "/install-service":
+                    return RunSwitch("安装服务 " + ServiceProbe.Name, InstallService);
+                case "/service":
+                    ServiceBase.Run(new DaServerService());
+                    return 0;
+                case "/selftest":
+                    return OpcDaTestClient.Run();
+            }
+
             if (TryActivateExistingInstance())
             {
                 // A second launch attaches to the running instance instead of starting a server.
@@ -100,6 +126,63 @@ namespace ZalviLor.OPC.DAServer
             }
             StopServer();
             return 0;
+        }
+
+        /// <summary>
+        /// Runs one switch's work; any exception is logged and gives exit code 1, which the
+        /// generated .cmd files test with errorlevel.
+        /// </summary>
+        private static int RunSwitch(string name, Action work)
+        {
+            try
+            {
+                work();
+                Logger.System(name + "完成。");
+                return 0;
+            }
+            catch (Exception exception)
+            {
+                Logger.Error(name + "失败: " + exception.Message);
+                return 1;
+            }
+        }
+
+        /// <summary>
+        /// Registers this exe as the auto-start service (sc.exe create), routes COM activation to
+        /// it and starts it.
+        /// </summary>
+        private static void InstallService()
+        {
+            string output;
+            int exitCode;
+            try
+            {
+                using (var process = Process.Start(new ProcessStartInfo("sc.exe", "create " + ServiceProbe.Name + " binPath= \"\\\"" + typeof(Program).Assembly.Location + "\\\" /service\" start= auto DisplayName= \"Selvirio OPC DA Server\"")
+                {
+                    UseShellExecute = false,
+                    RedirectStandardOutput = true,
+                    CreateNoWindow = true,
+                }))
+                {
+                    output = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                    exitCode = process.ExitCode;
+                }
+            }
+            catch (System.ComponentModel.Win32Exception exception)
+            {
+                throw new InvalidOperationException("找不到 sc.exe，本机没有 Windows 服务管理器（" + exception.Message + "）。");
+            }
+            // 1073 = ERROR_SERVICE_EXISTS: an earlier install is reused.
+            if (exitCode != 0 && exitCode != 1073)
+            {
+                throw new InvalidOperationException("sc create 返回 " + exitCode.ToString(CultureInfo.InvariantCulture) + "：" + output.Trim());
+            }
+            ComRegistration.SetServiceRouting(true);
+            if (!ServiceProbe.EnableAndStart())
+            {
+                throw new InvalidOperationException("服务已注册，但未能启动。");
+            }
         }
 
         /// <summary>

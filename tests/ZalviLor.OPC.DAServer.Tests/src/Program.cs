@@ -35,6 +35,7 @@ namespace ZalviLor.OPC.DAServer.Tests
             RunServerTests();
             RunConsoleClientTests();
             RunWebAdminTests();
+            RunSwitchTests();
             RunExitWithClientTests();
 
             Console.WriteLine();
@@ -197,6 +198,62 @@ namespace ZalviLor.OPC.DAServer.Tests
             {
                 var login = WebPost(new HttpClient(), port, "/api/login", "{\"user\":\"root\",\"pass\":\"secret\"}");
                 Check("操作系统账号登录在本机被拒，并说明原因", login != null && !(bool)login["ok"] && ((string)login["error"]).Contains("Windows 账号校验接口"), Json(login));
+            }
+        }
+
+        // ------------------------------------------------------------------
+        // 命令行开关：/register、/unregister、/install-service、/selftest 与 Windows 服务
+        // ------------------------------------------------------------------
+        private static void RunSwitchTests()
+        {
+            Section("命令行开关：COM 注册/注销、安装服务、自测、mono-service 承载服务");
+            var directory = ServerProcess.CreateServerDirectory(null);
+            var identity = OpcDaServerCom.CurrentIdentitySettings;
+            var classes = @"SOFTWARE\Classes\";
+            var register = RunProgram(Path.Combine(directory, "ZalviLor.OPC.DAServer.exe"), "/register", null, directory);
+            var progIdClsid = RegistryDefault(classes + identity.ProgId + @"\CLSID");
+            var localServer = RegistryDefault(classes + @"CLSID\{" + identity.ClassId + @"}\LocalServer32");
+            var opcClsid = RegistryDefault(classes + @"OPC\CLSID\{" + identity.ClassId + "}");
+            Check("/register 退出码 0，写入 ProgID、CLSID\\LocalServer32 与 OPC\\CLSID", register.Key == 0
+                && progIdClsid == "{" + identity.ClassId + "}"
+                && localServer == "\"" + Path.Combine(directory, "ZalviLor.OPC.DAServer.exe") + "\""
+                && opcClsid == identity.ProgId, progIdClsid + " " + localServer + " " + opcClsid + "\n" + register.Value);
+            Check("/register 在 exe 旁生成注册/注销脚本", File.ReadAllText(Path.Combine(directory, "unregister-opc-da-server.cmd")).Contains("/unregister"));
+            var unregister = RunProgram(Path.Combine(directory, "ZalviLor.OPC.DAServer.exe"), "/unregister", null, directory);
+            Check("/unregister 退出码 0，键已删除", unregister.Key == 0
+                && RegistryDefault(classes + identity.ProgId + @"\CLSID") == null
+                && RegistryDefault(classes + @"CLSID\{" + identity.ClassId + @"}\LocalServer32") == null
+                && RegistryDefault(classes + @"OPC\CLSID\{" + identity.ClassId + "}") == null, unregister.Value);
+
+            var install = RunProgram(Path.Combine(directory, "ZalviLor.OPC.DAServer.exe"), "/install-service", null, directory);
+            Check("/install-service 无服务管理器时退出码 1 并说明", install.Key == 1 && install.Value.Contains("sc.exe"), install.Value);
+            var selfTest = RunProgram(Path.Combine(directory, "ZalviLor.OPC.DAServer.exe"), "/selftest", null, directory);
+            Check("/selftest 无 COM 激活时报告失败并退出码 1", selfTest.Key == 1 && selfTest.Value.Contains("[FAIL]") && selfTest.Value.Contains("自测失败"), selfTest.Value);
+
+            var lockFile = Path.Combine(directory, "service.lock");
+            // mono-service forks the service into the background and returns at once.
+            var host = Process.Start(new ProcessStartInfo("mono-service", "-l:" + lockFile + " -d:" + directory + " -m:" + ServiceProbe.Name + " " + Path.Combine(directory, "ZalviLor.OPC.DAServer.exe") + " /service") { UseShellExecute = false });
+            host.WaitForExit();
+            using (var client = WaitForPipe(ControlChannel.ServicePipeName, 30000))
+            {
+                var info = client != null ? client.Request("INFO") : null;
+                Check("mono-service 启动服务，服务管道应答", host.ExitCode == 0 && info != null && info.Contains("控制管道 : " + ControlChannel.ServicePipeName), Join(info));
+            }
+            var pid = File.Exists(lockFile) ? File.ReadAllText(lockFile).Trim() : "0";
+            Process.Start("kill", pid).WaitForExit();
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 15000 && File.Exists("/proc/" + pid + "/status"))
+            {
+                Thread.Sleep(200);
+            }
+            Check("服务停止（SIGTERM → OnStop）后进程退出、管道关闭", !File.Exists("/proc/" + pid + "/status") && ControlChannelClient.TryConnect(ControlChannel.ServicePipeName, 300) == null);
+        }
+
+        private static string RegistryDefault(string path)
+        {
+            using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path))
+            {
+                return key != null ? key.GetValue(null) as string : null;
             }
         }
 
