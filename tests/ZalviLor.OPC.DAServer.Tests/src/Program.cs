@@ -36,6 +36,7 @@ namespace ZalviLor.OPC.DAServer.Tests
             RunConsoleClientTests();
             RunWebAdminTests();
             RunSwitchTests();
+            RunRtdbSourceTests();
             RunExitWithClientTests();
 
             Console.WriteLine();
@@ -128,6 +129,7 @@ namespace ZalviLor.OPC.DAServer.Tests
             string directory;
             try
             {
+                WaitForHttp("http://localhost:18190/.well-known/openid-configuration");
                 using (var server = ServerProcess.Start(sso))
                 {
                     directory = server.Directory;
@@ -247,6 +249,70 @@ namespace ZalviLor.OPC.DAServer.Tests
                 Thread.Sleep(200);
             }
             Check("服务停止（SIGTERM → OnStop）后进程退出、管道关闭", !File.Exists("/proc/" + pid + "/status") && ControlChannelClient.TryConnect(ControlChannel.ServicePipeName, 300) == null);
+        }
+
+        // ------------------------------------------------------------------
+        // ZalviLor 数据源与 engine 历史：对 RTDB 替身
+        // ------------------------------------------------------------------
+        private static void RunRtdbSourceTests()
+        {
+            Section("ZalviLor 数据源与 engine 历史存储（RTDB 替身）");
+            const string engine = "http://localhost:18200";
+            var rtdb = Process.Start(new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RtdbEngine.exe") + " 18200")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            });
+            var http = new HttpClient();
+            try
+            {
+                WaitForHttp(engine + "/v1/series");
+                using (var server = ServerProcess.Start(new Dictionary<string, string>
+                {
+                    { "TagSource", "ZalviLor" },
+                    { "ZalviLorEndpoint", engine },
+                    { "HistoryStore", "engine" },
+                    { "HistoryStoreEndpoint", engine },
+                }))
+                {
+                    var before = http.GetAsync(engine + "/tags/Simulation.Counter").Result;
+                    var set = server.Request("CMD tag set Simulation.Counter 123");
+                    var created = http.GetAsync(engine + "/tags/Simulation.Counter").Result;
+                    Check("首次写入在 RTDB 建点", before.StatusCode == HttpStatusCode.NotFound && set != null && set.Length == 0
+                        && created.IsSuccessStatusCode && created.Content.ReadAsStringAsync().Result.Contains("\"value\":123"), Join(set) + " " + created.StatusCode);
+                    var history = http.GetAsync(engine + "/v1/series/Simulation.Counter/range?from=0&to=9223372036854775807").Result.Content.ReadAsStringAsync().Result;
+                    Check("写入值的历史落到 engine", history.Split(new[] { "\"timeUs\"" }, StringSplitOptions.None).Length - 1 >= 2, history);
+
+                    // A newer point written straight into the engine, with its own quality and
+                    // time, is what the server then reads.
+                    var stamp = DateTime.UtcNow.Date.AddDays(2).AddHours(5).AddSeconds(7);
+                    var timeUs = (stamp - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).Ticks / 10;
+                    http.PostAsync(engine + "/v1/write", new StringContent("{\"sync\":true,\"points\":[{\"device\":\"Simulation\",\"measurement\":\"Counter\",\"timeUs\":" + timeUs + ",\"status\":64,\"value\":77}]}")).Wait();
+                    var tag = TagEntry(server, "Simulation.Counter");
+                    Check("读取返回 RTDB 的值、质量与时间", tag != null && (string)tag["value"] == "77" && Convert.ToInt32(tag["quality"]) == 64
+                        && (string)tag["timestamp"] == stamp.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), Json(tag));
+
+                    rtdb.Kill();
+                    rtdb.WaitForExit();
+                    tag = TagEntry(server, "Simulation.Counter");
+                    Check("RTDB 停止时降级为最后的好值、BAD 质量", tag != null && (string)tag["value"] == "77" && Convert.ToInt32(tag["quality"]) == 0, Json(tag));
+                    var local = TagEntry(server, "Simulation.Text.Status");
+                    Check("本地模拟位号不受 RTDB 影响", local != null && (string)local["value"] == "Running" && Convert.ToInt32(local["quality"]) == 192, Json(local));
+                }
+            }
+            finally
+            {
+                if (!rtdb.HasExited)
+                {
+                    rtdb.Kill();
+                }
+            }
+        }
+
+        private static Dictionary<string, object> TagEntry(ServerProcess server, string itemId)
+        {
+            var tags = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Join(server.Request("JSON tags")));
+            return ((System.Collections.ArrayList)tags["tags"]).Cast<Dictionary<string, object>>().FirstOrDefault(tag => (string)tag["itemId"] == itemId);
         }
 
         private static string RegistryDefault(string path)
@@ -370,16 +436,28 @@ namespace ZalviLor.OPC.DAServer.Tests
 
         private static string TagValue(ServerProcess server, string itemId)
         {
-            var json = Join(server.Request("JSON tags"));
-            var tags = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
-            foreach (Dictionary<string, object> tag in (System.Collections.ArrayList)tags["tags"])
+            var tag = TagEntry(server, itemId);
+            return tag != null ? (string)tag["value"] : null;
+        }
+
+        /// <summary>
+        /// Waits up to 30 s until a stand-in answers on its port.
+        /// </summary>
+        private static void WaitForHttp(string url)
+        {
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 30000)
             {
-                if ((string)tag["itemId"] == itemId)
+                try
                 {
-                    return (string)tag["value"];
+                    new HttpClient().GetAsync(url).Wait();
+                    return;
+                }
+                catch (AggregateException)
+                {
+                    Thread.Sleep(200);
                 }
             }
-            return null;
         }
 
         internal static ControlChannelClient WaitForPipe(string pipeName, int timeoutMs)
@@ -472,6 +550,12 @@ namespace ZalviLor.OPC.DAServer.Tests
             directory = directory ?? CreateServerDirectory(settings);
             var server = new ServerProcess(directory, arguments);
             server._client = Program.WaitForPipe(ControlChannel.PipeName, 30000);
+            // The pipe opens before the web admin; the ready line comes after every part.
+            var watch = Stopwatch.StartNew();
+            while (server._client != null && watch.ElapsedMilliseconds < 30000 && !Program.Join(server.Request("LOG 5")).Contains("服务器已就绪"))
+            {
+                Thread.Sleep(200);
+            }
             return server;
         }
 
