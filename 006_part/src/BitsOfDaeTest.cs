@@ -2,7 +2,6 @@
  * Declares two IUnknown-based COM interfaces: the first finds a connection point by interface ID,
  * and the second subscribes a sink through Advise and cancels the subscription with Unadvise.
  */
-using OpcRcw.Da;
 using System;
 using System.Runtime.InteropServices;
 
