@@ -51,7 +51,7 @@ namespace ZalviLor.OPC.DAServer
                     random.GetBytes(bytes);
                 }
                 state = BitConverter.ToString(bytes).Replace("-", string.Empty);
-                return Discover("authorization_endpoint")
+                return Convert.ToString(Discover()["authorization_endpoint"])
                     + "?response_type=code&scope=openid%20profile"
                     + "&client_id=" + Uri.EscapeDataString(_clientId)
                     + "&redirect_uri=" + Uri.EscapeDataString(_redirectUri)
@@ -76,8 +76,9 @@ namespace ZalviLor.OPC.DAServer
                     { "client_id", _clientId },
                     { "client_secret", _clientSecret },
                 });
-                var token = Json(_http.PostAsync(Discover("token_endpoint"), form).GetAwaiter().GetResult());
-                var request = new HttpRequestMessage(HttpMethod.Get, Discover("userinfo_endpoint"));
+                var provider = Discover();
+                var token = Json(_http.PostAsync(Convert.ToString(provider["token_endpoint"]), form).GetAwaiter().GetResult());
+                var request = new HttpRequestMessage(HttpMethod.Get, Convert.ToString(provider["userinfo_endpoint"]));
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Convert.ToString(token["access_token"]));
                 var user = Json(_http.SendAsync(request).GetAwaiter().GetResult());
                 foreach (var claim in new[] { "preferred_username", "name", "sub" })
@@ -98,10 +99,12 @@ namespace ZalviLor.OPC.DAServer
             }
         }
 
-        private string Discover(string endpoint)
+        /// <summary>
+        /// The provider's discovery document, read once per sign-in step.
+        /// </summary>
+        private Dictionary<string, object> Discover()
         {
-            var document = Json(_http.GetAsync(_issuer + "/.well-known/openid-configuration").GetAwaiter().GetResult());
-            return Convert.ToString(document[endpoint]);
+            return Json(_http.GetAsync(_issuer + "/.well-known/openid-configuration").GetAwaiter().GetResult());
         }
 
         private Dictionary<string, object> Json(HttpResponseMessage response)
