@@ -45,6 +45,7 @@ namespace ZalviLor.OPC.DA.Core
         public const int OPC_S_UNSUPPORTEDRATE = 0x0004000D;
         public const int OPC_S_CLAMP = 0x0004000E;
         public const int OPC_E_UNKNOWNPROPERTYID = unchecked((int)0xC0040203);
+        public const int OPC_S_NODATA = 0x40041002;
     }
 
     internal sealed class OpcGroupItemSnapshot

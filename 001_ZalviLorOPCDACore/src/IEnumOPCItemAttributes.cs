@@ -1,7 +1,7 @@
 /*
  * Declares a COM-visible item-attribute enumerator with a fixed interface ID and IUnknown-only
- * binding; PreserveSig keeps HRESULTs as return values instead of turning failures into
- * exceptions.
+ * binding; PreserveSig keeps the HRESULTs of Next and Skip as return values, while Reset and Clone
+ * return theirs through the runtime, a failure as an exception.
  */
 using System.Runtime.InteropServices;
 
@@ -12,7 +12,7 @@ namespace ZalviLor.OPC.DA.Core
     {
         [PreserveSig] int Next(int celt, out System.IntPtr ppItemArray, out int pceltFetched);
         [PreserveSig] int Skip(int celt);
-        [PreserveSig] void Reset();
-        [PreserveSig] void Clone(out IEnumOPCItemAttributes ppEnum);
+        void Reset();
+        void Clone(out IEnumOPCItemAttributes ppEnum);
     }
 }

@@ -322,8 +322,8 @@ namespace ZalviLor.OPC.DA.Core
             [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 2)] out int[] ppErrors);
 
         /// <summary>
-        /// Modified values come back as raw pointers per item, so the caller marshals each one
-        /// itself.
+        /// Modified values come back as one pointer to the array of dwNumItems modified-item
+        /// records, so the caller marshals the records itself.
         /// </summary>
         [PreserveSig]
         int ReadModified(
@@ -332,7 +332,7 @@ namespace ZalviLor.OPC.DA.Core
             int dwNumValues,
             int dwNumItems,
             [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 3)] int[] phServer,
-            [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 3)] out IntPtr[] ppItemValues,
+            out IntPtr ppItemValues,
             [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 3)] out int[] ppErrors);
 
         /// <summary>

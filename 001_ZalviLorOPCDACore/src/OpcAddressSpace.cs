@@ -76,7 +76,7 @@ namespace ZalviLor.OPC.DA.Core
                     continue;
                 }
 
-                _tags[tagDefinition.ItemId] = CreateTag(tagDefinition);
+                _tags[NormalizeItemId(tagDefinition.ItemId)] = CreateTag(tagDefinition);
             }
 
             _cache = new Dictionary<string, OpcItemValue>(StringComparer.OrdinalIgnoreCase);

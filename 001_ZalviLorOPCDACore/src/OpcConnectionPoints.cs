@@ -132,8 +132,8 @@ namespace ZalviLor.OPC.DA.Core
 
         public void EnumConnections(out IEnumConnections ppEnum)
         {
-            // Throws while no sink is registered; otherwise it always returns an empty enumerator,
-            // whatever sinks are stored.
+            // Throws once the owning group has been removed; otherwise it always returns an empty
+            // enumerator, whatever sinks are stored.
             if (IsRemoved())
             {
                 throw new COMException("Group was removed.", unchecked((int)0xC0040001));
@@ -327,11 +327,13 @@ namespace ZalviLor.OPC.DA.Core
         }
 
         /// <summary>
-        /// True when no sink is registered; EnumConnections uses it to decide whether to throw.
+        /// True once the owning group has been removed; EnumConnections uses it to decide whether
+        /// to throw.
         /// </summary>
         private bool IsRemoved()
         {
-            return _sinks.Count == 0;
+            var group = _container as OpcDaGroup;
+            return group != null && group.IsRemoved();
         }
     }
 

@@ -26,10 +26,8 @@ namespace ZalviLor.OPC.DA.Core {
         [PreserveSig]
         int Skip(int celt);
 
-        [PreserveSig]
         void Reset();
 
-        [PreserveSig]
         void Clone(out IOpcEnumUnknown ppEnum);
     }
 
@@ -73,12 +71,12 @@ namespace ZalviLor.OPC.DA.Core {
         [PreserveSig]
         int ReadMaxAge(
             [In] int dwCount,
-            [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1), In] int[] phServer,
-            [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1), In] int[] pdwMaxAge,
-            [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.Struct, SizeParamIndex = 1), Out] out object[] ppValues,
-            [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1), Out] out short[] ppwQualities,
-            [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1), Out] out OpcFileTime[] ppftTimeStamps,
-            [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1), Out] out int[] ppErrors
+            [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0), In] int[] phServer,
+            [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0), In] int[] pdwMaxAge,
+            [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.Struct, SizeParamIndex = 0), Out] out object[] ppValues,
+            [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0), Out] out short[] ppwQualities,
+            [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0), Out] out OpcFileTime[] ppftTimeStamps,
+            [MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 0), Out] out int[] ppErrors
         );
 
         /// <summary>

@@ -45,11 +45,11 @@ namespace ZalviLor.OPC.DA.Core {
     /// codes return normally. pceltFetched is therefore the way to learn how many GUIDs Next really
     /// filled.
     /// </summary>
-    [ComImport, Guid("B196B28B-BAB4-101A-B69C-00AA00341D07"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    [ComImport, Guid("55C382C8-21C7-4E88-96C1-BECFB1E3F483"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IOpcEnumGuid {
         void Next(
             [In] int celt,
-            [Out, MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStruct, SizeParamIndex = 0)] Guid[] rgelt,
+            [Out, MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.Struct, SizeParamIndex = 0)] Guid[] rgelt,
             IntPtr pceltFetched);
 
         void Skip(int celt);
@@ -59,7 +59,7 @@ namespace ZalviLor.OPC.DA.Core {
         void Clone(out IOpcEnumGuid ppenum);
     }
 
-    [ComImport, Guid("39C13A94-011E-11D0-9675-0020AFD8ADB3"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    [ComImport, Guid("9DD0B56C-AD9E-43EE-8305-487F3188BF7A"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     public interface IOPCServerList2 {
 
         /// <summary>
@@ -76,6 +76,18 @@ namespace ZalviLor.OPC.DA.Core {
             [MarshalAs(UnmanagedType.Interface), Out] out IOpcEnumGuid ppEnumClasses
         );
 
+        /// <summary>
+        /// The native slot order is enumerate, class details, then CLSIDFromProgID. The three out
+        /// strings are the ProgID, the user type and the version-independent ProgID.
+        /// </summary>
+        [PreserveSig]
+        int GetClassDetails(
+            [In] ref Guid clsid,
+            [MarshalAs(UnmanagedType.LPWStr), Out] out string szProgID,
+            [MarshalAs(UnmanagedType.LPWStr), Out] out string szUDProgID,
+            [MarshalAs(UnmanagedType.LPWStr), Out] out string szVerIndProgID
+        );
+
         [PreserveSig]
         int CLSIDFromProgID(
             [In] [MarshalAs(UnmanagedType.LPWStr)]  string szProgID,
@@ -84,7 +96,8 @@ namespace ZalviLor.OPC.DA.Core {
 
         /// <summary>
         /// The out string is marshalled from a wide-character pointer into a managed string, so no
-        /// manual pointer handling is needed here.
+        /// manual pointer handling is needed here. The native interface ends with CLSIDFromProgID,
+        /// so this method and StringFromCLSID have no slot there, and nothing calls them.
         /// </summary>
         [PreserveSig]
         int ProgIDFromCLSID(
@@ -97,20 +110,13 @@ namespace ZalviLor.OPC.DA.Core {
             [In] ref Guid clsid,
             [MarshalAs(UnmanagedType.LPWStr), Out] out string szClsid
         );
-
-        [PreserveSig]
-        int GetClassDetails(
-            [In] ref Guid clsid,
-            [MarshalAs(UnmanagedType.LPWStr), Out] out string szProgID,
-            [MarshalAs(UnmanagedType.LPWStr), Out] out string szUDProgID
-        );
     }
 
     /// <summary>
-    /// Not PreserveSig, so failures throw COMException. QueryBlanket returns every value as a raw
-    /// pointer for the caller to interpret.
+    /// Not PreserveSig but for IsImpersonating, so failures throw COMException. QueryBlanket
+    /// returns every value as a raw pointer for the caller to interpret.
     /// </summary>
-    [ComImport, Guid("000001A8-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    [ComImport, Guid("0000013E-0000-0000-C000-000000000046"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     interface IServerSecurity {
         void QueryBlanket(
             out IntPtr pAuthnSvc,
@@ -127,7 +133,11 @@ namespace ZalviLor.OPC.DA.Core {
         /// </summary>
         void ImpersonateClient();
         void RevertToSelf();
-        void IsImpersonating();
+        /// <summary>
+        /// Returns the BOOL itself, not an HRESULT.
+        /// </summary>
+        [PreserveSig]
+        bool IsImpersonating();
     }
 
     [ComVisible(true), Guid("39C13A52-011E-11D0-9675-0020AFD8ADB3"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

@@ -40,9 +40,10 @@ namespace ZalviLor.OPC.DA.Core
                         _position = string.Empty;
                         return 0;
                     case 2: // OPC_BROWSE_DOWN
-                        // The name is compared ignoring case, so "zalvilor" also succeeds, but the
-                        // stored value always has RootArea's own casing.
-                        if (string.Equals(szString, RootArea, StringComparison.OrdinalIgnoreCase))
+                        // Only the root has a child area. The name is compared ignoring case, so
+                        // "zalvilor" also succeeds, but the stored value always has RootArea's own
+                        // casing.
+                        if (_position.Length == 0 && string.Equals(szString, RootArea, StringComparison.OrdinalIgnoreCase))
                         {
                             _position = RootArea;
                             return 0;

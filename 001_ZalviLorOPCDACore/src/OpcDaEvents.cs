@@ -5,7 +5,8 @@
  * thread, started by the first Register, wakes on a signal or every 500 ms, drains each queue in
  * batches of up to 100, converts them to native records and calls OnEvent on every connected sink.
  * A subscription registers itself in its constructor and leaves the shared list through Dispose or
- * its finalizer.
+ * its finalizer. The list holds it weakly, so a subscription the client has released is collected
+ * and finalized.
  */
 using System;
 using System.Collections.Generic;
@@ -57,7 +58,7 @@ namespace ZalviLor.OPC.DA.Core
         /// own queue with a separate lock.
         /// </summary>
         private static readonly object _syncRoot = new object();
-        private static readonly List<OpcDaEventSubscription> _subscriptions = new List<OpcDaEventSubscription>();
+        private static readonly List<WeakReference<OpcDaEventSubscription>> _subscriptions = new List<WeakReference<OpcDaEventSubscription>>();
         private static readonly ManualResetEvent _wakeEvent = new ManualResetEvent(false);
         private static Thread _deliveryThread;
         /// <summary>
@@ -79,7 +80,7 @@ namespace ZalviLor.OPC.DA.Core
             };
         }
 
-        internal static int SubscriptionCount { get { lock (_syncRoot) return _subscriptions.Count; } }
+        internal static int SubscriptionCount { get { lock (_syncRoot) return LiveSubscriptions().Length; } }
         /// <summary>
         /// CompareExchange with equal comparand and value is an atomic read that leaves the counter
         /// unchanged.
@@ -108,7 +109,7 @@ namespace ZalviLor.OPC.DA.Core
         {
             lock (_syncRoot)
             {
-                _subscriptions.Add(subscription);
+                _subscriptions.Add(new WeakReference<OpcDaEventSubscription>(subscription));
                 if (_deliveryThread == null)
                 {
                     _deliveryThread = new Thread(DeliveryLoop);
@@ -119,9 +120,31 @@ namespace ZalviLor.OPC.DA.Core
             }
         }
 
+        /// <summary>
+        /// Also drops every entry whose subscription has already been collected; from the
+        /// finalizer the subscription's own entry is one of those.
+        /// </summary>
         internal static void Unregister(OpcDaEventSubscription subscription)
         {
-            lock (_syncRoot) _subscriptions.Remove(subscription);
+            lock (_syncRoot) _subscriptions.RemoveAll(delegate (WeakReference<OpcDaEventSubscription> reference)
+            {
+                OpcDaEventSubscription target;
+                return !reference.TryGetTarget(out target) || target == subscription;
+            });
+        }
+
+        /// <summary>
+        /// The subscriptions still alive, as strong references; callers hold _syncRoot.
+        /// </summary>
+        private static OpcDaEventSubscription[] LiveSubscriptions()
+        {
+            var live = new List<OpcDaEventSubscription>();
+            foreach (WeakReference<OpcDaEventSubscription> reference in _subscriptions)
+            {
+                OpcDaEventSubscription target;
+                if (reference.TryGetTarget(out target)) live.Add(target);
+            }
+            return live.ToArray();
         }
 
         private static void PublishFromHistory(string itemId, TagValueHistoryEntry entry)
@@ -164,7 +187,7 @@ namespace ZalviLor.OPC.DA.Core
             OpcDaEventSubscription[] subscriptions;
             // The list is copied under the lock and Enqueue runs outside it, so filtering never
             // holds the manager lock. The signal is set even when no queue accepted the entry.
-            lock (_syncRoot) subscriptions = _subscriptions.ToArray();
+            lock (_syncRoot) subscriptions = LiveSubscriptions();
             foreach (OpcDaEventSubscription subscription in subscriptions) subscription.Enqueue(entry);
             _wakeEvent.Set();
         }
@@ -182,7 +205,7 @@ namespace ZalviLor.OPC.DA.Core
                     _wakeEvent.WaitOne(500);
                     _wakeEvent.Reset();
                     OpcDaEventSubscription[] subscriptions;
-                    lock (_syncRoot) subscriptions = _subscriptions.ToArray();
+                    lock (_syncRoot) subscriptions = LiveSubscriptions();
                     foreach (OpcDaEventSubscription subscription in subscriptions) DeliverPending(subscription);
                 }
                 catch (Exception ex)

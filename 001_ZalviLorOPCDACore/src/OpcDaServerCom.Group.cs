@@ -1071,15 +1071,16 @@ namespace ZalviLor.OPC.DA.Core
                         quality = 0x1C;
                     }
                 }
+                var error = TryConvertForRequestedType(value.Value, item.RequestedDataType, out var converted);
                 ppItemValues[i] = new OpcItemState
                 {
                     hClient = item.ClientHandle,
                     ftTimeStamp = ToFileTime(value.TimestampUtc),
                     wQuality = quality,
                     wReserved = 0,
-                    vDataValue = ConvertForRequestedType(value.Value, item.RequestedDataType)
+                    vDataValue = converted
                 };
-                ppErrors[i] = (int)OpcResultCodes.S_OK;
+                ppErrors[i] = error;
             }
 
             return ppErrors.Any(code => code != (int)OpcResultCodes.S_OK)
@@ -1161,10 +1162,9 @@ namespace ZalviLor.OPC.DA.Core
                 }
 
                 var readValue = ReadItemWithMaxAge(item, pdwMaxAge != null && i < pdwMaxAge.Length ? pdwMaxAge[i] : 0);
-                values[i] = ConvertForRequestedType(readValue.Value, item.RequestedDataType);
+                errors[i] = TryConvertForRequestedType(readValue.Value, item.RequestedDataType, out values[i]);
                 qualities[i] = readValue.Quality;
                 timestamps[i] = ToFileTime(readValue.TimestampUtc);
-                errors[i] = (int)OpcResultCodes.S_OK;
             }
 
             ppValues = values;
@@ -2160,10 +2160,9 @@ namespace ZalviLor.OPC.DA.Core
 
                 var value = OpcDaServerCom.SharedAddressSpace.Read(item.ItemId, context.DataSource);
                 clientHandles[i] = item.ClientHandle;
-                values[i] = ConvertForRequestedType(value.Value, item.RequestedDataType);
+                errors[i] = TryConvertForRequestedType(value.Value, item.RequestedDataType, out values[i]);
                 qualities[i] = value.Quality;
                 timestamps[i] = ToFileTime(value.TimestampUtc);
-                errors[i] = (int)OpcResultCodes.S_OK;
             }
 
             _connectionPoint.NotifyReadComplete(request.TransactionId, ClientHandle, clientHandles, values, qualities, timestamps, errors);
@@ -2254,10 +2253,9 @@ namespace ZalviLor.OPC.DA.Core
 
                 var readValue = ReadItemWithMaxAge(item, context.MaxAges != null && i < context.MaxAges.Length ? context.MaxAges[i] : 0);
                 clientHandles[i] = item.ClientHandle;
-                values[i] = ConvertForRequestedType(readValue.Value, item.RequestedDataType);
+                errors[i] = TryConvertForRequestedType(readValue.Value, item.RequestedDataType, out values[i]);
                 qualities[i] = readValue.Quality;
                 timestamps[i] = ToFileTime(readValue.TimestampUtc);
-                errors[i] = (int)OpcResultCodes.S_OK;
             }
 
             _connectionPoint.NotifyReadComplete(request.TransactionId, ClientHandle, clientHandles, values, qualities, timestamps, errors);
@@ -2432,20 +2430,20 @@ namespace ZalviLor.OPC.DA.Core
                             foreach (var sample in item.BufferedSamples)
                             {
                                 clientHandles.Add(item.ClientHandle);
-                                values.Add(ConvertForRequestedType(sample.Value, item.RequestedDataType));
+                                errors.Add(TryConvertForRequestedType(sample.Value, item.RequestedDataType, out var sampleValue));
+                                values.Add(sampleValue);
                                 qualities.Add(sample.Quality);
                                 timestamps.Add(ToFileTime(sample.TimestampUtc));
-                                errors.Add((int)OpcResultCodes.S_OK);
                             }
                             item.BufferedSamples.Clear();
                         }
                         else
                         {
                             clientHandles.Add(item.ClientHandle);
-                            values.Add(ConvertForRequestedType(value.Value, item.RequestedDataType));
+                            errors.Add(TryConvertForRequestedType(value.Value, item.RequestedDataType, out var convertedValue));
+                            values.Add(convertedValue);
                             qualities.Add(value.Quality);
                             timestamps.Add(ToFileTime(value.TimestampUtc));
-                            errors.Add((int)OpcResultCodes.S_OK);
                         }
                     }
                 }
@@ -2765,7 +2763,7 @@ namespace ZalviLor.OPC.DA.Core
             return new OpcItemValue(value.Value, 0x1C, value.TimestampUtc);
         }
 
-        private bool IsRemoved() => _removed;
+        internal bool IsRemoved() => _removed;
 
         /// <summary>
         /// The count must be non-negative and no larger than the array, and a null array allows
@@ -2862,6 +2860,24 @@ namespace ZalviLor.OPC.DA.Core
                     return Convert.ToString(value, CultureInfo.InvariantCulture);
                 default:
                     return value;
+            }
+        }
+
+        /// <summary>
+        /// Converts like ConvertForRequestedType, but a value that cannot be converted gives a
+        /// null value and OPC_E_BADTYPE for that item instead of an exception.
+        /// </summary>
+        private static int TryConvertForRequestedType(object value, short requestedDataType, out object converted)
+        {
+            try
+            {
+                converted = ConvertForRequestedType(value, requestedDataType);
+                return (int)OpcResultCodes.S_OK;
+            }
+            catch (Exception exception) when (exception is FormatException || exception is InvalidCastException || exception is OverflowException)
+            {
+                converted = null;
+                return (int)OpcResultCodes.BadType;
             }
         }
     }

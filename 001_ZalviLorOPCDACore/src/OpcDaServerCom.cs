@@ -716,7 +716,7 @@ namespace ZalviLor.OPC.DA.Core
             // keep the same order as HdaAggregateIds, because clients match them by index.
             int[] ids = (int[])HdaAggregateIds.Clone();
             string[] names = { "Interpolative", "Average", "TimeAverage", "Count", "Minimum", "Maximum", "Start", "End", "Delta" };
-            string[] descriptions = { "插值", "算术平均", "时间平均", "计数", "最小值", "最大值", "起始值", "结束值", "极差" };
+            string[] descriptions = { "插值", "算术平均", "时间平均", "计数", "最小值", "最大值", "起始值", "结束值", "差值" };
             Log(CoreLogLevel.Info, "HDA GetAggregates: 返回 " + ids.Length + " 个聚合");
             pdwCount = ids.Length;
             ppdwAggrID = AllocInt32Array(ids);
@@ -993,9 +993,9 @@ namespace ZalviLor.OPC.DA.Core
                     + "] maxCount=" + dwNumValues + " bounds=" + (bBounds != 0)
                     + " → " + rows.Count + " 点");
                 // Each row's quality gets the raw flag added. An item with no rows still returns
-                // an empty item, with code 1, which DeleteAtTime labels OPC_S_NODATA.
+                // an empty item, with code OPC_S_NODATA.
                 items[index] = BuildHdaItem(entry.ClientHandle, 0, rows, HdaQualityRaw);
-                ppErrors[index] = rows.Count > 0 ? (int)OpcResultCode.S_OK : 1;
+                ppErrors[index] = rows.Count > 0 ? (int)OpcResultCode.S_OK : HResults.OPC_S_NODATA;
             }
 
             ppItemValues = items;
@@ -1096,8 +1096,8 @@ namespace ZalviLor.OPC.DA.Core
                 Log(CoreLogLevel.Trace, "HDA ReadProcessed: " + entry.ItemId + " raw=" + raw.Count + " 点, aggregate=" + effectiveAggregate.ToString(CultureInfo.InvariantCulture) + " 间隔=" + resampleTicks.ToString(CultureInfo.InvariantCulture) + "×100ns → " + processedRows.Count + (resampleTicks == 0L ? " 点（不重采样）" : " 桶"));
                 items[index] = BuildHdaItem(entry.ClientHandle, effectiveAggregate, processedRows, quality);
                 // No rows, including the case where an aggregate met a non-numeric sample, gives
-                // item code 1 while the call still returns S_OK.
-                ppErrors[index] = processedRows.Count > 0 ? (int)OpcResultCode.S_OK : 1;
+                // item code OPC_S_NODATA while the call still returns S_OK.
+                ppErrors[index] = processedRows.Count > 0 ? (int)OpcResultCode.S_OK : HResults.OPC_S_NODATA;
             }
 
             ppItemValues = items;
@@ -1143,12 +1143,12 @@ namespace ZalviLor.OPC.DA.Core
                     continue;
                 }
 
-                // Only an empty result marks the item with code 1; otherwise the item returns
-                // whatever samples the store produced for the requested times.
+                // Only an empty result marks the item with code OPC_S_NODATA; otherwise the item
+                // returns whatever samples the store produced for the requested times.
                 List<TagValueHistoryEntry> values = AddressSpace.GetStepSamplesAtTimes(entry.ItemId, timesUtc);
                 Log(CoreLogLevel.Trace, "HDA ReadAtTime: " + entry.ItemId + " 请求 " + timesUtc.Count + " 个时刻 → " + values.Count + " 点");
                 items[index] = BuildHdaItem(entry.ClientHandle, 0, values, HdaQualityRaw);
-                ppErrors[index] = values.Count > 0 ? (int)OpcResultCode.S_OK : 1;
+                ppErrors[index] = values.Count > 0 ? (int)OpcResultCode.S_OK : HResults.OPC_S_NODATA;
             }
 
             ppItemValues = items;
@@ -1159,10 +1159,10 @@ namespace ZalviLor.OPC.DA.Core
         /// QueryCapabilities does not advertise this read, and it always returns E_NOTIMPL with
         /// null outputs.
         /// </summary>
-        public int ReadModified(ref OpcHdaTimeNative htStartTime, ref OpcHdaTimeNative htEndTime, int dwNumValues, int dwNumItems, int[] phServer, out IntPtr[] ppItemValues, out int[] ppErrors)
+        public int ReadModified(ref OpcHdaTimeNative htStartTime, ref OpcHdaTimeNative htEndTime, int dwNumValues, int dwNumItems, int[] phServer, out IntPtr ppItemValues, out int[] ppErrors)
         {
             Log(CoreLogLevel.Info, "HDA ReadModified 调用: items=" + dwNumItems + "（H1 子集未实现，返回 E_NOTIMPL）");
-            ppItemValues = null;
+            ppItemValues = IntPtr.Zero;
             ppErrors = null;
             return unchecked((int)0x80004001);
         }
@@ -1333,9 +1333,9 @@ namespace ZalviLor.OPC.DA.Core
                 }
 
                 // Only a sample at that exact instant is removed, and a removed count of 0 gives
-                // code 1.
+                // OPC_S_NODATA.
                 ppErrors[index] = AddressSpace.DeleteHistoryAtTime(entry.ItemId, DateTime.FromFileTimeUtc(fileTimeTicks)) > 0
-                    ? (int)OpcResultCode.S_OK : 1; // 1 = OPC_S_NODATA（该精确时刻无样本）
+                    ? (int)OpcResultCode.S_OK : HResults.OPC_S_NODATA; // 该精确时刻无样本
             }
 
             return (int)OpcResultCode.S_OK;
@@ -1689,12 +1689,12 @@ namespace ZalviLor.OPC.DA.Core
 
                         rawResult = entries[entries.Count - 1].RawValue;
                         break;
-                    // Delta is the spread, max minus min, not last minus first; e.g. samples 5, 2
-                    // and 4 give 3.
+                    // Delta is the last value minus the first in the bucket; e.g. samples 5, 2
+                    // and 4 give -1.
                     case HdaAggrDelta:
                         if (entries.Count == 0) { continue; }
 
-                        numericResult = numericEntries.Max(entry => ToDouble(entry.RawValue)) - numericEntries.Min(entry => ToDouble(entry.RawValue));
+                        numericResult = ToDouble(numericEntries[numericEntries.Count - 1].RawValue) - ToDouble(numericEntries[0].RawValue);
                         break;
                     // IDs without a case produce no row for any bucket.
                     default:
@@ -1717,7 +1717,7 @@ namespace ZalviLor.OPC.DA.Core
 
         /// <summary>
         /// Returns a fresh empty list, which callers cannot tell apart from a range with no data;
-        /// both surface as item code 1.
+        /// both surface as item code OPC_S_NODATA.
         /// </summary>
         private static List<TagValueHistoryEntry> MakeHdaErrorSentinel()
         {
@@ -3153,21 +3153,22 @@ namespace ZalviLor.OPC.DA.Core
 
         /// <summary>
         /// Returns null for an unknown scope, which CreateGroupEnumerator reports as E_INVALIDARG.
+        /// Private groups are only this instance's own; other clients' private groups never show.
         /// </summary>
-        private static OpcDaGroup[] GetGroupsForScope(int scope)
+        private OpcDaGroup[] GetGroupsForScope(int scope)
         {
             var groups = GetGroupsSnapshot();
             switch (scope)
             {
                 case EnumScopePrivateConnections:
                 case EnumScopePrivate:
-                    return groups.Where(group => !group.IsPublic).ToArray();
+                    return groups.Where(group => !group.IsPublic && group.OwnerClientInstanceHandle == _clientInstanceHandle).ToArray();
                 case EnumScopePublicConnections:
                 case EnumScopePublic:
                     return groups.Where(group => group.IsPublic).ToArray();
                 case EnumScopeAllConnections:
                 case EnumScopeAll:
-                    return groups;
+                    return groups.Where(group => group.IsPublic || group.OwnerClientInstanceHandle == _clientInstanceHandle).ToArray();
                 default:
                     return null;
             }
@@ -3317,6 +3318,12 @@ namespace ZalviLor.OPC.DA.Core
             try
             {
                 arrayPointer = Marshal.AllocCoTaskMem(elementSize * count);
+                // The whole block is zeroed (VT_EMPTY) first, so a failure partway leaves the
+                // unwritten slots safe for FreeVariantArray to clear.
+                for (int offset = 0; offset < elementSize * count; offset += sizeof(int))
+                {
+                    Marshal.WriteInt32(arrayPointer, offset, 0);
+                }
 
                 for (int index = 0; index < count; index++)
                 {
@@ -3485,10 +3492,11 @@ namespace ZalviLor.OPC.DA.Core
 
             int stride = Marshal.SizeOf(typeof(OpcBrowseElementNative));
             IntPtr arrayPointer = IntPtr.Zero;
+            int index = 0;
             try
             {
                 arrayPointer = Marshal.AllocCoTaskMem(stride * count);
-                for (int index = 0; index < count; index++)
+                for (; index < count; index++)
                 {
                     IntPtr elementPointer = IntPtr.Add(arrayPointer, index * stride);
                     for (int offset = 0; offset < stride; offset += sizeof(int))
@@ -3518,7 +3526,9 @@ namespace ZalviLor.OPC.DA.Core
             }
             catch
             {
-                FreeBrowseElements(ref arrayPointer, count);
+                // Records after the failing one were never zeroed, so only those up to and
+                // including it are freed.
+                FreeBrowseElements(ref arrayPointer, index + 1);
                 throw;
             }
         }
@@ -3533,10 +3543,11 @@ namespace ZalviLor.OPC.DA.Core
 
             int stride = Marshal.SizeOf(typeof(OpcItemPropertiesNative));
             IntPtr arrayPointer = IntPtr.Zero;
+            int index = 0;
             try
             {
                 arrayPointer = Marshal.AllocCoTaskMem(stride * count);
-                for (int index = 0; index < count; index++)
+                for (; index < count; index++)
                 {
                     IntPtr itemPointer = IntPtr.Add(arrayPointer, index * stride);
                     for (int offset = 0; offset < stride; offset += sizeof(int))
@@ -3560,7 +3571,9 @@ namespace ZalviLor.OPC.DA.Core
             }
             catch
             {
-                FreeItemPropertiesArray(ref arrayPointer, count);
+                // Records after the failing one were never zeroed, so only those up to and
+                // including it are freed.
+                FreeItemPropertiesArray(ref arrayPointer, index + 1);
                 throw;
             }
         }
@@ -3675,7 +3688,9 @@ namespace ZalviLor.OPC.DA.Core
                 }
                 catch
                 {
-                    FreeItemProperties(ref arrayPointer, count);
+                    // Only the records up to and including the failing one were zeroed and
+                    // written, so only those are freed.
+                    FreeItemProperties(ref arrayPointer, index + 1);
                     throw;
                 }
             }
@@ -3781,6 +3796,13 @@ namespace ZalviLor.OPC.DA.Core
             IntPtr arrayPointer = Marshal.AllocCoTaskMem(stride * count);
             try
             {
+                // Zeroed as a whole first, so records not yet written hold no strings or VARIANTs
+                // for FreeItemAttributesArray to free.
+                for (int offset = 0; offset < stride * count; offset += sizeof(int))
+                {
+                    Marshal.WriteInt32(arrayPointer, offset, 0);
+                }
+
                 for (int index = 0; index < count; index++)
                 {
                     IntPtr itemPointer = IntPtr.Add(arrayPointer, index * stride);

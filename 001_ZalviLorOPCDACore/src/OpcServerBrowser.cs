@@ -93,10 +93,10 @@ namespace ZalviLor.OPC.DA.Core
                         for (int i = 0; i < fetched; i++)
                         {
                             Guid clsid = clsids[i];
-                            string progId, userType;
+                            string progId, userType, versionIndependentProgId;
                             // A class whose details can't be read, or whose ProgID is empty, is
                             // skipped instead of aborting the whole listing.
-                            if (serverList.GetClassDetails(ref clsid, out progId, out userType) != 0 || string.IsNullOrEmpty(progId)) continue;
+                            if (serverList.GetClassDetails(ref clsid, out progId, out userType, out versionIndependentProgId) != 0 || string.IsNullOrEmpty(progId)) continue;
                             var info = new OpcServerInfo();
                             info.Clsid = clsid;
                             info.ProgId = progId;

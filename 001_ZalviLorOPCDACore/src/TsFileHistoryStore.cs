@@ -4,8 +4,8 @@
  * BuildWriteBody and PostWrite to /v1/write. Reads, deletes, counts and samples go through Send,
  * which turns a 404 whose body carries unknown_series into null; GetRoot maps that to an empty
  * object, so readers return empty results. Append checks and updates a lock-guarded per-tag map of
- * the last written microsecond to drop a second write for the same instant, and Upsert and
- * DeleteRange keep that map in step. Every HTTP call blocks on its async result, and one
+ * the last written microsecond to drop a second write for the same instant, and Upsert,
+ * DeleteAtTime and DeleteRange keep that map in step. Every HTTP call blocks on its async result, and one
  * HttpClient serves all calls until Dispose.
  */
 using System;
@@ -145,7 +145,8 @@ namespace ZalviLor.OPC.DA.Core
 
         /// <summary>
         /// Counts the points at [tu, tu] with a range read, sends the DELETE only when that count
-        /// is positive, and returns the count taken before deletion.
+        /// is positive, and returns the count taken before deletion. Like DeleteRange, a delete
+        /// clears the remembered time, so a later Append at the same instant is written.
         /// </summary>
         public int DeleteAtTime(string tag, DateTime timestampUtc)
         {
@@ -154,6 +155,7 @@ namespace ZalviLor.OPC.DA.Core
             if (count > 0)
             {
                 DeleteRangeRequest(tag, tu, tu);
+                ForgetRecordedTime(tag);
             }
 
             return count;

@@ -58,6 +58,7 @@ namespace ZalviLor.OPC.DA.Core.Tests
             RunHdaHistoryTests();
             RunEngineHistoryStoreTests();
             RunCallbackFailureTests();
+            RunServerObjectTests();
 
             Console.WriteLine();
             Console.WriteLine(string.Format(
@@ -325,6 +326,18 @@ namespace ZalviLor.OPC.DA.Core.Tests
                 "BrowseElements 返回 Simulation 的子分支",
                 branches.Any(element => string.Equals(element.Name, "Random", StringComparison.OrdinalIgnoreCase)),
                 string.Join(",", branches.Select(element => element.Name)));
+
+            // An item id defined with surrounding spaces is kept trimmed, as every lookup trims.
+            var padded = new OpcAddressSpace(new[]
+            {
+                new OpcTagDefinition { ItemId = " Plant.Pad.Level ", CanonicalDataType = 5, Reader = () => (object)2.5 },
+            });
+            Check(
+                "定义时带首尾空格的位号按去空格的 ID 可查、可读、可浏览",
+                padded.Contains("Plant.Pad.Level")
+                && Convert.ToDouble(padded.Read("Plant.Pad.Level", OpcDataSource.Device).Value, CultureInfo.InvariantCulture) == 2.5
+                && padded.Browse("Plant.Pad", OpcBrowseType.Leaf).Contains("Level"),
+                string.Join(",", padded.Browse(string.Empty, OpcBrowseType.Flat).Select(id => "[" + id + "]")));
         }
 
         // ------------------------------------------------------------------
@@ -968,7 +981,145 @@ namespace ZalviLor.OPC.DA.Core.Tests
                     && fake.Requests[1].StartsWith(
                         $"DELETE /v1/series/Plant1.TI101.PV/range?from={t0}&to={t0}"),
                     string.Join(" ;; ", fake.Requests));
+                // The deleted instant was the last one recorded; a new Append there is written.
+                fake.ClearRequests();
+                store.Append("Plant1.TI101.PV", new TagValueHistoryEntry
+                {
+                    Value = "5", RawValue = 5.0, Quality = 192, TimestampUtc = baseline
+                });
+                Check(
+                    "DeleteAtTime 后同刻可再记",
+                    fake.Requests.Any(r => r.StartsWith("POST /v1/write")),
+                    string.Join(" ;; ", fake.Requests));
             }
+        }
+
+        // ------------------------------------------------------------------
+        // 进程内 OPC 服务器对象：私有组枚举范围、类型转换失败、AE 订阅释放、HDA Delta 聚合
+        // ------------------------------------------------------------------
+        private static void RunServerObjectTests()
+        {
+            Section("进程内服务器对象（组枚举范围、类型转换失败、AE 订阅释放、HDA Delta）");
+
+            OpcDaServerCom.Configure(
+                new ServerRuntimeSettings(),
+                new[]
+                {
+                    new OpcTagDefinition { ItemId = "Obj.Text", CanonicalDataType = 8, AccessRights = 1, Reader = () => "abc" }, // VT_BSTR
+                    new OpcTagDefinition { ItemId = "Obj.Number", CanonicalDataType = 5, AccessRights = 1, Reader = () => 7.0 },
+                },
+                new CoreRuntimeHooks { ResolveClientIdentity = source => "tests" });
+
+            // 客户端释放 AE 订阅后（未调内部 Dispose），订阅随 GC 回收并离开管理器。先于组的
+            // 读写与回调做：Mono 保守扫描栈，事件流动时投递线程可能短暂留着旧引用。
+            var first = new OpcDaServerCom();
+            int before = OpcDaEventManager.SubscriptionCount;
+            CreateReleasedSubscription(first);
+            Check("创建 AE 订阅后订阅数 +1", OpcDaEventManager.SubscriptionCount == before + 1);
+            for (int attempt = 0; attempt < 20 && OpcDaEventManager.SubscriptionCount != before; attempt++)
+            {
+                Thread.Sleep(200);
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+            Check("释放的 AE 订阅被回收、离开管理器", OpcDaEventManager.SubscriptionCount == before,
+                "count=" + OpcDaEventManager.SubscriptionCount);
+
+            // 两个客户端各建一个私有组：枚举只列自己的私有组
+            var second = new OpcDaServerCom();
+            OpcDaGroup group = AddTestGroup(first, "Obj.First");
+            AddTestGroup(second, "Obj.Second");
+            Guid enumString = typeof(System.Runtime.InteropServices.ComTypes.IEnumString).GUID;
+            object privateEnum, allEnum;
+            first.CreateGroupEnumerator((int)OpcEnumScope.OPC_ENUM_PRIVATE, ref enumString, out privateEnum);
+            first.CreateGroupEnumerator(6, ref enumString, out allEnum); // OPC_ENUM_ALL
+            string[] privateNames = EnumNames(privateEnum), allNames = EnumNames(allEnum);
+            Check(
+                "私有/全部范围的组枚举不含其他客户端的私有组",
+                privateNames.SequenceEqual(new[] { "Obj.First" }) && allNames.SequenceEqual(new[] { "Obj.First" }),
+                string.Join(",", privateNames) + " | " + string.Join(",", allNames));
+
+            // 文本位号以 VT_I4 请求、值不可转换：异步读与刷新回调报 OPC_E_BADTYPE，进程不崩
+            OpcItemResult[] results;
+            int[] addErrors;
+            group.AddItems(2, new[]
+            {
+                new OpcItemDef { szItemID = "Obj.Text", bActive = 1, hClient = 11, vtRequestedDataType = 3 },
+                new OpcItemDef { szItemID = "Obj.Number", bActive = 1, hClient = 12, vtRequestedDataType = 3 },
+            }, out results, out addErrors);
+            var sink = new RecordingCallbackSink();
+            Guid callbackIid = typeof(IOPCDataCallback).GUID;
+            System.Runtime.InteropServices.ComTypes.IConnectionPoint point;
+            group.FindConnectionPoint(ref callbackIid, out point);
+            int cookie;
+            point.Advise(sink, out cookie);
+            int cancelId;
+            int[] readErrors;
+            group.Read(2, new[] { results[0].hServer, results[1].hServer }, 5, out cancelId, out readErrors);
+            Check(
+                "异步读：不可转换的项报 OPC_E_BADTYPE，其余项照常",
+                sink.ReadDone.WaitOne(5000) && sink.ReadErrors.SequenceEqual(new[] { HResults.OPC_E_BADTYPE, HResults.S_OK })
+                && Convert.ToInt32(sink.ReadValues[1], CultureInfo.InvariantCulture) == 7,
+                sink.ReadErrors == null ? "无回调" : string.Join(",", sink.ReadErrors.Select(code => code.ToString("X8", CultureInfo.InvariantCulture))));
+            group.Refresh2(OpcDataSource.Device, 6, out cancelId);
+            Check(
+                "刷新回调：不可转换的项报 OPC_E_BADTYPE",
+                sink.ChangeDone.WaitOne(5000) && sink.ChangeErrors.SequenceEqual(new[] { HResults.OPC_E_BADTYPE, HResults.S_OK }),
+                sink.ChangeErrors == null ? "无回调" : string.Join(",", sink.ChangeErrors.Select(code => code.ToString("X8", CultureInfo.InvariantCulture))));
+
+            // Delta 聚合 = 桶内末值 - 首值：5、2、4 → -1
+            var baseline = new DateTime(2026, 11, 8, 0, 0, 0, DateTimeKind.Utc);
+            OpcDaServerCom.SharedAddressSpace.InsertHistoryEntry("Obj.Number", 5.0, 192, baseline.AddSeconds(10), false);
+            OpcDaServerCom.SharedAddressSpace.InsertHistoryEntry("Obj.Number", 2.0, 192, baseline.AddSeconds(20), false);
+            OpcDaServerCom.SharedAddressSpace.InsertHistoryEntry("Obj.Number", 4.0, 192, baseline.AddSeconds(30), false);
+            int[] hdaHandles, hdaErrors;
+            first.GetItemHandles(1, new[] { "Obj.Number" }, new[] { 21 }, out hdaHandles, out hdaErrors);
+            var start = new OpcHdaTimeNative { ftTime = OpcDaEventManager.DateTimeToFileTime(baseline) };
+            var end = new OpcHdaTimeNative { ftTime = OpcDaEventManager.DateTimeToFileTime(baseline.AddMinutes(1)) };
+            OpcHdaItemNative[] processed;
+            int[] processedErrors;
+            first.ReadProcessed(ref start, ref end, new OpcFileTime { dwLowDateTime = 600000000 }, 1, hdaHandles, new[] { 13 }, out processed, out processedErrors);
+            double delta = processed != null && processed[0].dwCount == 1
+                ? BitConverter.Int64BitsToDouble(Marshal.ReadInt64(processed[0].pvDataValues, 8))
+                : double.NaN;
+            Check("ReadProcessed Delta = 末值 - 首值（5,2,4 → -1）", delta == -1.0, "delta=" + delta.ToString(CultureInfo.InvariantCulture));
+            GC.KeepAlive(second);
+        }
+
+        private static OpcDaGroup AddTestGroup(OpcDaServerCom server, string name)
+        {
+            Guid itemMgt = typeof(IOPCItemMgt).GUID;
+            int handle, revised;
+            object unknown;
+            server.AddGroup(name, 1, 1000, 1, IntPtr.Zero, IntPtr.Zero, 0, out handle, out revised, ref itemMgt, out unknown);
+            return (OpcDaGroup)unknown;
+        }
+
+        private static string[] EnumNames(object enumerator)
+        {
+            var names = new string[16];
+            IntPtr fetched = Marshal.AllocHGlobal(4);
+            ((System.Runtime.InteropServices.ComTypes.IEnumString)enumerator).Next(names.Length, names, fetched);
+            int count = Marshal.ReadInt32(fetched);
+            Marshal.FreeHGlobal(fetched);
+            return names.Take(count).ToArray();
+        }
+
+        /// <summary>
+        /// Creates the subscription on a thread of its own that then ends, so no stack of this
+        /// program still refers to it.
+        /// </summary>
+        private static void CreateReleasedSubscription(OpcDaServerCom server)
+        {
+            var thread = new Thread(() =>
+            {
+                Guid iid = typeof(IOPCEventSubscriptionMgt).GUID;
+                object subscription;
+                int revisedBufferTime, revisedMaxSize;
+                server.CreateEventSubscription(1, 0, 0, 1, ref iid, out subscription, out revisedBufferTime, out revisedMaxSize);
+            });
+            thread.Start();
+            thread.Join();
         }
 
         /// <summary>
@@ -1239,6 +1390,45 @@ namespace ZalviLor.OPC.DA.Core.Tests
         /// 用于覆盖连接点「连续失败达阈值 → 自动 Unadvise」的死亡 sink 自动清理，
         /// 以及「成功一次即清零计数」与「重复 Unadvise 抛 CONNECT_E_NOCONNECTION」。
         /// </summary>
+        /// <summary>
+        /// Keeps the errors and values of the last data-change and read-complete callbacks and
+        /// signals each arrival.
+        /// </summary>
+        private sealed class RecordingCallbackSink : IOPCDataCallback
+        {
+            public readonly ManualResetEvent ChangeDone = new ManualResetEvent(false);
+            public readonly ManualResetEvent ReadDone = new ManualResetEvent(false);
+            public int[] ChangeErrors;
+            public int[] ReadErrors;
+            public object[] ReadValues;
+
+            public void OnDataChange(int dwTransid, int hGroup, int hrMasterquality, int hrMastererror,
+                int dwCount, int[] phClientItems, object[] pvValues, short[] pwQualities,
+                OpcFileTime[] pftTimeStamps, int[] pErrors)
+            {
+                ChangeErrors = pErrors;
+                ChangeDone.Set();
+            }
+
+            public void OnReadComplete(int dwTransid, int hGroup, int hrMasterquality, int hrMastererror,
+                int dwCount, int[] phClientItems, object[] pvValues, short[] pwQualities,
+                OpcFileTime[] pftTimeStamps, int[] pErrors)
+            {
+                ReadValues = pvValues;
+                ReadErrors = pErrors;
+                ReadDone.Set();
+            }
+
+            public void OnWriteComplete(int dwTransid, int hGroup, int hrMastererr, int dwCount,
+                int[] pClienthandles, int[] pErrors)
+            {
+            }
+
+            public void OnCancelComplete(int dwTransid, int hGroup)
+            {
+            }
+        }
+
         private sealed class FlakyCallbackSink : IOPCDataCallback
         {
             /// <summary>
