@@ -168,7 +168,7 @@ namespace ZalviLor.OPC.DAServer
             }
 
             Thread.Sleep(100);
-            return true;
+            return res;
         }
 
         /// <summary>

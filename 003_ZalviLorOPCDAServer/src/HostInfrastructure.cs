@@ -166,14 +166,15 @@ namespace ZalviLor.OPC.DAServer
 
     // IID_IServerSecurity
     [ComImport]
-    [Guid("000001A8-0000-0000-C000-000000000046")]
+    [Guid("0000013E-0000-0000-C000-000000000046")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     interface IServerSecurityBridge
     {
         /// <summary>
         /// Members map to vtable slots in declaration order after IUnknown, so reordering or
-        /// inserting members would invoke the wrong native method. Because these are declared void
-        /// without PreserveSig, the runtime converts a failing HRESULT into an exception.
+        /// inserting members would invoke the wrong native method. Because the first three are
+        /// declared void without PreserveSig, the runtime converts a failing HRESULT into an
+        /// exception.
         /// </summary>
         void QueryBlanket(
             out IntPtr pAuthnSvc,   // DWORD*
@@ -190,10 +191,10 @@ namespace ZalviLor.OPC.DAServer
         void ImpersonateClient();
         void RevertToSelf();
         /// <summary>
-        /// Declared void, so no boolean result is surfaced here; the call only throws if the native
-        /// method reports a failing HRESULT.
+        /// The native method returns the BOOL itself, not an HRESULT.
         /// </summary>
-        void IsImpersonating();
+        [PreserveSig]
+        bool IsImpersonating();
     }
     /// <summary>
     /// The numeric values order the levels from Trace lowest to System highest, leaving a wide gap

@@ -219,7 +219,7 @@ namespace ZalviLor.OPC.DAServer
             {
                 try
                 {
-                    var today = DateTime.Now.ToString("yyyy-MM-dd");
+                    var today = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                     var logFilePath = Path.Combine(_logDirectory, today + ".log");
                     // When today's file is larger than 104857600 bytes, it is renamed with an
                     // HHmmss suffix, and the append below starts a fresh file under the plain

@@ -15,6 +15,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
@@ -402,14 +403,22 @@ namespace ZalviLor.OPC.DAServer
                 }
                 return false;
             }
+            catch (SocketException)
+            {
+                // Mono's listener reports a port held by another process this way.
+                _listener.Prefixes.Remove(prefix);
+                return false;
+            }
         }
 
-        /// <summary>注册 HTTPS 前缀（证书需预先绑定到端口），与 HTTP 共用同一监听器和处理器。</summary>
+        /// <summary>注册 HTTPS 前缀（证书需预先绑定到端口），与 HTTP 共用同一监听器和处理器。
+        /// The listener already runs, so adding the prefix registers it at once; a refused or
+        /// occupied prefix throws there, inside the try, and HTTP stays up.</summary>
         private bool TryBindHttps(string prefix, bool lan)
         {
-            _listener.Prefixes.Add(prefix);
             try
             {
+                _listener.Prefixes.Add(prefix);
                 _listener.Start();
                 _httpsMode = lan ? "lan" : "local";
                 return true;
@@ -432,6 +441,20 @@ namespace ZalviLor.OPC.DAServer
                     {
                         _listener.Prefixes.Remove(prefix);
                     }
+                }
+                return false;
+            }
+            catch (SocketException)
+            {
+                // Mono's listener reports a port held by another process this way. On the running
+                // listener its Remove tries the port once more and throws again, after the prefix
+                // has already left the collection.
+                try
+                {
+                    _listener.Prefixes.Remove(prefix);
+                }
+                catch (SocketException)
+                {
                 }
                 return false;
             }

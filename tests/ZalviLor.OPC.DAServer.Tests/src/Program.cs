@@ -196,11 +196,16 @@ namespace ZalviLor.OPC.DAServer.Tests
                 provider.Kill();
             }
 
-            using (var server = ServerProcess.Start(null))
+            // This start also has its HTTPS port held by another listener: only HTTPS is lost.
+            var held = new System.Net.Sockets.TcpListener(IPAddress.Any, 18443);
+            held.Start();
+            using (var server = ServerProcess.Start(new Dictionary<string, string> { { "WebHttpsPort", "18443" } }))
             {
+                Check("HTTPS 端口被占用时只提供 HTTP，服务器照常就绪", server.Output.Contains("本次仅提供 HTTP") && server.Output.Contains("服务器已就绪"), server.Output);
                 var login = WebPost(new HttpClient(), port, "/api/login", "{\"user\":\"root\",\"pass\":\"secret\"}");
                 Check("操作系统账号登录在本机被拒，并说明原因", login != null && !(bool)login["ok"] && ((string)login["error"]).Contains("Windows 账号校验接口"), Json(login));
             }
+            held.Stop();
         }
 
         // ------------------------------------------------------------------
