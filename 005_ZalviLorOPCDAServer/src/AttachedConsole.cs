@@ -146,10 +146,12 @@ namespace ZalviLor.OPC.DAServer
 							}
 						}
 
-						// UI 渲染放在 sync 锁内：避免与主线程 Render 交叉写光标导致卡死
+						// UI 渲染放在 sync 锁内：避免与主线程 Render 交叉写光标导致卡死。Once the key
+						// loop has ended, the closing screen below is not painted over.
 						lock (sync)
 						{
-							Render(info, stats, logLines, input, caret);
+							if (running)
+								Render(info, stats, logLines, input, caret);
 						}
 					}
 					catch (Exception)
@@ -297,11 +299,16 @@ namespace ZalviLor.OPC.DAServer
 			}
 
 			// Reached when either loop clears running, when key state can't be read, or after a
-			// local exit word.
-			Console.ResetColor();
-			Console.CursorVisible = true;
-			Console.Clear();
-			Console.WriteLine("与服务器实例的连接已断开（服务器可能已停止）。");
+			// local exit word. Clearing running under sync waits for a frame in progress and keeps
+			// the UI thread from painting another.
+			lock (sync)
+			{
+				running = false;
+				Console.ResetColor();
+				Console.CursorVisible = true;
+				Console.Clear();
+				Console.WriteLine("与服务器实例的连接已断开（服务器可能已停止）。");
+			}
 
 			return 0;
 		}

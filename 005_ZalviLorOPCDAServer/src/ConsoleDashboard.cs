@@ -204,22 +204,29 @@ namespace ZalviLor.OPC.DAServer
 				ConsoleKeyInfo key = Console.ReadKey(intercept: true);
 				if (key.Key == ConsoleKey.Enter)
 				{
-					string command = _input;
-					_input = string.Empty;
-					_caret = 0;
-					_historyIndex = -1;
-
-					if (!string.IsNullOrWhiteSpace(command))
+					string command;
+					// Input, caret and history change under the lock the timer's Render reads
+					// them under.
+					lock (_sync)
 					{
-						_history.Add(command);
-						AppendLog("> " + command);
+						command = _input;
+						_input = string.Empty;
+						_caret = 0;
+						_historyIndex = -1;
+
+						if (!string.IsNullOrWhiteSpace(command))
+						{
+							_history.Add(command);
+							AppendLog("> " + command);
+						}
 					}
 
 					Render();
 					return command;
 				}
 
-				HandleEditingKey(key);
+				lock (_sync)
+					HandleEditingKey(key);
 				Render();
 			}
 
@@ -228,10 +235,15 @@ namespace ZalviLor.OPC.DAServer
 
 		public void Dispose()
 		{
-			// Repeat calls return here, so the timer and console are released once.
-			if (_disposed)
-				return;
-			_disposed = true;
+			// Repeat calls return here, so the timer and console are released once. Taking the
+			// lock waits for a render in progress, and Render checks _disposed again under it, so
+			// no frame is painted after the console is restored below.
+			lock (_sync)
+			{
+				if (_disposed)
+					return;
+				_disposed = true;
+			}
 
 			if (_renderTimer != null)
 			{
@@ -337,20 +349,24 @@ namespace ZalviLor.OPC.DAServer
 
 			lock (_sync)
 			{
+				if (_disposed)
+					return;
 				try
 				{
 					// 探测出的最右侧遮挡列整列让出：containerWidth = W - _probeNarrow（至少 44 列）。
 					// 宽度变化后 2 秒内只做一次 Normalize，避免拖拽边缘反复 resize 导致原地 Clear+重绘炸裂
 					int currentWindowWidth = Console.WindowWidth;
 					// A width change re-arms the scroll warning. The unchecked subtraction keeps
-					// the 2000 ms test correct when TickCount wraps past int.MaxValue.
+					// the 2000 ms test correct when TickCount wraps past int.MaxValue. The width is
+					// recorded only when it is normalized, so a change inside the 2 s window is
+					// taken up by a later frame.
 					if (currentWindowWidth != _lastWindowWidth)
 					{
-						_lastWindowWidth = currentWindowWidth;
-						_windowLeftWarned = false;
 						int nowMs = Environment.TickCount;
 						if (_lastResizeActionMs == 0 || unchecked(nowMs - _lastResizeActionMs) >= 2000)
 						{
+							_lastWindowWidth = currentWindowWidth;
+							_windowLeftWarned = false;
 							_lastResizeActionMs = nowMs;
 							NormalizeConsoleBuffer();
 							currentWindowWidth = Console.WindowWidth;

@@ -45,7 +45,10 @@ namespace ZalviLor.OPC.DAServer
             while (true)
             {
                 var line = reader.ReadLine();
-                if (line == null || line == Terminator)
+                // The pipe ended before the terminator: no complete reply.
+                if (line == null)
+                    return null;
+                if (line == Terminator)
                     break;
 
                 lines.Add(line);
@@ -273,6 +276,11 @@ namespace ZalviLor.OPC.DAServer
 
             _disposed = true;
             _cancellation.Cancel();
+            // WaitForConnection does not watch the token: one connection wakes the accept thread,
+            // which then sees the cancellation and opens no further instance.
+            using (ControlChannelClient.TryConnect(_pipeName, 300))
+            {
+            }
         }
     }
 

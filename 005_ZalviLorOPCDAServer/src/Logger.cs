@@ -256,7 +256,7 @@ namespace ZalviLor.OPC.DAServer
             {
                 try
                 {
-                    var dateStr = DateTime.Now.ToString("yyyy-MM-dd");
+                    var dateStr = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                     var filePath = Path.Combine(_logDirectory, dateStr + ".log");
 
                     // 检查文件大小，超过100MB则创建新文件
