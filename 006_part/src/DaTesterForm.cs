@@ -347,8 +347,11 @@ internal sealed class DaTesterForm : Form
         try
         {
             // Runs first so a reconnect stops the old subscription and removes the old group
-            // before a new one is made.
+            // before a new one is made. The old rows carry that group's handles, so they go too,
+            // and the button shows the form as disconnected until this connect succeeds.
             DisconnectCore();
+            _grid.Rows.Clear();
+            _btnConnect.Text = Lang.T("连接", "Connect");
             // With throwOnError false, an unregistered ProgID returns null, which is handled just
             // below.
             Type serverType = Type.GetTypeFromProgID(_txtProgID.Text.Trim(), false);
@@ -434,9 +437,9 @@ internal sealed class DaTesterForm : Form
 
     /// <summary>
     /// Releases server state in dependency order: the subscription is unadvised first, while the
-    /// group that owns the connection point still exists, and only then is the group removed.
-    /// RemoveGroup errors are swallowed, so the fields are always cleared even if the server has
-    /// gone away.
+    /// group that owns the connection point still exists, and only then is the group removed and
+    /// the group and server objects released. RemoveGroup and release errors are swallowed, so the
+    /// fields are always cleared even if the server has gone away.
     /// </summary>
     private void DisconnectCore()
     {
@@ -449,6 +452,15 @@ internal sealed class DaTesterForm : Form
             }
         }
         catch { }
+        try
+        {
+            // Every group interface shares the group's runtime wrapper and the browse interface
+            // the server's, so these two releases end the connection now rather than at a later
+            // garbage collection.
+            if (_groupUnk != null) { Marshal.FinalReleaseComObject(_groupUnk); }
+            if (_server != null) { Marshal.FinalReleaseComObject(_server); }
+        }
+        catch { }
         _groupUnk = null;
         _itemMgt = null;
         _syncIO = null;
@@ -457,9 +469,10 @@ internal sealed class DaTesterForm : Form
     }
 
     /// <summary>
-    /// Calls GetStatus, copies the server-allocated block into a managed struct and frees it with
-    /// FreeCoTaskMem, since the caller owns that memory. The text goes to the status bar with line
-    /// breaks turned into ideographic spaces to keep it on one line, and to the log with commas.
+    /// Calls GetStatus, copies the server-allocated block into a managed struct and frees the
+    /// vendor string and the block at once, since the caller owns that memory. The text goes to
+    /// the status bar with line breaks turned into ideographic spaces to keep it on one line, and
+    /// to the log with commas.
     /// </summary>
     private void ShowStatus()
     {
@@ -479,6 +492,10 @@ internal sealed class DaTesterForm : Form
                 return;
             }
             OpcServerStatus status = (OpcServerStatus)Marshal.PtrToStructure(statusPtr, typeof(OpcServerStatus));
+            // The copy holds its own vendor string; the server-allocated one inside the block and
+            // then the block itself are freed at once, before anything below can throw.
+            Marshal.DestroyStructure(statusPtr, typeof(OpcServerStatus));
+            Marshal.FreeCoTaskMem(statusPtr);
             string text = Lang.T("供应商=", "Vendor=") + status.szVendorInfo + Lang.T(" 版本=", " Ver=")
                 + status.wMajorVersion + "." + status.wMinorVersion + "." + status.wBuildNumber
                 + Lang.T("\n组数=", "\nGroups=") + status.dwGroupCount + Lang.T(" 状态=", " State=") + ServerStateText((int)status.dwServerState)
@@ -486,7 +503,6 @@ internal sealed class DaTesterForm : Form
                 + Lang.T(" 当前=", " Now=") + FileTimeToTime(status.ftCurrentTime).ToLocalTime().ToString("HH:mm:ss");
             _lblStatus.Text = text.Replace("\n", "\u3000");
             Log("GetStatus: " + text.Replace("\n", Lang.T("，", ", ")));
-            Marshal.FreeCoTaskMem(statusPtr);
         }
         catch (Exception exception)
         {
@@ -1013,6 +1029,7 @@ internal sealed class DaTesterForm : Form
             if (_connectionPoint != null)
             {
                 _connectionPoint.Unadvise(_adviseCookie);
+                Marshal.FinalReleaseComObject(_connectionPoint);
             }
         }
         catch { }

@@ -61,6 +61,12 @@ namespace ZalviLor.OPC.Testers.Tests
                 && new[] { "浏览", "连接", "读 Cache", "读 Device", "订阅", "写 Device" }.All(buttons.Contains)
                 && All<TreeView>(form).Any() && All<DataGridView>(form).Any(), string.Join(",", buttons));
 
+            // Connect fails here (no COM activation) after dropping the old group: its rows go too.
+            var grid = All<DataGridView>(form).First();
+            grid.Rows.Add("Old.Group.Item", "1", "Good", "-");
+            ClickClosingDialogs(form, "连接");
+            Check("连接先清掉旧组的行", grid.Rows.Count == 0, grid.Rows.Count.ToString(CultureInfo.InvariantCulture));
+
             All<TextBox>(form).First(box => box.Text.Contains("DAServer")).Text = "Test.ProgId.7";
             var language = All<StatusStrip>(form).SelectMany(strip => strip.Items.OfType<ToolStripComboBox>()).First();
             language.SelectedIndex = 1;
@@ -121,6 +127,25 @@ namespace ZalviLor.OPC.Testers.Tests
         {
             All<Button>(root).First(button => button.Text == text).PerformClick();
             Application.DoEvents();
+        }
+
+        /// <summary>
+        /// Clicks while a timer closes every other window, such as the error box a failed
+        /// connect shows.
+        /// </summary>
+        private static void ClickClosingDialogs(Form form, string text)
+        {
+            var closer = new System.Windows.Forms.Timer { Interval = 200 };
+            closer.Tick += delegate
+            {
+                foreach (var open in Application.OpenForms.Cast<Form>().Where(open => open != form).ToList())
+                {
+                    open.Close();
+                }
+            };
+            closer.Start();
+            Click(form, text);
+            closer.Stop();
         }
 
         private static IEnumerable<T> All<T>(Control root) where T : Control
