@@ -367,6 +367,9 @@ internal sealed class HdaTesterForm : Form
         try
         {
             DisconnectCore();
+            // The old server is gone, so label and button say so until this connect succeeds.
+            if (_lblConn != null) _lblConn.Text = Lang.T("未连接", "Not connected");
+            _btnConnect.Text = Lang.T("连接", "Connect");
             // With throwOnError false, an unregistered ProgID comes back as null and is handled as
             // a message instead of an exception.
             Type type = Type.GetTypeFromProgID(_txtProgID.Text.Trim(), false);
@@ -406,11 +409,17 @@ internal sealed class HdaTesterForm : Form
     }
 
     /// <summary>
-    /// Resets the form to its unconnected state: interfaces dropped, tag lists, picks and results
-    /// cleared, and both labels reset.
+    /// Resets the form to its unconnected state: picked item handles released, interfaces
+    /// dropped, tag lists, picks and results cleared, and both labels reset.
     /// </summary>
     private void Disconnect()
     {
+        // The server keeps item handles until they are released, so the picked ones go back
+        // before the lists are cleared.
+        if (_server != null && _picked.Count > 0)
+        {
+            try { int[] errors; _server.ReleaseItemHandles(_picked.Count, PickedHandles(), out errors); } catch { }
+        }
         DisconnectCore();
         _lstPicked.Items.Clear();
         _picked.Clear();
@@ -427,6 +436,9 @@ internal sealed class HdaTesterForm : Form
     /// </summary>
     private void DisconnectCore()
     {
+        // The sync-read interface shares the server's wrapper; releasing it ends the connection
+        // now rather than at a later garbage collection.
+        try { if (_server != null) System.Runtime.InteropServices.Marshal.FinalReleaseComObject(_server); } catch { }
         _server = null;
         _syncRead = null;
     }
@@ -495,6 +507,8 @@ internal sealed class HdaTesterForm : Form
             hr = browser.GetEnum(2, out enumerator);
             if (hr != 0 || enumerator == null)
             {
+                // The finally below that releases the browser is not reached from here.
+                System.Runtime.InteropServices.Marshal.ReleaseComObject(browser);
                 SetStatus("Browser.GetEnum hr=0x" + hr.ToString("X8", CultureInfo.InvariantCulture));
                 return;
             }
