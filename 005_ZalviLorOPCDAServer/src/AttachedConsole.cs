@@ -146,8 +146,8 @@ namespace ZalviLor.OPC.DAServer
 							}
 						}
 
-						// UI 渲染放在 sync 锁内：避免与主线程 Render 交叉写光标导致卡死。Once the key
-						// loop has ended, the closing screen below is not painted over.
+						// UI 渲染放在 sync 锁内：避免与主线程 Render 交叉写光标导致卡死
+						// Once the key loop has ended, the closing screen is not painted over.
 						lock (sync)
 						{
 							if (running)
