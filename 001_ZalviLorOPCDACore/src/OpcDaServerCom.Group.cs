@@ -1742,16 +1742,20 @@ namespace ZalviLor.OPC.DA.Core
                     continue;
                 }
 
-                item.BufferEnabled = pbEnable != null && i < pbEnable.Length && pbEnable[i];
-                if (!item.BufferEnabled)
+                // Under the lock a timer tick holds while it publishes and clears the queue.
+                lock (_syncRoot)
                 {
-                    item.BufferedSamples.Clear();
-                    item.LastBufferedSampleTimeUtc = DateTime.MinValue;
-                    item.LastBufferedQueueTimeUtc = DateTime.MinValue;
-                }
-                else if (item.LastBufferedSampleTimeUtc == DateTime.MinValue)
-                {
-                    item.LastBufferedSampleTimeUtc = item.LastSampleTimeUtc;
+                    item.BufferEnabled = pbEnable != null && i < pbEnable.Length && pbEnable[i];
+                    if (!item.BufferEnabled)
+                    {
+                        item.BufferedSamples.Clear();
+                        item.LastBufferedSampleTimeUtc = DateTime.MinValue;
+                        item.LastBufferedQueueTimeUtc = DateTime.MinValue;
+                    }
+                    else if (item.LastBufferedSampleTimeUtc == DateTime.MinValue)
+                    {
+                        item.LastBufferedSampleTimeUtc = item.LastSampleTimeUtc;
+                    }
                 }
                 errors[i] = (int)OpcResultCodes.S_OK;
             }
