@@ -20,25 +20,22 @@ namespace ZalviLor.OPC.DA.Core
         {
             switch (code)
             {
-                case unchecked((int)0x0000_0000): return "Success";
-                case unchecked((int)0x0000_0001): return "Partial success";
-                // Codes are written as unsigned hex. `unchecked` lets values at or above
-                // 0x8000_0000 wrap into negative ints, so they compare against the signed
-                // parameter: 0x8000_4005 becomes -2147467259.
-                case unchecked((int)0x8000_4005): return "Unspecified failure";
-                case unchecked((int)0x8007_0057): return "Invalid argument";
-                case unchecked((int)0xC004_0001): return "Invalid server handle";
-                case unchecked((int)0xC004_0005): return "The requested operation is not valid for a public group";
-                case unchecked((int)0xC004_0004): return "Requested data type is not supported";
-                case unchecked((int)0xC004_0006): return "The item does not support the requested access rights";
-                case unchecked((int)0xC004_0007): return "Unknown item id";
-                case unchecked((int)0xC004_0008): return "Invalid item id";
-                case unchecked((int)0xC004_000A): return "Unknown item path";
-                case unchecked((int)0xC004_000C): return "Duplicate group name";
-                case unchecked((int)0xC004_0203): return "Unknown property id";
-                case unchecked((int)0x8004_0202): return "The sink does not support the required callback interface";
-                case unchecked((int)0x8004_0200): return "No connection for the specified cookie or interface";
-                case unchecked((int)0x8000_4002): return "No such interface supported";
+                case HResults.S_OK: return "Success";
+                case HResults.S_FALSE: return "Partial success";
+                case HResults.E_FAIL: return "Unspecified failure";
+                case HResults.E_INVALIDARG: return "Invalid argument";
+                case HResults.OPC_E_INVALIDHANDLE: return "Invalid server handle";
+                case HResults.OPC_E_PUBLIC: return "The requested operation is not valid for a public group";
+                case HResults.OPC_E_BADTYPE: return "Requested data type is not supported";
+                case HResults.OPC_E_BADRIGHTS: return "The item does not support the requested access rights";
+                case HResults.OPC_E_UNKNOWNITEMID: return "Unknown item id";
+                case HResults.OPC_E_INVALIDITEMID: return "Invalid item id";
+                case HResults.OPC_E_UNKNOWNPATH: return "Unknown item path";
+                case HResults.OPC_E_DUPLICATENAME: return "Duplicate group name";
+                case HResults.OPC_E_UNKNOWNPROPERTYID: return "Unknown property id";
+                case HResults.CONNECT_E_CANNOTCONNECT: return "The sink does not support the required callback interface";
+                case HResults.CONNECT_E_NOCONNECTION: return "No connection for the specified cookie or interface";
+                case HResults.E_NOINTERFACE: return "No such interface supported";
                 default:
                     // X8 pads to eight digits and shows negatives in two's complement: 16 gives
                     // HRESULT 0x00000010, and -1 gives HRESULT 0xFFFFFFFF.

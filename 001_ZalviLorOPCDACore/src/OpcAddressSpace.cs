@@ -116,13 +116,13 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (string.IsNullOrWhiteSpace(normalized) || !_tags.ContainsKey(normalized))
                 {
-                    return -1073479673; // OPC_E_UNKNOWNITEMID
+                    return HResults.OPC_E_UNKNOWNITEMID;
                 }
             }
 
             return string.IsNullOrWhiteSpace(accessPath)
                 ? 0
-                : -1073479670; // OPC_E_UNKNOWNPATH
+                : HResults.OPC_E_UNKNOWNPATH;
         }
 
         /// <summary>
@@ -413,14 +413,14 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (string.IsNullOrWhiteSpace(normalized) || !_tags.TryGetValue(normalized, out var tag))
                 {
-                    return -1073479673; // OPC_E_UNKNOWNITEMID
+                    return HResults.OPC_E_UNKNOWNITEMID;
                 }
 
                 // Bit value 2 of AccessRights is treated as the write permission; a tag with
                 // AccessRights 1 is refused here.
                 if ((tag.AccessRights & 2) == 0)
                 {
-                    return -1073479674; // OPC_E_BADRIGHTS
+                    return HResults.OPC_E_BADRIGHTS;
                 }
 
                 try
@@ -442,13 +442,13 @@ namespace ZalviLor.OPC.DA.Core
                                 // refused.
                                 if (string.IsNullOrWhiteSpace(whoamiName) || whoamiName.IndexOf("ANONYMOUS", StringComparison.OrdinalIgnoreCase) >= 0)
                                 {
-                                    return -1073479674; // OPC_E_BADRIGHTS
+                                    return HResults.OPC_E_BADRIGHTS;
                                 }
                             }
                         }
                         catch
                         {
-                            return -1073479674; // OPC_E_BADRIGHTS
+                            return HResults.OPC_E_BADRIGHTS;
                         }
                         finally
                         {
@@ -482,7 +482,7 @@ namespace ZalviLor.OPC.DA.Core
                 catch (Exception writeEx)
                 {
                     OpcDaServerCom.Log(CoreLogLevel.Warning, "位号写入失败（" + normalized + "），按 OPC_E_BADTYPE 返回。", writeEx);
-                    return -1073479676; // OPC_E_BADTYPE
+                    return HResults.OPC_E_BADTYPE;
                 }
             }
         }
@@ -665,7 +665,7 @@ namespace ZalviLor.OPC.DA.Core
                 OpcTag tag;
                 if (string.IsNullOrWhiteSpace(normalized) || !_tags.TryGetValue(normalized, out tag))
                 {
-                    return -1073479673; // OPC_E_UNKNOWNITEMID
+                    return HResults.OPC_E_UNKNOWNITEMID;
                 }
 
                 var itemValue = Read(normalized, OpcDataSource.Cache);
@@ -701,7 +701,7 @@ namespace ZalviLor.OPC.DA.Core
                         propertyValue = null;
                         return 1;
                     default:
-                        return -1073479165; // OPC_E_INVALID_PID
+                        return HResults.OPC_E_UNKNOWNPROPERTYID;
                 }
             }
         }

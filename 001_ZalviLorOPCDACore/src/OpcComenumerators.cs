@@ -34,7 +34,7 @@ namespace ZalviLor.OPC.DA.Core
         {
             if (count < 0)
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             var remaining = Math.Max(0, totalCount - index);
@@ -73,7 +73,7 @@ namespace ZalviLor.OPC.DA.Core
         {
             if (rgelt == null || ComEnumeratorBehavior.IsNextRequestInvalid(celt, rgelt.Length, pceltFetched))
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             int count = 0;
@@ -133,7 +133,7 @@ namespace ZalviLor.OPC.DA.Core
         {
             if (rgelt == null || ComEnumeratorBehavior.IsNextRequestInvalid(celt, rgelt.Length, pceltFetched))
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             int count = 0;
@@ -195,7 +195,7 @@ namespace ZalviLor.OPC.DA.Core
             // count needs checking.
             if (celt <= 0)
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             // The items still available, capped at celt; this is zero once the cursor is at or
@@ -216,7 +216,7 @@ namespace ZalviLor.OPC.DA.Core
                     // On failure any partial block is released and the cursor is not moved, so a
                     // retry returns the same items.
                     OpcDaServerCom.FreeItemAttributesArray(ref ppItemArray, count);
-                    return unchecked((int)0x80004005);
+                    return HResults.E_FAIL;
                 }
 
                 _index += count;

@@ -81,7 +81,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 // A sink without the callback interface is refused with 0x80040202, and no cookie
                 // is issued.
-                throw new COMException("Sink does not implement IOPCDataCallback.", unchecked((int)0x80040202));
+                throw new COMException("Sink does not implement IOPCDataCallback.", HResults.CONNECT_E_CANNOTCONNECT);
             }
 
             lock (_syncRoot)
@@ -115,7 +115,7 @@ namespace ZalviLor.OPC.DA.Core
                 // count.
                 if (!_sinks.Remove(dwCookie))
                 {
-                    throw new COMException("Connection cookie was not found.", unchecked((int)0x80040200));
+                    throw new COMException("Connection cookie was not found.", HResults.CONNECT_E_NOCONNECTION);
                 }
 
                 _sinkFailures.Remove(dwCookie);
@@ -136,7 +136,7 @@ namespace ZalviLor.OPC.DA.Core
             // enumerator, whatever sinks are stored.
             if (IsRemoved())
             {
-                throw new COMException("Group was removed.", unchecked((int)0xC0040001));
+                throw new COMException("Group was removed.", HResults.OPC_E_INVALIDHANDLE);
             }
 
             ppEnum = new ConnectionEnumerator(new System.Runtime.InteropServices.ComTypes.CONNECTDATA[0]);
@@ -365,7 +365,7 @@ namespace ZalviLor.OPC.DA.Core
         {
             if (ppCP == null || ComEnumeratorBehavior.IsNextRequestInvalid(cConnections, ppCP.Length, pcFetched))
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             int count = 0;
@@ -422,7 +422,7 @@ namespace ZalviLor.OPC.DA.Core
         {
             if (rgcd == null || ComEnumeratorBehavior.IsNextRequestInvalid(cConnections, rgcd.Length, pcFetched))
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             int count = 0;

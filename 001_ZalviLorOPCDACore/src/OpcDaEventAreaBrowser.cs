@@ -35,7 +35,7 @@ namespace ZalviLor.OPC.DA.Core
                     case 1: // OPC_BROWSE_UP
                         if (_position.Length == 0)
                         {
-                            return unchecked((int)0x80004005);
+                            return HResults.E_FAIL;
                         }
                         _position = string.Empty;
                         return 0;
@@ -48,7 +48,7 @@ namespace ZalviLor.OPC.DA.Core
                             _position = RootArea;
                             return 0;
                         }
-                        return unchecked((int)0x80070057);
+                        return HResults.E_INVALIDARG;
                     case 3: // OPC_BROWSE_TO
                         // A null or blank string goes to the root and RootArea goes to the area.
                         // Anything else is rejected and leaves the position unchanged.
@@ -57,9 +57,9 @@ namespace ZalviLor.OPC.DA.Core
                             _position = string.IsNullOrWhiteSpace(szString) ? string.Empty : RootArea;
                             return 0;
                         }
-                        return unchecked((int)0x80070057);
+                        return HResults.E_INVALIDARG;
                     default:
-                        return unchecked((int)0x80070057);
+                        return HResults.E_INVALIDARG;
                 }
             }
         }
@@ -90,7 +90,7 @@ namespace ZalviLor.OPC.DA.Core
             else
             {
                 ppIEnumString = null;
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             // Blank, "*" or "%" mean no filter. Otherwise trailing asterisks are stripped and the
@@ -111,7 +111,7 @@ namespace ZalviLor.OPC.DA.Core
             pszQualifiedAreaName = IntPtr.Zero;
             if (string.IsNullOrWhiteSpace(szAreaName))
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             // Other names get the root prefix without any existence check, so "Zone1" becomes
@@ -128,7 +128,7 @@ namespace ZalviLor.OPC.DA.Core
             pszQualifiedSourceName = IntPtr.Zero;
             if (string.IsNullOrWhiteSpace(szSourceName))
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             // Source names are returned unchanged, without the area prefix.

@@ -71,7 +71,7 @@ namespace ZalviLor.OPC.DA.Core
                     OpcDaServerCom.Log(CoreLogLevel.Info, "HDA GetEnum: 未知浏览类型 " + dwBrowseType.ToString() + "（E_INVALIDARG）");
                     // An unknown browse type returns the E_INVALIDARG code named in the log line
                     // above, with a null enumerator.
-                    return unchecked((int)0x80070057);
+                    return HResults.E_INVALIDARG;
             }
 
             // The enumerator keeps this array, so later tag changes do not alter a listing already
@@ -121,7 +121,7 @@ namespace ZalviLor.OPC.DA.Core
                             return COMErrors.S_OK;
                         }
 
-                        return unchecked((int)0x80070057);
+                        return HResults.E_INVALIDARG;
                     case (int)OPCBROWSEDIRECTION.OPC_BROWSE_TO:
                         // Browse-to with a null, empty or blank target, or the root name, lands on
                         // the root; any other target is rejected.
@@ -132,9 +132,9 @@ namespace ZalviLor.OPC.DA.Core
                             return COMErrors.S_OK;
                         }
 
-                        return unchecked((int)0x80070057);
+                        return HResults.E_INVALIDARG;
                     default:
-                        return unchecked((int)0x80070057);
+                        return HResults.E_INVALIDARG;
                 }
             }
         }
@@ -173,7 +173,7 @@ namespace ZalviLor.OPC.DA.Core
             if (string.IsNullOrWhiteSpace(szNode) ||
                 (!OpcDaServerCom.TryGetTagSnapshot(szNode, out snapshot) && !IsHistorySeriesId(szNode)))
             {
-                return unchecked((int)0xC0040007);
+                return HResults.OPC_E_UNKNOWNITEMID;
             }
 
             pszItemID = Marshal.StringToCoTaskMemUni(szNode);
@@ -275,7 +275,7 @@ namespace ZalviLor.OPC.DA.Core
         {
             if (pUnkSink == null)
             {
-                throw new System.Runtime.InteropServices.COMException("Advise 需要 sink 对象（IOPCHDA_DataCallback）。", unchecked((int)0x80070057));
+                throw new System.Runtime.InteropServices.COMException("Advise 需要 sink 对象（IOPCHDA_DataCallback）。", HResults.E_INVALIDARG);
             }
 
             // Checked only for the log line; registration does not depend on it.
@@ -304,7 +304,7 @@ namespace ZalviLor.OPC.DA.Core
                 // change, so a second Unadvise never decrements twice.
                 if (!_sinks.Remove(dwCookie))
                 {
-                    throw new System.Runtime.InteropServices.COMException("连接 Cookie 不存在（IOPCHDA_DataCallback 连接点）。", unchecked((int)0x80040200));
+                    throw new System.Runtime.InteropServices.COMException("连接 Cookie 不存在（IOPCHDA_DataCallback 连接点）。", HResults.CONNECT_E_NOCONNECTION);
                 }
             }
 

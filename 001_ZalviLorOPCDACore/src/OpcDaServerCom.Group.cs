@@ -375,7 +375,7 @@ namespace ZalviLor.OPC.DA.Core
                 pLCID = 0;
                 phClientGroup = 0;
                 phServerGroup = 0;
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             pUpdateRate = UpdateRate;
@@ -399,7 +399,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 pRevisedUpdateRate = 0;
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             var requestedUpdateRate = 0;
@@ -407,9 +407,9 @@ namespace ZalviLor.OPC.DA.Core
             {
                 requestedUpdateRate = Marshal.ReadInt32(pRequestedUpdateRate);
                 // Rates below 100 ms are raised to 100. A request of 50 sets UpdateRate to 100,
-                // reports 100 as revised and returns 0x0004000D. A request of 0 or less also
-                // becomes 100, but the final check only compares positive requests, so that case
-                // returns S_OK.
+                // reports 100 as revised and returns OPC_S_UNSUPPORTEDRATE. A request of 0 or less
+                // also becomes 100, but the final check only compares positive requests, so that
+                // case returns S_OK.
                 UpdateRate = Math.Max(100, requestedUpdateRate);
                 // Restarts the timer with the new rate as both due time and period, so the next
                 // tick comes one full new interval after this call.
@@ -450,9 +450,9 @@ namespace ZalviLor.OPC.DA.Core
             }
 
             pRevisedUpdateRate = UpdateRate;
-            // Returns the 0x0004000D success code only when a positive request was changed by the
-            // 100 ms floor; any other case, including no rate at all, returns S_OK.
-            return requestedUpdateRate > 0 && UpdateRate != requestedUpdateRate ? 0x0004000D : (int)OpcResultCodes.S_OK;
+            // Returns the OPC_S_UNSUPPORTEDRATE success code only when a positive request was
+            // changed by the 100 ms floor; any other case, including no rate at all, returns S_OK.
+            return requestedUpdateRate > 0 && UpdateRate != requestedUpdateRate ? HResults.OPC_S_UNSUPPORTEDRATE : (int)OpcResultCodes.S_OK;
         }
 
         public int GetState(out int pPublic)
@@ -461,7 +461,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 pPublic = 0;
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             pPublic = IsPublic ? 1 : 0;
@@ -489,7 +489,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 pRevisedUpdateRate = 0;
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             var requestedUpdateRate = 0;
@@ -539,7 +539,7 @@ namespace ZalviLor.OPC.DA.Core
             }
 
             pRevisedUpdateRate = UpdateRate;
-            return requestedUpdateRate > 0 && UpdateRate != requestedUpdateRate ? 0x0004000D : (int)OpcResultCodes.S_OK;
+            return requestedUpdateRate > 0 && UpdateRate != requestedUpdateRate ? HResults.OPC_S_UNSUPPORTEDRATE : (int)OpcResultCodes.S_OK;
         }
 
         /// <summary>
@@ -551,7 +551,7 @@ namespace ZalviLor.OPC.DA.Core
             RefreshClientAddress();
             if (IsRemoved())
             {
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             return OpcDaServerCom.MoveGroupToPublic(ServerHandle);
@@ -566,7 +566,7 @@ namespace ZalviLor.OPC.DA.Core
             RefreshClientAddress();
             if (IsRemoved())
             {
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (string.IsNullOrWhiteSpace(szName))
@@ -587,7 +587,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 ppUnk = null;
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             return OpcDaServerCom.CloneGroup(ServerHandle, szName, riid, out ppUnk);
@@ -596,7 +596,8 @@ namespace ZalviLor.OPC.DA.Core
         /// <summary>
         /// Zero or negative disables keep-alive and reports 0. A positive value shorter than
         /// UpdateRate is raised to it. With UpdateRate 1000, a request of 300 is stored and
-        /// reported as 1000 and returns 0x0004000D. A request of 2000 is kept and returns S_OK.
+        /// reported as 1000 and returns OPC_S_UNSUPPORTEDRATE. A request of 2000 is kept and
+        /// returns S_OK.
         /// </summary>
         public int SetKeepAlive(int dwKeepAliveTime, out int pdwRevisedKeepAliveTime)
         {
@@ -604,7 +605,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 pdwRevisedKeepAliveTime = 0;
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (dwKeepAliveTime <= 0)
@@ -616,7 +617,7 @@ namespace ZalviLor.OPC.DA.Core
 
             _keepAliveTime = Math.Max(UpdateRate, dwKeepAliveTime);
             pdwRevisedKeepAliveTime = _keepAliveTime;
-            return _keepAliveTime == dwKeepAliveTime ? (int)OpcResultCodes.S_OK : 0x0004000D;
+            return _keepAliveTime == dwKeepAliveTime ? (int)OpcResultCodes.S_OK : HResults.OPC_S_UNSUPPORTEDRATE;
         }
 
         public int GetKeepAlive(out int pdwKeepAliveTime)
@@ -625,7 +626,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 pdwKeepAliveTime = 0;
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             // Reports 0 for any non-positive stored value.
@@ -655,7 +656,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 ppAddResults = new OpcItemResult[0];
                 ppErrors = new int[0];
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             // dwCount must be positive and no larger than the array. For example, dwCount 3 with
@@ -759,7 +760,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 ppValidationResults = new OpcItemResult[0];
                 ppErrors = new int[0];
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (dwCount <= 0 || !IsCountWithin(dwCount, pItemArray))
@@ -823,7 +824,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 ppErrors = new int[0];
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (dwCount <= 0 || !IsCountWithin(dwCount, phServer))
@@ -853,7 +854,7 @@ namespace ZalviLor.OPC.DA.Core
                     }
                     // An unknown or already removed handle gets 0xC0040001, the same code a
                     // removed group returns.
-                    ppErrors[i] = removed ? (int)OpcResultCodes.S_OK : unchecked((int)0xC0040001);
+                    ppErrors[i] = removed ? (int)OpcResultCodes.S_OK : HResults.OPC_E_INVALIDHANDLE;
                     if (removedSnapshot != null)
                     {
                         OpcDaServerCom.Log(
@@ -885,7 +886,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 ppErrors = new int[0];
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (dwCount <= 0 || !IsCountWithin(dwCount, phServer))
@@ -899,7 +900,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    ppErrors[i] = unchecked((int)0xC0040001);
+                    ppErrors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -922,7 +923,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 ppErrors = new int[0];
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (dwCount <= 0 || !IsCountWithin(dwCount, phServer) || !IsCountWithin(dwCount, phClient))
@@ -936,7 +937,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    ppErrors[i] = unchecked((int)0xC0040001);
+                    ppErrors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -960,7 +961,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 ppErrors = new int[0];
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (dwCount <= 0 || !IsCountWithin(dwCount, phServer) || !IsCountWithin(dwCount, pRequestedDatatypes))
@@ -974,7 +975,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    ppErrors[i] = unchecked((int)0xC0040001);
+                    ppErrors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1011,7 +1012,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 ppUnk = null;
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (riid == typeof(IEnumOPCItemAttributes).GUID
@@ -1023,7 +1024,7 @@ namespace ZalviLor.OPC.DA.Core
             }
 
             ppUnk = null;
-            return unchecked((int)0x80004002);
+            return HResults.E_NOINTERFACE;
         }
 
         /// <summary>
@@ -1039,7 +1040,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 ppItemValues = new OpcItemState[0];
                 ppErrors = new int[0];
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (dwCount <= 0 || !IsCountWithin(dwCount, phServer))
@@ -1056,7 +1057,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    ppErrors[i] = unchecked((int)0xC0040001);
+                    ppErrors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1099,7 +1100,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 ppErrors = new int[0];
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (dwCount <= 0 || !IsCountWithin(dwCount, phServer) || !IsCountWithin(dwCount, pItemValues))
@@ -1113,7 +1114,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    ppErrors[i] = unchecked((int)0xC0040001);
+                    ppErrors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1140,7 +1141,7 @@ namespace ZalviLor.OPC.DA.Core
             ppErrors = null;
             if (IsRemoved())
             {
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (dwCount <= 0 || !IsCountWithin(dwCount, phServer))
@@ -1157,7 +1158,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    errors[i] = unchecked((int)0xC0040001);
+                    errors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1183,7 +1184,7 @@ namespace ZalviLor.OPC.DA.Core
             ppErrors = null;
             if (IsRemoved())
             {
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (dwCount <= 0 || !IsCountWithin(dwCount, phServer))
@@ -1197,7 +1198,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    errors[i] = unchecked((int)0xC0040001);
+                    errors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1229,7 +1230,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 pdwCancelID = 0;
                 ppErrors = new int[0];
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (dwCount <= 0 || !IsCountWithin(dwCount, phServer))
@@ -1269,7 +1270,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 pdwCancelID = 0;
                 ppErrors = new int[0];
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (dwCount <= 0 || !IsCountWithin(dwCount, phServer) || !IsCountWithin(dwCount, pItemValues))
@@ -1305,7 +1306,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 pdwCancelID = 0;
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             pdwCancelID = Interlocked.Increment(ref _nextCancelId);
@@ -1326,7 +1327,7 @@ namespace ZalviLor.OPC.DA.Core
             RefreshClientAddress();
             if (IsRemoved())
             {
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (dwCancelID <= 0)
@@ -1365,7 +1366,7 @@ namespace ZalviLor.OPC.DA.Core
             RefreshClientAddress();
             if (IsRemoved())
             {
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
             _callbacksEnabled = bEnable != 0;
             return (int)OpcResultCodes.S_OK;
@@ -1377,7 +1378,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 pbEnable = 0;
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
             pbEnable = _callbacksEnabled ? 1 : 0;
             return (int)OpcResultCodes.S_OK;
@@ -1412,7 +1413,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 pdwCancelID = 0;
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (!IsCountWithin(dwCount, phServer))
@@ -1449,7 +1450,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 pdwCancelID = 0;
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             if (!IsCountWithin(dwCount, phServer))
@@ -1484,7 +1485,7 @@ namespace ZalviLor.OPC.DA.Core
             if (IsRemoved())
             {
                 pdwCancelID = 0;
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             pdwCancelID = Interlocked.Increment(ref _nextCancelId);
@@ -1517,7 +1518,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    errors[i] = unchecked((int)0xC0040001);
+                    errors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1559,13 +1560,13 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    errors[i] = unchecked((int)0xC0040001);
+                    errors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
                 if (!item.PercentDeadband.HasValue)
                 {
-                    errors[i] = unchecked((int)0x80004005);
+                    errors[i] = HResults.E_FAIL;
                     continue;
                 }
 
@@ -1597,7 +1598,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    errors[i] = unchecked((int)0xC0040001);
+                    errors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1633,7 +1634,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    errors[i] = unchecked((int)0xC0040001);
+                    errors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1671,7 +1672,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    errors[i] = unchecked((int)0xC0040001);
+                    errors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1703,7 +1704,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    errors[i] = unchecked((int)0xC0040001);
+                    errors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1738,7 +1739,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    errors[i] = unchecked((int)0xC0040001);
+                    errors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1781,7 +1782,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    errors[i] = unchecked((int)0xC0040001);
+                    errors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1823,12 +1824,12 @@ namespace ZalviLor.OPC.DA.Core
 
             if (move == OpcBrowseMove.AlreadyAtBeginning)
             {
-                return unchecked((int)0xC004000A);
+                return HResults.OPC_E_UNKNOWNPATH;
             }
 
             if (move == OpcBrowseMove.InvalidPath)
             {
-                return unchecked((int)0xC004000A);
+                return HResults.OPC_E_UNKNOWNPATH;
             }
 
             _groupBrowsePosition = newPosition;
@@ -1934,7 +1935,7 @@ namespace ZalviLor.OPC.DA.Core
         {
             if (IsRemoved())
             {
-                throw new COMException("Group was removed.", unchecked((int)0xC0040001));
+                throw new COMException("Group was removed.", HResults.OPC_E_INVALIDHANDLE);
             }
 
             ppEnum = new ConnectionPointEnumerator(new IConnectionPoint[] { _connectionPoint, _hdaConnectionPoint });
@@ -1948,7 +1949,7 @@ namespace ZalviLor.OPC.DA.Core
         {
             if (IsRemoved())
             {
-                throw new COMException("Group was removed.", unchecked((int)0xC0040001));
+                throw new COMException("Group was removed.", HResults.OPC_E_INVALIDHANDLE);
             }
 
             if (riid == OpcHdaDataCallbackConnectionPoint.CallbackInterfaceGuid)
@@ -1959,7 +1960,7 @@ namespace ZalviLor.OPC.DA.Core
 
             if (riid != OpcDataCallbackConnectionPoint.CallbackInterfaceGuid)
             {
-                throw new COMException("Unsupported connection point interface.", unchecked((int)0x80040200));
+                throw new COMException("Unsupported connection point interface.", HResults.CONNECT_E_NOCONNECTION);
             }
 
             ppCP = _connectionPoint;
@@ -2032,7 +2033,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!TryGetItem(phServer[i], out var item))
                 {
-                    ppErrors[i] = unchecked((int)0xC0040001);
+                    ppErrors[i] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 

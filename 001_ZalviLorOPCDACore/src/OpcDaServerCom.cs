@@ -319,7 +319,7 @@ namespace ZalviLor.OPC.DA.Core
                 }
 
                 Log(CoreLogLevel.Error, "IOPCEventServer.GetStatus 失败。", ex);
-                return unchecked((int)0x80004005); // E_FAIL
+                return HResults.E_FAIL;
             }
         }
 
@@ -347,7 +347,7 @@ namespace ZalviLor.OPC.DA.Core
                 riid != typeof(IOLECOMTYPES.IConnectionPointContainer).GUID &&
                 riid != typeof(IOPCEventSubscriptionMgt).GUID)
             {
-                return unchecked((int)0x80004002); // E_NOINTERFACE
+                return HResults.E_NOINTERFACE;
             }
 
             // The subscription receives the revised buffer time rather than the raw request, and
@@ -391,7 +391,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 // dwEventType is a bit mask. It is rejected when it is zero or has bits outside
                 // OpcAllEvents (7); e.g. 1 or 5 passes, while 0 or 8 fails with E_INVALIDARG.
-                return unchecked((int)0x80070057); // E_INVALIDARG
+                return HResults.E_INVALIDARG;
             }
 
             // The same category list is returned for every accepted mask. Descriptions are looked
@@ -419,7 +419,7 @@ namespace ZalviLor.OPC.DA.Core
             // 只有本服务器登记的类别有条件（tag）；未知类别拒绝。
             if (OpcDaEventManager.GetCategoryDescription(dwEventCategory) == null)
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             // 方案 A：条件名返回 tag 自身的 ItemId（Source~Condition~SubCondition
@@ -449,7 +449,7 @@ namespace ZalviLor.OPC.DA.Core
             // QuerySourceConditions, the name is not checked against the address space.
             if (string.IsNullOrWhiteSpace(szConditionName))
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             ppszSubConditionNames = ToCoTaskMemStringArray(new[] { ConditionSubNormal, ConditionSubBad });
@@ -470,7 +470,7 @@ namespace ZalviLor.OPC.DA.Core
             if (string.IsNullOrWhiteSpace(szSource) ||
                 !AddressSpace.TryGetTagSnapshot(szSource, out _))
             {
-                return unchecked((int)0xC0040007); // OPC_E_UNKNOWNITEMID：source 即 tag ItemId。
+                return HResults.OPC_E_UNKNOWNITEMID; // source 即 tag ItemId。
             }
 
             // 方案 A：每个 source 只有 1 个 condition，名字就是 source 自身。
@@ -493,7 +493,7 @@ namespace ZalviLor.OPC.DA.Core
 
             if (OpcDaEventManager.GetCategoryDescription(dwEventCategory) == null)
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             // Every known category reports the same two attributes. The ID, description and type
@@ -540,7 +540,7 @@ namespace ZalviLor.OPC.DA.Core
             if (string.IsNullOrWhiteSpace(itemId) ||
                 !AddressSpace.TryGetTagSnapshot(itemId, out TagSnapshot snapshot))
             {
-                return unchecked((int)0xC0040007);
+                return HResults.OPC_E_UNKNOWNITEMID;
             }
 
             try
@@ -597,7 +597,7 @@ namespace ZalviLor.OPC.DA.Core
             catch (Exception ex)
             {
                 Log(CoreLogLevel.Error, "IOPCEventServer.GetConditionState 失败。", ex);
-                return unchecked((int)0x80004005);
+                return HResults.E_FAIL;
             }
         }
 
@@ -650,7 +650,7 @@ namespace ZalviLor.OPC.DA.Core
                 pftActiveTime == null || pdwCookie == null)
             {
                 ppErrors = null;
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             ppErrors = new int[dwCount];
@@ -677,7 +677,7 @@ namespace ZalviLor.OPC.DA.Core
                 riid != Guid.Empty &&
                 riid != typeof(IOPCEventAreaBrowser).GUID)
             {
-                return unchecked((int)0x80004002); // E_NOINTERFACE
+                return HResults.E_NOINTERFACE;
             }
 
             ppUnk = new OpcDaEventAreaBrowser();
@@ -778,7 +778,7 @@ namespace ZalviLor.OPC.DA.Core
                 pwMinorVersion = 0;
                 pwBuildNumber = 0;
                 pdwMaxReturnValues = 0;
-                return unchecked((int)0x80004005);
+                return HResults.E_FAIL;
             }
         }
 
@@ -792,7 +792,7 @@ namespace ZalviLor.OPC.DA.Core
             // least dwCount entries.
             if (dwCount <= 0 || pszItemID == null)
             {
-                return unchecked((int)0x80070057); // E_INVALIDARG
+                return HResults.E_INVALIDARG;
             }
 
             pphServer = new int[dwCount];
@@ -808,7 +808,7 @@ namespace ZalviLor.OPC.DA.Core
                     // recognises it as a history series ID. Rejected slots keep server handle 0.
                     if (string.IsNullOrWhiteSpace(itemId) || (!AddressSpace.Contains(itemId) && !OpcDaHdaBrowser.IsHistorySeriesId(itemId)))
                     {
-                        ppErrors[i] = unchecked((int)0xC0040007); // OPC_E_UNKNOWNITEMID
+                        ppErrors[i] = HResults.OPC_E_UNKNOWNITEMID;
                         continue;
                     }
                     int serverHandle = ++_hdaNextHandle;
@@ -835,7 +835,7 @@ namespace ZalviLor.OPC.DA.Core
             ppErrors = null;
             if (dwCount <= 0 || phServer == null)
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             ppErrors = new int[dwCount];
@@ -849,7 +849,7 @@ namespace ZalviLor.OPC.DA.Core
                     int handle = i < phServer.Length ? phServer[i] : 0;
                     ppErrors[i] = HdaHandles.Remove(handle)
                         ? (int)OpcResultCode.S_OK
-                        : unchecked((int)0xC0040001); // OPC_E_INVALIDHANDLE
+                        : HResults.OPC_E_INVALIDHANDLE;
                 }
             }
 
@@ -862,7 +862,7 @@ namespace ZalviLor.OPC.DA.Core
             ppErrors = null;
             if (dwCount <= 0 || pszItemID == null)
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             ppErrors = new int[dwCount];
@@ -872,7 +872,7 @@ namespace ZalviLor.OPC.DA.Core
                 // Uses the same acceptance rule as GetItemHandles, but creates no handles.
                 ppErrors[i] = !string.IsNullOrWhiteSpace(itemId) && (AddressSpace.Contains(itemId) || OpcDaHdaBrowser.IsHistorySeriesId(itemId))
                     ? (int)OpcResultCode.S_OK
-                    : unchecked((int)0xC0040007); // OPC_E_UNKNOWNITEMID
+                    : HResults.OPC_E_UNKNOWNITEMID;
             }
             return (int)OpcResultCode.S_OK;
         }
@@ -939,7 +939,7 @@ namespace ZalviLor.OPC.DA.Core
                 ppItemValues = null;
                 ppErrors = null;
                 Log(CoreLogLevel.Error, "IOPCHDA_SyncRead.ReadRaw 失败。", ex);
-                return unchecked((int)0x80004005);
+                return HResults.E_FAIL;
             }
         }
 
@@ -961,10 +961,10 @@ namespace ZalviLor.OPC.DA.Core
                 ppItemValues = null;
                 for (int i = 0; i < ppErrors.Length; i++)
                 {
-                    ppErrors[i] = unchecked((int)0x80070057);
+                    ppErrors[i] = HResults.E_INVALIDARG;
                 }
 
-                return unchecked((int)0x80070057); // E_INVALIDARG
+                return HResults.E_INVALIDARG;
             }
 
             // 把解析出的绝对时间回填进出参。
@@ -979,7 +979,7 @@ namespace ZalviLor.OPC.DA.Core
                 OpcHdaHandleEntry entry = ResolveHdaHandle(phServer != null && index < phServer.Length ? phServer[index] : 0);
                 if (entry == null)
                 {
-                    ppErrors[index] = unchecked((int)0xC0040001); // OPC_E_INVALIDHANDLE
+                    ppErrors[index] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1019,7 +1019,7 @@ namespace ZalviLor.OPC.DA.Core
                 ppItemValues = null;
                 ppErrors = null;
                 Log(CoreLogLevel.Error, "IOPCHDA_SyncRead.ReadProcessed 失败。", ex);
-                return unchecked((int)0x80004005);
+                return HResults.E_FAIL;
             }
         }
 
@@ -1036,10 +1036,10 @@ namespace ZalviLor.OPC.DA.Core
                 ppItemValues = null;
                 for (int index = 0; index < ppErrors.Length; index++)
                 {
-                    ppErrors[index] = unchecked((int)0x80070057); // E_INVALIDARG
+                    ppErrors[index] = HResults.E_INVALIDARG;
                 }
 
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             // 回填绝对时间（收尾）
@@ -1054,7 +1054,7 @@ namespace ZalviLor.OPC.DA.Core
                 OpcHdaHandleEntry entry = ResolveHdaHandle(phServer != null && index < phServer.Length ? phServer[index] : 0);
                 if (entry == null)
                 {
-                    ppErrors[index] = unchecked((int)0xC0040001); // OPC_E_INVALIDHANDLE
+                    ppErrors[index] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1064,7 +1064,7 @@ namespace ZalviLor.OPC.DA.Core
                 if (resampleTicks < 0L || aggregate < 0 || aggregate > HdaAggrDelta)
                 {
                     Log(CoreLogLevel.Warning, "HDA ReadProcessed 入参非法: " + entry.ItemId + ", 间隔=" + resampleTicks.ToString(CultureInfo.InvariantCulture) + "×100ns, aggregate=" + aggregate.ToString(CultureInfo.InvariantCulture));
-                    ppErrors[index] = unchecked((int)0x80070057);
+                    ppErrors[index] = HResults.E_INVALIDARG;
                     continue;
                 }
 
@@ -1119,10 +1119,10 @@ namespace ZalviLor.OPC.DA.Core
                 ppItemValues = null;
                 for (int i = 0; i < ppErrors.Length; i++)
                 {
-                    ppErrors[i] = unchecked((int)0x80070057);
+                    ppErrors[i] = HResults.E_INVALIDARG;
                 }
 
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             List<DateTime> timesUtc = new List<DateTime>();
@@ -1139,7 +1139,7 @@ namespace ZalviLor.OPC.DA.Core
                 OpcHdaHandleEntry entry = ResolveHdaHandle(phServer != null && index < phServer.Length ? phServer[index] : 0);
                 if (entry == null)
                 {
-                    ppErrors[index] = unchecked((int)0xC0040001); // OPC_E_INVALIDHANDLE
+                    ppErrors[index] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1164,7 +1164,7 @@ namespace ZalviLor.OPC.DA.Core
             Log(CoreLogLevel.Info, "HDA ReadModified 调用: items=" + dwNumItems + "（H1 子集未实现，返回 E_NOTIMPL）");
             ppItemValues = IntPtr.Zero;
             ppErrors = null;
-            return unchecked((int)0x80004001);
+            return HResults.E_NOTIMPL;
         }
 
         public int ReadAttribute(ref OpcHdaTimeNative htStartTime, ref OpcHdaTimeNative htEndTime, int hServer, int dwNumAttributes, int[] pdwAttributeIDs, out OpcHdaAttributeNative[] ppAttributeValues, out int[] ppErrors)
@@ -1184,10 +1184,10 @@ namespace ZalviLor.OPC.DA.Core
                 ppAttributeValues = null;
                 for (int index = 0; index < ppErrors.Length; index++)
                 {
-                    ppErrors[index] = unchecked((int)0xC0040001); // OPC_E_INVALIDHANDLE
+                    ppErrors[index] = HResults.OPC_E_INVALIDHANDLE;
                 }
 
-                return unchecked((int)0xC0040001);
+                return HResults.OPC_E_INVALIDHANDLE;
             }
 
             for (int index = 0; index < items.Length; index++)
@@ -1219,8 +1219,8 @@ namespace ZalviLor.OPC.DA.Core
                 if (value == null && attributeId != HdaAttrEngUnits)
                 {
                     ppErrors[index] = AddressSpace.TryGetTagSnapshot(entry.ItemId, out _)
-                        ? unchecked((int)0x80004001) // E_NOTIMPL（不支持的属性）
-                        : unchecked((int)0xC0040001); // OPC_E_INVALIDHANDLE
+                        ? HResults.E_NOTIMPL // 不支持的属性
+                        : HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1283,10 +1283,10 @@ namespace ZalviLor.OPC.DA.Core
             {
                 for (int i = 0; i < ppErrors.Length; i++)
                 {
-                    ppErrors[i] = unchecked((int)0x80070057); // E_INVALIDARG（绝对时间非法）
+                    ppErrors[i] = HResults.E_INVALIDARG; // 绝对时间非法
                 }
 
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             htStartTime.ftTime = DateTimeToFileTime(startUtc);
@@ -1296,7 +1296,7 @@ namespace ZalviLor.OPC.DA.Core
                 OpcHdaHandleEntry entry = ResolveHdaHandle(phServer != null && index < phServer.Length ? phServer[index] : 0);
                 if (entry == null)
                 {
-                    ppErrors[index] = unchecked((int)0xC0040001); // OPC_E_INVALIDHANDLE
+                    ppErrors[index] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1317,7 +1317,7 @@ namespace ZalviLor.OPC.DA.Core
                 OpcHdaHandleEntry entry = ResolveHdaHandle(phServer != null && index < phServer.Length ? phServer[index] : 0);
                 if (entry == null)
                 {
-                    ppErrors[index] = unchecked((int)0xC0040001); // OPC_E_INVALIDHANDLE
+                    ppErrors[index] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1328,7 +1328,7 @@ namespace ZalviLor.OPC.DA.Core
                     : 0L;
                 if (fileTimeTicks <= 0L)
                 {
-                    ppErrors[index] = unchecked((int)0x80070057); // E_INVALIDARG（精确时刻非法）
+                    ppErrors[index] = HResults.E_INVALIDARG; // 精确时刻非法
                     continue;
                 }
 
@@ -1361,7 +1361,7 @@ namespace ZalviLor.OPC.DA.Core
                 OpcHdaHandleEntry entry = ResolveHdaHandle(phServer != null && index < phServer.Length ? phServer[index] : 0);
                 if (entry == null)
                 {
-                    ppErrors[index] = unchecked((int)0xC0040001); // OPC_E_INVALIDHANDLE
+                    ppErrors[index] = HResults.OPC_E_INVALIDHANDLE;
                     continue;
                 }
 
@@ -1372,7 +1372,7 @@ namespace ZalviLor.OPC.DA.Core
                     : 0L;
                 if (fileTimeTicks <= 0L)
                 {
-                    ppErrors[index] = unchecked((int)0x80070057); // E_INVALIDARG（绝对时间非法）
+                    ppErrors[index] = HResults.E_INVALIDARG; // 绝对时间非法
                     continue;
                 }
 
@@ -1384,7 +1384,7 @@ namespace ZalviLor.OPC.DA.Core
                 // 未知条目返回 OPC_E_UNKNOWNITEMID；历史 series 也可寻址。
                 if (!AddressSpace.Contains(entry.ItemId) && !OpcDaHdaBrowser.IsHistorySeriesId(entry.ItemId))
                 {
-                    ppErrors[index] = unchecked((int)0xC0040007); // OPC_E_UNKNOWNITEMID
+                    ppErrors[index] = HResults.OPC_E_UNKNOWNITEMID;
                     continue;
                 }
 
@@ -1394,13 +1394,13 @@ namespace ZalviLor.OPC.DA.Core
                     // reported as E_INVALIDARG; an exception from the back end is reported as
                     // E_FAIL for this item only.
                     bool stored = AddressSpace.InsertHistoryEntry(entry.ItemId, value, quality, timestampUtc, replace);
-                    ppErrors[index] = stored ? (int)OpcResultCode.S_OK : unchecked((int)0x80070057); // 值不可解析
+                    ppErrors[index] = stored ? (int)OpcResultCode.S_OK : HResults.E_INVALIDARG; // 值不可解析
                 }
                 catch (Exception rejected)
                 {
                     // 历史后端拒写：按项返回 E_FAIL（0x80004005），不上浮为整批 RPC 异常。
                     Log(CoreLogLevel.Warning, "HDA 历史写入被拒（" + entry.ItemId + " @ " + timestampUtc.ToString("u", CultureInfo.InvariantCulture) + "），按项返回 E_FAIL。", rejected);
-                    ppErrors[index] = unchecked((int)0x80004005); // E_FAIL
+                    ppErrors[index] = HResults.E_FAIL;
                 }
             }
 
@@ -2188,7 +2188,7 @@ namespace ZalviLor.OPC.DA.Core
             serverHandle = 0;
             if (string.IsNullOrWhiteSpace(name))
             {
-                return unchecked((int)0x80070057); // E_INVALIDARG
+                return HResults.E_INVALIDARG;
             }
 
             string trimmedName = name.Trim();
@@ -2203,7 +2203,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!isPublic && !ClientInstanceIdentifiers.ContainsKey(ownerClientInstanceHandle))
                 {
-                    return unchecked((int)0xC0040001); // OPC_E_INVALIDHANDLE
+                    return HResults.OPC_E_INVALIDHANDLE;
                 }
 
                 // A public name must be unique among all groups, private ones included. A private
@@ -2216,7 +2216,7 @@ namespace ZalviLor.OPC.DA.Core
 
                 if (exists)
                 {
-                    return unchecked((int)0xC004000C); // OPC_E_DUPLICATENAME
+                    return HResults.OPC_E_DUPLICATENAME;
                 }
 
                 // Handle numbering and table insertion happen under the same lock, so the handle
@@ -2260,12 +2260,12 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!Groups.TryGetValue(serverHandle, out group))
                 {
-                    return unchecked((int)0xC0040001); // OPC_E_INVALIDHANDLE
+                    return HResults.OPC_E_INVALIDHANDLE;
                 }
 
                 if (!group.CanRemove(force))
                 {
-                    return unchecked((int)0x80004005); // E_FAIL（有订阅者）
+                    return HResults.E_FAIL; // 有订阅者
                 }
 
                 Groups.Remove(serverHandle);
@@ -2294,7 +2294,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!Groups.TryGetValue(serverHandle, out group))
                 {
-                    return unchecked((int)0xC0040001);
+                    return HResults.OPC_E_INVALIDHANDLE;
                 }
             }
 
@@ -2302,7 +2302,7 @@ namespace ZalviLor.OPC.DA.Core
             // still reports OPC_E_INVALIDHANDLE.
             if (itemIds == null || itemIds.Length == 0)
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             // Each ID is added as an active item, with all other item definition fields left at
@@ -2322,7 +2322,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!Groups.ContainsKey(serverHandle))
                 {
-                    return unchecked((int)0xC0040001);
+                    return HResults.OPC_E_INVALIDHANDLE;
                 }
             }
 
@@ -2342,7 +2342,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!Groups.TryGetValue(serverHandle, out group))
                 {
-                    return unchecked((int)0xC0040001);
+                    return HResults.OPC_E_INVALIDHANDLE;
                 }
             }
 
@@ -2461,7 +2461,7 @@ namespace ZalviLor.OPC.DA.Core
                     existingGroup.OwnerClientInstanceHandle == _clientInstanceHandle &&
                     string.Equals(existingGroup.Name, szName, StringComparison.OrdinalIgnoreCase)))
                 {
-                    return unchecked((int)0xC004000C); // OPC_E_DUPLICATENAME
+                    return HResults.OPC_E_DUPLICATENAME;
                 }
 
                 // The handle is taken before the deadband check, so a rejected call still consumes
@@ -2474,7 +2474,7 @@ namespace ZalviLor.OPC.DA.Core
                 {
                     Log(CoreLogLevel.Warning, string.Format(CultureInfo.InvariantCulture, "AddGroup 参数无效：PercentDeadband={0}（允许 0..100）", percentDeadband));
                     phServerGroup = 0;
-                    return unchecked((int)0x80070057);
+                    return HResults.E_INVALIDARG;
                 }
 
                 var group = new OpcDaGroup(
@@ -2500,7 +2500,7 @@ namespace ZalviLor.OPC.DA.Core
                     Log(CoreLogLevel.Info, string.Format(
                         CultureInfo.InvariantCulture,
                         "AddGroup 拒绝 riid={0} (Name={1})", riid, szName));
-                    return unchecked((int)0x80004002); // E_NOINTERFACE
+                    return HResults.E_NOINTERFACE;
                 }
 
                 ppUnk = group;
@@ -2520,7 +2520,7 @@ namespace ZalviLor.OPC.DA.Core
             // that was changed; e.g. 50 ms revised to 100 returns it, while 0 revised to 1000
             // returns S_OK.
             return dwRequestedUpdateRate > 0 && pRevisedUpdateRate != dwRequestedUpdateRate
-                ? unchecked((int)0x0004000D) // OPC_S_UNSUPPORTEDRATE
+                ? HResults.OPC_S_UNSUPPORTEDRATE
                 : (int)OpcResultCode.S_OK;
         }
 
@@ -2531,7 +2531,7 @@ namespace ZalviLor.OPC.DA.Core
 
             if (string.IsNullOrWhiteSpace(szName))
             {
-                return unchecked((int)0x80070057); // E_INVALIDARG
+                return HResults.E_INVALIDARG;
             }
 
             lock (SyncRoot)
@@ -2544,12 +2544,12 @@ namespace ZalviLor.OPC.DA.Core
                 if (group == null)
                 {
                     bool existsPublic = Groups.Values.Any(item => item.IsPublic && string.Equals(item.Name, szName, StringComparison.OrdinalIgnoreCase));
-                    return existsPublic ? unchecked((int)0xC0040005) : unchecked((int)0x80004005);
+                    return existsPublic ? HResults.OPC_E_PUBLIC : HResults.E_FAIL;
                 }
 
                 if (!ComInterfaceSupport.IsSupportedGroupInterface(riid))
                 {
-                    return unchecked((int)0x80004002); // E_NOINTERFACE
+                    return HResults.E_NOINTERFACE;
                 }
 
                 ppUnk = group;
@@ -2564,7 +2564,7 @@ namespace ZalviLor.OPC.DA.Core
 
             if (string.IsNullOrWhiteSpace(szName))
             {
-                return unchecked((int)0x80070057); // E_INVALIDARG
+                return HResults.E_INVALIDARG;
             }
 
             lock (SyncRoot)
@@ -2574,12 +2574,12 @@ namespace ZalviLor.OPC.DA.Core
                     item.IsPublic && string.Equals(item.Name, szName, StringComparison.OrdinalIgnoreCase));
                 if (group == null)
                 {
-                    return unchecked((int)0x80004005);
+                    return HResults.E_FAIL;
                 }
 
                 if (!ComInterfaceSupport.IsSupportedGroupInterface(riid))
                 {
-                    return unchecked((int)0x80004002); // E_NOINTERFACE
+                    return HResults.E_NOINTERFACE;
                 }
 
                 ppUnk = group;
@@ -2597,19 +2597,19 @@ namespace ZalviLor.OPC.DA.Core
             clonedGroup = null;
             if (!ComInterfaceSupport.IsSupportedGroupInterface(riid))
             {
-                return unchecked((int)0x80004002);
+                return HResults.E_NOINTERFACE;
             }
 
             if (string.IsNullOrWhiteSpace(newName))
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             lock (SyncRoot)
             {
                 if (!Groups.TryGetValue(sourceServerHandle, out OpcDaGroup sourceGroup))
                 {
-                    return unchecked((int)0xC0040001);
+                    return HResults.OPC_E_INVALIDHANDLE;
                 }
 
                 if (Groups.Values.Any(existingGroup =>
@@ -2617,7 +2617,7 @@ namespace ZalviLor.OPC.DA.Core
                     existingGroup.OwnerClientInstanceHandle == sourceGroup.OwnerClientInstanceHandle &&
                     string.Equals(existingGroup.Name, newName, StringComparison.OrdinalIgnoreCase)))
                 {
-                    return unchecked((int)0xC004000C);
+                    return HResults.OPC_E_DUPLICATENAME;
                 }
 
                 int serverHandle = Interlocked.Increment(ref _nextServerGroupHandle);
@@ -2860,7 +2860,7 @@ namespace ZalviLor.OPC.DA.Core
                 }
 
                 Log(CoreLogLevel.Error, "IOPCServer.GetStatus 失败。", ex);
-                return unchecked((int)0x80004005); // E_FAIL
+                return HResults.E_FAIL;
             }
         }
 
@@ -2896,7 +2896,7 @@ namespace ZalviLor.OPC.DA.Core
             // COMException, which COM interop turns into that HRESULT for the caller.
             if (riid != OpcHdaDataCallbackConnectionPoint.CallbackInterfaceGuid)
             {
-                throw new COMException("服务器侧仅供货 IOPCHDA_DataCallback 连接点。", unchecked((int)0x80040200));
+                throw new COMException("服务器侧仅供货 IOPCHDA_DataCallback 连接点。", HResults.CONNECT_E_NOCONNECTION);
             }
 
             ppCP = HdaCallbackConnectionPoint;
@@ -2919,19 +2919,19 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!Groups.TryGetValue(hServerGroup, out group))
                 {
-                    return unchecked((int)0xC0040001);
+                    return HResults.OPC_E_INVALIDHANDLE;
                 }
 
                 // Public groups have to be removed through RemovePublicGroup.
                 if (group.IsPublic)
                 {
-                    return unchecked((int)0xC0040005);
+                    return HResults.OPC_E_PUBLIC;
                 }
 
                 // A refusal from CanRemove becomes E_FAIL and leaves the group registered.
                 if (!group.CanRemove(bForce != 0))
                 {
-                    return unchecked((int)0x80004005);
+                    return HResults.E_FAIL;
                 }
 
                 // Name and owner are copied inside the lock for the log line written after the
@@ -2963,12 +2963,12 @@ namespace ZalviLor.OPC.DA.Core
                 // Unknown handles and private groups both report OPC_E_INVALIDHANDLE.
                 if (!Groups.TryGetValue(hServerGroup, out group) || !group.IsPublic)
                 {
-                    return unchecked((int)0xC0040001);
+                    return HResults.OPC_E_INVALIDHANDLE;
                 }
 
                 if (!group.CanRemove(bForce != 0))
                 {
-                    return unchecked((int)0x80004005);
+                    return HResults.E_FAIL;
                 }
 
                 Groups.Remove(hServerGroup);
@@ -2989,7 +2989,7 @@ namespace ZalviLor.OPC.DA.Core
             if (groups == null)
             {
                 ppUnk = null;
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             if (riid == enumStringGuid)
@@ -3008,7 +3008,7 @@ namespace ZalviLor.OPC.DA.Core
             }
 
             ppUnk = null;
-            return unchecked((int)0x80004002);
+            return HResults.E_NOINTERFACE;
         }
 
         internal static bool TryGetGroup(int serverHandle, out OpcDaGroup group)
@@ -3026,12 +3026,12 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!Groups.TryGetValue(serverHandle, out group))
                 {
-                    return unchecked((int)0xC0040001);
+                    return HResults.OPC_E_INVALIDHANDLE;
                 }
 
                 if (group.IsPublic)
                 {
-                    return unchecked((int)0xC0040005);
+                    return HResults.OPC_E_PUBLIC;
                 }
 
                 // The duplicate check skips the group itself, so renaming to a different case of
@@ -3040,7 +3040,7 @@ namespace ZalviLor.OPC.DA.Core
                         existingGroup.OwnerClientInstanceHandle == group.OwnerClientInstanceHandle &&
                         string.Equals(existingGroup.Name, newName, StringComparison.OrdinalIgnoreCase)))
                 {
-                    return unchecked((int)0xC004000C);
+                    return HResults.OPC_E_DUPLICATENAME;
                 }
 
                 string oldName = group.Name;
@@ -3062,17 +3062,17 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!Groups.TryGetValue(serverHandle, out OpcDaGroup group))
                 {
-                    return unchecked((int)0xC0040001);
+                    return HResults.OPC_E_INVALIDHANDLE;
                 }
 
                 if (group.IsPublic)
                 {
-                    return unchecked((int)0xC0040005);
+                    return HResults.OPC_E_PUBLIC;
                 }
 
                 if (!group.CanTransitionToPublic())
                 {
-                    return unchecked((int)0x80004005);
+                    return HResults.E_FAIL;
                 }
 
                 // The owner handle is kept, so GetClientInstancesSnapshot still counts the group
@@ -4000,7 +4000,7 @@ namespace ZalviLor.OPC.DA.Core
                 safeArrayPointer = NativeMethods.SafeArrayCreateVector((ushort)VarEnum.VT_R8, 0, (uint)safeValues.Length);
                 if (safeArrayPointer == IntPtr.Zero)
                 {
-                    throw new COMException("SafeArrayCreateVector failed.", unchecked((int)0x80004005));
+                    throw new COMException("SafeArrayCreateVector failed.", HResults.E_FAIL);
                 }
 
                 if (safeValues.Length > 0)
@@ -4476,13 +4476,13 @@ namespace ZalviLor.OPC.DA.Core
             if (dwItemCount < 0 || (dwItemCount > 0 && (pszItemIDs == null || pszItemIDs.Length < dwItemCount)))
             {
                 Log(CoreLogLevel.Warning, "IOPCBrowse.GetProperties 参数无效：pszItemIDs 与 dwItemCount 不匹配。");
-                return unchecked((int)0x80070057); // E_INVALIDARG
+                return HResults.E_INVALIDARG;
             }
 
             // A negative property count is rejected only when values are not requested.
             if (!bReturnPropertyValues && dwPropertyCount < 0)
             {
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             OpcItemPropertiesData[] results = new OpcItemPropertiesData[dwItemCount];
@@ -4495,7 +4495,7 @@ namespace ZalviLor.OPC.DA.Core
                 {
                     results[index] = new OpcItemPropertiesData
                     {
-                        ErrorId = unchecked((int)0x80070057),
+                        ErrorId = HResults.E_INVALIDARG,
                         Properties = Array.Empty<OpcItemPropertyData>()
                     };
                     anyFailure = true;
@@ -4529,7 +4529,7 @@ namespace ZalviLor.OPC.DA.Core
                 // If allocation fails, whatever was built is freed and E_FAIL is returned with a
                 // null pointer.
                 FreeItemPropertiesArray(ref ppItemProperties, dwItemCount);
-                return unchecked((int)0x80004005); // E_FAIL
+                return HResults.E_FAIL;
             }
 
             return anyFailure ? (int)OpcResultCode.S_FALSE : (int)OpcResultCode.S_OK;
@@ -4574,7 +4574,7 @@ namespace ZalviLor.OPC.DA.Core
                     CultureInfo.InvariantCulture,
                     "IOPCBrowse.Browse 参数无效：未知 BrowseFilter={0}",
                     dwBrowseFilter));
-                return unchecked((int)0x80070057); // E_INVALIDARG
+                return HResults.E_INVALIDARG;
             }
 
             OpcBrowseFilter filter = (OpcBrowseFilter)dwBrowseFilter;
@@ -4588,7 +4588,7 @@ namespace ZalviLor.OPC.DA.Core
                     CultureInfo.InvariantCulture,
                     "IOPCBrowse.Browse ItemId 未找到：{0}",
                     itemId));
-                return unchecked((int)0xC0040007); // OPC_E_UNKNOWNITEMID
+                return HResults.OPC_E_UNKNOWNITEMID;
             }
 
             // The complete filtered list is rebuilt on every page request before paging.
@@ -4653,7 +4653,7 @@ namespace ZalviLor.OPC.DA.Core
                 pdwCount = 0;
                 pbMoreElements = false;
                 pszContinuationPoint = string.Empty;
-                return unchecked((int)0x80004005); // E_FAIL
+                return HResults.E_FAIL;
             }
 
             Log(CoreLogLevel.Trace, string.Format(
@@ -4685,7 +4685,7 @@ namespace ZalviLor.OPC.DA.Core
             if (Count < 0 || (Count > 0 && (pszItemIDs == null || pszItemIDs.Length < Count)) ||
                 (Count > 0 && (pdwMaxAge == null || pdwMaxAge.Length < Count)))
             {
-                return unchecked((int)0x80070057); // E_INVALIDARG
+                return HResults.E_INVALIDARG;
             }
 
             object[] values = new object[Count];
@@ -4703,7 +4703,7 @@ namespace ZalviLor.OPC.DA.Core
                     values[index] = null;
                     qualities[index] = 0;
                     timestamps[index] = DateTimeToFileTime(DateTime.UtcNow);
-                    errors[index] = unchecked((int)0xC0040007);
+                    errors[index] = HResults.OPC_E_UNKNOWNITEMID;
                     continue;
                 }
 
@@ -4730,7 +4730,7 @@ namespace ZalviLor.OPC.DA.Core
                 FreeCoTaskMem(ref ppwQualities);
                 FreeCoTaskMem(ref ppftTimeStamps);
                 FreeCoTaskMem(ref ppErrors);
-                return unchecked((int)0x80004005);
+                return HResults.E_FAIL;
             }
 
             // S_FALSE signals that at least one item failed; per-item codes are in ppErrors.
@@ -4752,7 +4752,7 @@ namespace ZalviLor.OPC.DA.Core
             if (dwCount < 0 || (dwCount > 0 && (pszItemIDs == null || pszItemIDs.Length < dwCount)) ||
                 (dwCount > 0 && pItemVQT == IntPtr.Zero))
             {
-                return unchecked((int)0x80070057); // E_INVALIDARG
+                return HResults.E_INVALIDARG;
             }
 
             // Native VQT records are copied into managed structs before the loop runs.
@@ -4763,7 +4763,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 if (!AddressSpace.Contains(pszItemIDs[index]))
                 {
-                    errors[index] = unchecked((int)0xC0040007); // OPC_E_UNKNOWNITEMID
+                    errors[index] = HResults.OPC_E_UNKNOWNITEMID;
                     continue;
                 }
 
@@ -4789,7 +4789,7 @@ namespace ZalviLor.OPC.DA.Core
             catch
             {
                 FreeCoTaskMem(ref ppErrors);
-                return unchecked((int)0x80004005);
+                return HResults.E_FAIL;
             }
 
             return errors.Any(code => code != (int)OpcResultCode.S_OK)
@@ -4886,7 +4886,7 @@ namespace ZalviLor.OPC.DA.Core
                 hasFailure = true;
                 return new OpcItemPropertiesData
                 {
-                    ErrorId = unchecked((int)0xC0040007),
+                    ErrorId = HResults.OPC_E_UNKNOWNITEMID,
                     Properties = Array.Empty<OpcItemPropertyData>()
                 };
             }
@@ -5198,7 +5198,7 @@ namespace ZalviLor.OPC.DA.Core
             if (move == OpcBrowseMove.AlreadyAtBeginning)
             {
                 Log(CoreLogLevel.Trace, "IOPCBrowseServerAddressSpace.ChangeBrowsePosition: 已在目录树顶端，Up 返回 OPC_E_UNKNOWNPATH");
-                return unchecked((int)0xC004000A); // OPC_E_UNKNOWNPATH
+                return HResults.OPC_E_UNKNOWNPATH;
             }
 
             if (move == OpcBrowseMove.InvalidPath)
@@ -5209,7 +5209,7 @@ namespace ZalviLor.OPC.DA.Core
                     dwBrowseDirection,
                     szString ?? "<null>",
                     currentPosition));
-                return unchecked((int)0xC004000A); // OPC_E_UNKNOWNPATH
+                return HResults.OPC_E_UNKNOWNPATH;
             }
 
             Log(CoreLogLevel.Trace, string.Format(
@@ -5387,7 +5387,7 @@ namespace ZalviLor.OPC.DA.Core
             if (!AddressSpace.TryResolveItemId(currentPosition, szItemDataID, out string resolvedItemId))
             {
                 szItemID = IntPtr.Zero;
-                return unchecked((int)0xC0040007);
+                return HResults.OPC_E_UNKNOWNITEMID;
             }
 
             szItemID = Marshal.StringToCoTaskMemUni(resolvedItemId);
@@ -5401,7 +5401,7 @@ namespace ZalviLor.OPC.DA.Core
             if (!AddressSpace.Contains(szItemID))
             {
                 ppIEnumString = null;
-                return unchecked((int)0xC0040007);
+                return HResults.OPC_E_UNKNOWNITEMID;
             }
 
             ppIEnumString = new StringEnumerator(Array.Empty<string>());
@@ -5425,13 +5425,13 @@ namespace ZalviLor.OPC.DA.Core
             if (pdwCount < 0)
             {
                 pdwCount = 0;
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             if (!AddressSpace.Contains(szItemID))
             {
                 pdwCount = 0;
-                return unchecked((int)0xC0040007);
+                return HResults.OPC_E_UNKNOWNITEMID;
             }
 
             // Distinct removes duplicate IDs, and descriptions and types are looked up in the same
@@ -5463,7 +5463,7 @@ namespace ZalviLor.OPC.DA.Core
                 ppDescriptions = null;
                 ppvtDataTypes = null;
                 pdwCount = 0;
-                return unchecked((int)0x80004005);
+                return HResults.E_FAIL;
             }
 
             Log(CoreLogLevel.Trace, string.Format(
@@ -5490,7 +5490,7 @@ namespace ZalviLor.OPC.DA.Core
             if (dwCount < 0)
             {
                 Log(CoreLogLevel.Warning, "IOPCItemProperties.GetItemProperties 参数无效：dwCount 小于 0。");
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             if (dwCount > 0)
@@ -5498,7 +5498,7 @@ namespace ZalviLor.OPC.DA.Core
                 if (pdwPropertyIDs == null || pdwPropertyIDs.Length < dwCount)
                 {
                     Log(CoreLogLevel.Warning, "IOPCItemProperties.GetItemProperties 参数无效：pdwPropertyIDs 与 dwCount 不匹配。");
-                    return unchecked((int)0x80070057);
+                    return HResults.E_INVALIDARG;
                 }
             }
 
@@ -5512,7 +5512,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 for (int index = 0; index < dwCount; index++)
                 {
-                    errors[index] = unchecked((int)0xC0040007);
+                    errors[index] = HResults.OPC_E_UNKNOWNITEMID;
                 }
 
                 ppvData = values;
@@ -5549,7 +5549,7 @@ namespace ZalviLor.OPC.DA.Core
             if (dwCount < 0)
             {
                 Log(CoreLogLevel.Warning, "IOPCItemProperties.LookupItemIDs 参数无效：dwCount 小于 0。");
-                return unchecked((int)0x80070057);
+                return HResults.E_INVALIDARG;
             }
 
             if (dwCount > 0)
@@ -5557,7 +5557,7 @@ namespace ZalviLor.OPC.DA.Core
                 if (pdwPropertyIDs == null || pdwPropertyIDs.Length < dwCount)
                 {
                     Log(CoreLogLevel.Warning, "IOPCItemProperties.LookupItemIDs 参数无效：pdwPropertyIDs 与 dwCount 不匹配。");
-                    return unchecked((int)0x80070057);
+                    return HResults.E_INVALIDARG;
                 }
             }
 
@@ -5568,7 +5568,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 for (int index = 0; index < dwCount; index++)
                 {
-                    errors[index] = unchecked((int)0xC0040007);
+                    errors[index] = HResults.OPC_E_UNKNOWNITEMID;
                 }
 
                 ppszNewItemIDs = ToCoTaskMemStringArray(itemIds);
@@ -5579,7 +5579,7 @@ namespace ZalviLor.OPC.DA.Core
             for (int index = 0; index < dwCount; index++)
             {
                 // Only the Value property maps to an ItemID, the tag itself; other IDs get a null
-                // pointer and OPC_E_INVALID_PID.
+                // pointer and OPC_E_UNKNOWNPROPERTYID.
                 if (pdwPropertyIDs[index] == OpcCanonicalPropertyContract.ValuePropertyId)
                 {
                     itemIds[index] = szItemID;
@@ -5588,7 +5588,7 @@ namespace ZalviLor.OPC.DA.Core
                 else
                 {
                     itemIds[index] = null;
-                    errors[index] = unchecked((int)0xC0040203); // OPC_E_INVALID_PID
+                    errors[index] = HResults.OPC_E_UNKNOWNPROPERTYID;
                 }
             }
 

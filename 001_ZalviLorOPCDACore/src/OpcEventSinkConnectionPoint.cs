@@ -51,7 +51,7 @@ namespace ZalviLor.OPC.DA.Core
             // before any cookie is used.
             if (sink == null)
             {
-                throw new COMException("Sink does not implement IOPCEventSink.", unchecked((int)0x80040202));
+                throw new COMException("Sink does not implement IOPCEventSink.", HResults.CONNECT_E_CANNOTCONNECT);
             }
 
             lock (_syncRoot)
@@ -79,7 +79,7 @@ namespace ZalviLor.OPC.DA.Core
                 // An unknown or already removed cookie fails instead of being ignored.
                 if (!_sinks.Remove(dwCookie))
                 {
-                    throw new COMException("Connection cookie was not found.", unchecked((int)0x80040200));
+                    throw new COMException("Connection cookie was not found.", HResults.CONNECT_E_NOCONNECTION);
                 }
             }
         }
