@@ -398,7 +398,7 @@ namespace ZalviLor.OPC.DA.Core
         public int Write(string itemId, object value)
         {
             // Writes with quality 192 and the current UTC time.
-            return Write(itemId, value, (short)192, DateTime.UtcNow);
+            return Write(itemId, value, (short)OpcDaConstants.OPC_QUALITY_GOOD, DateTime.UtcNow);
         }
 
         /// <summary>
@@ -1027,7 +1027,7 @@ namespace ZalviLor.OPC.DA.Core
             // 192 and the current UTC time.
             return _readerWithMetadata != null
                 ? _readerWithMetadata()
-                : new TagReading(Read(), 192, DateTime.UtcNow);
+                : new TagReading(Read(), (short)OpcDaConstants.OPC_QUALITY_GOOD, DateTime.UtcNow);
         }
 
         public void Write(object value)

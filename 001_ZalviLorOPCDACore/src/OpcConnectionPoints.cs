@@ -317,7 +317,7 @@ namespace ZalviLor.OPC.DA.Core
 
             for (int index = 0; index < qualities.Length; index++)
             {
-                if ((qualities[index] & 0xC0) != 0xC0)
+                if ((qualities[index] & OpcDaConstants.OPC_QUALITY_MASK) != OpcDaConstants.OPC_QUALITY_GOOD)
                 {
                     return 1;
                 }

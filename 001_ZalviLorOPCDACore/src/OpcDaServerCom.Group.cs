@@ -1205,7 +1205,7 @@ namespace ZalviLor.OPC.DA.Core
                 // A missing VQT entry falls back to a new OpcItemVqt. If no quality is specified,
                 // 0xC0 is written; if no timestamp is specified, the current UTC time is used.
                 var vqt = pItemValues != null && pItemValues.Length > i ? pItemValues[i] : new OpcItemVqt();
-                var quality = vqt.bQualitySpecified ? vqt.wQuality : (short)0xC0;
+                var quality = vqt.bQualitySpecified ? vqt.wQuality : (short)OpcDaConstants.OPC_QUALITY_GOOD;
                 var timestamp = vqt.bTimeStampSpecified ? FromFileTime(vqt.ftTimeStamp) : DateTime.UtcNow;
                 errors[i] = OpcDaServerCom.SharedAddressSpace.Write(item.ItemId, vqt.vDataValue, quality, timestamp);
             }
@@ -2292,7 +2292,7 @@ namespace ZalviLor.OPC.DA.Core
                 if (errors[i] == (int)OpcResultCodes.S_OK)
                 {
                     var vqt = context.Values != null && context.Values.Length > i ? context.Values[i] : new OpcItemVqt();
-                    var quality = vqt.bQualitySpecified ? vqt.wQuality : (short)0xC0;
+                    var quality = vqt.bQualitySpecified ? vqt.wQuality : (short)OpcDaConstants.OPC_QUALITY_GOOD;
                     var timestamp = vqt.bTimeStampSpecified ? FromFileTime(vqt.ftTimeStamp) : DateTime.UtcNow;
                     errors[i] = OpcDaServerCom.SharedAddressSpace.Write(item.ItemId, vqt.vDataValue, quality, timestamp);
                 }

@@ -547,7 +547,7 @@ namespace ZalviLor.OPC.DA.Core
             {
                 // Both top quality bits (0xC0) must be set for Normal. E.g. 0xC0 or 0xD8 is
                 // Normal, while 0x40 or 0x00 is Bad.
-                bool bad = (snapshot.Quality & 0xC0) != 0xC0;
+                bool bad = (snapshot.Quality & OpcDaConstants.OPC_QUALITY_MASK) != OpcDaConstants.OPC_QUALITY_GOOD;
                 string subCondition = bad ? ConditionSubBad : ConditionSubNormal;
                 string comment = string.Format(
                     CultureInfo.InvariantCulture,
@@ -1229,7 +1229,7 @@ namespace ZalviLor.OPC.DA.Core
                 // is not used.
                 List<TagValueHistoryEntry> rows = new List<TagValueHistoryEntry>
                 {
-                    new TagValueHistoryEntry { Value = Convert.ToString(value, CultureInfo.InvariantCulture), RawValue = value, Quality = 0xC0, TimestampUtc = snapshot != null ? snapshot.TimestampUtc : DateTime.UtcNow }
+                    new TagValueHistoryEntry { Value = Convert.ToString(value, CultureInfo.InvariantCulture), RawValue = value, Quality = OpcDaConstants.OPC_QUALITY_GOOD, TimestampUtc = snapshot != null ? snapshot.TimestampUtc : DateTime.UtcNow }
                 };
                 items[index] = BuildHdaAttribute(entry.ClientHandle, attributeId, rows);
                 ppErrors[index] = (int)OpcResultCode.S_OK;
@@ -1379,7 +1379,7 @@ namespace ZalviLor.OPC.DA.Core
                 object value = vDataValues != null && index < vDataValues.Length ? vDataValues[index] : null;
                 // A missing quality defaults to 0xC0, and a supplied quality keeps only its low
                 // byte; e.g. 0x000400C0 is stored as 0xC0. A missing value becomes null.
-                short quality = (short)(pdwQualities != null && index < pdwQualities.Length ? pdwQualities[index] & 0xFF : 0xC0);
+                short quality = (short)(pdwQualities != null && index < pdwQualities.Length ? pdwQualities[index] & 0xFF : OpcDaConstants.OPC_QUALITY_GOOD);
                 DateTime timestampUtc = DateTime.FromFileTimeUtc(fileTimeTicks);
                 // 未知条目返回 OPC_E_UNKNOWNITEMID；历史 series 也可寻址。
                 if (!AddressSpace.Contains(entry.ItemId) && !OpcDaHdaBrowser.IsHistorySeriesId(entry.ItemId))
@@ -4770,7 +4770,7 @@ namespace ZalviLor.OPC.DA.Core
                 OpcItemVqt vqt = index < itemVqts.Length ? itemVqts[index] : new OpcItemVqt();
 
                 // 客户端未指定质量/时间戳时用 GOOD 与当前时间。
-                short quality = vqt.bQualitySpecified ? vqt.wQuality : (short)0xC0;
+                short quality = vqt.bQualitySpecified ? vqt.wQuality : (short)OpcDaConstants.OPC_QUALITY_GOOD;
                 // A specified timestamp that is zero or out of range falls back to now inside
                 // FileTimeToDateTime.
                 DateTime timestampUtc = vqt.bTimeStampSpecified

@@ -665,7 +665,7 @@ namespace ZalviLor.OPC.DA.Core
             object status;
             short quality = (obj.TryGetValue("status", out status) && status != null)
                 ? Convert.ToInt16(status, CultureInfo.InvariantCulture)
-                : (short)0xC0;
+                : (short)OpcDaConstants.OPC_QUALITY_GOOD;
 
             object value;
             obj.TryGetValue("value", out value);
