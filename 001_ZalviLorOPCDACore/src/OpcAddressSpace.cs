@@ -425,22 +425,22 @@ namespace ZalviLor.OPC.DA.Core
 
                 try
                 {
-                    var csaGuid = typeof(IServerSecurity).GUID;
+                    var serverSecurityIid = typeof(IServerSecurity).GUID;
                     // The identity check applies only when a COM call context with IServerSecurity
                     // can be obtained. The client is impersonated so that
                     // WindowsIdentity.GetCurrent returns the caller's account instead of the
                     // server's.
-                    if (NativeMethods.CoGetCallContext(ref csaGuid, out var security) >= 0 && security != null)
+                    if (NativeMethods.CoGetCallContext(ref serverSecurityIid, out var security) >= 0 && security != null)
                     {
                         try
                         {
                             security.ImpersonateClient();
                             using (var identity = WindowsIdentity.GetCurrent())
                             {
-                                var whoamiName = identity?.Name ?? string.Empty;
+                                var accountName = identity?.Name ?? string.Empty;
                                 // A blank account name, or any name containing "ANONYMOUS", is
                                 // refused.
-                                if (string.IsNullOrWhiteSpace(whoamiName) || whoamiName.IndexOf("ANONYMOUS", StringComparison.OrdinalIgnoreCase) >= 0)
+                                if (string.IsNullOrWhiteSpace(accountName) || accountName.IndexOf("ANONYMOUS", StringComparison.OrdinalIgnoreCase) >= 0)
                                 {
                                     return HResults.OPC_E_BADRIGHTS;
                                 }

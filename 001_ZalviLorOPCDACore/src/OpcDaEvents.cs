@@ -170,14 +170,13 @@ namespace ZalviLor.OPC.DA.Core
         {
             // Operator events always carry good quality, severity 500 and the current UTC time. A
             // blank source is reported as "(server)" and a null message as an empty string.
-            short goodQuality = (short)OpcDaConstants.OPC_QUALITY_GOOD;
             Publish(new OpcEventEntry
             {
                 Source = string.IsNullOrWhiteSpace(source) ? "(server)" : source,
                 Message = message ?? string.Empty,
                 TimeUtc = DateTime.UtcNow,
                 Severity = 500,
-                Quality = goodQuality,
+                Quality = (short)OpcDaConstants.OPC_QUALITY_GOOD,
                 Category = EventCategoryOperator
             });
         }

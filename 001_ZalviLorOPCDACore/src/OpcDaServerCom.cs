@@ -11,7 +11,7 @@ using System.Threading;
 using System.Security.Principal;
 using System.Net;
 using System.Net.Sockets;
-using IOLECOMTYPES = System.Runtime.InteropServices.ComTypes;
+using ComTypes = System.Runtime.InteropServices.ComTypes;
 
 namespace ZalviLor.OPC.DA.Core
 {
@@ -39,7 +39,7 @@ namespace ZalviLor.OPC.DA.Core
         IOPCHDA_Browser,
         IOPCHDA_SyncRead,
         IOPCHDA_SyncUpdate,
-        IOLECOMTYPES.IConnectionPointContainer
+        ComTypes.IConnectionPointContainer
     {
         /// <summary>
         /// Logging is routed through the optional
@@ -83,11 +83,10 @@ namespace ZalviLor.OPC.DA.Core
         private const string ConditionSubBad = "Bad";
 
         /// <summary>
-        /// One of the three interface IDs that CreateEventSubscription accepts, and one of those
-        /// CreateAreaBrowser accepts. CreateGroupEnumerator compares against the same GUID value
-        /// written inline.
+        /// IUnknown's interface ID: one of the three that CreateEventSubscription accepts, and one
+        /// of those CreateAreaBrowser and CreateGroupEnumerator accept.
         /// </summary>
-        private static readonly Guid AeUnknownGuid = new Guid("00000000-0000-0000-C000-000000000046");
+        private static readonly Guid IUnknownGuid = new Guid("00000000-0000-0000-C000-000000000046");
 
         /// <summary>
         /// Process-wide HDA server-handle table. GetItemHandles adds entries, ReleaseItemHandles
@@ -107,7 +106,11 @@ namespace ZalviLor.OPC.DA.Core
         /// ReadProcessedCore accepts any value from 0 to 13, and ProcessHdaAggregate produces no
         /// rows for IDs in that range that have no case, such as 2, 6, 7 or 9.
         /// </summary>
-        static readonly int[] HdaAggregateIds = new int[] { 1, 3, 4, 5, 8, 10, 11, 12, 13 };
+        static readonly int[] HdaAggregateIds = new int[]
+        {
+            HdaAggrInterpolative, HdaAggrAverage, HdaAggrTimeAverage, HdaAggrCount, HdaAggrMinimum,
+            HdaAggrMaximum, HdaAggrStart, HdaAggrEnd, HdaAggrDelta
+        };
         const int HdaAttrDataType = 1; // Data Type
         const int HdaAttrDescription = 2; // Description
         const int HdaAttrEngUnits = 3; // Engineering Units
@@ -343,8 +346,8 @@ namespace ZalviLor.OPC.DA.Core
 
             // Only three requested interfaces are accepted. Any other riid fails with
             // E_NOINTERFACE before a subscription object is created.
-            if (riid != AeUnknownGuid &&
-                riid != typeof(IOLECOMTYPES.IConnectionPointContainer).GUID &&
+            if (riid != IUnknownGuid &&
+                riid != typeof(ComTypes.IConnectionPointContainer).GUID &&
                 riid != typeof(IOPCEventSubscriptionMgt).GUID)
             {
                 return HResults.E_NOINTERFACE;
@@ -371,7 +374,7 @@ namespace ZalviLor.OPC.DA.Core
         public int QueryAvailableFilters(out int pdwFilterMask)
         {
             // A fixed filter mask is returned regardless of server state or configuration.
-            pdwFilterMask = 23;
+            pdwFilterMask = OpcDaEventManager.SupportedFilterMask;
             return (int)OpcResultCode.S_OK;
         }
 
@@ -673,7 +676,7 @@ namespace ZalviLor.OPC.DA.Core
             ppUnk = null;
             // Unlike CreateEventSubscription, Guid.Empty is also accepted here. Each call returns
             // a new area browser object.
-            if (riid != AeUnknownGuid &&
+            if (riid != IUnknownGuid &&
                 riid != Guid.Empty &&
                 riid != typeof(IOPCEventAreaBrowser).GUID)
             {
@@ -902,7 +905,7 @@ namespace ZalviLor.OPC.DA.Core
         /// These explicit interface members forward to this instance's own browser, except
         /// GetItemID, which uses a static resolver that needs no browse position.
         /// </summary>
-        int IOPCHDA_Browser.GetEnum(int dwBrowseType, out IOLECOMTYPES.IEnumString ppIEnumString)
+        int IOPCHDA_Browser.GetEnum(int dwBrowseType, out ComTypes.IEnumString ppIEnumString)
         {
             return _defaultHdaBrowser.GetEnum(dwBrowseType, out ppIEnumString);
         }
@@ -2885,12 +2888,12 @@ namespace ZalviLor.OPC.DA.Core
             }
         }
 
-        public void GetConnectionPointContainer(out IOLECOMTYPES.IConnectionPointContainer ppCPC)
+        public void GetConnectionPointContainer(out ComTypes.IConnectionPointContainer ppCPC)
         {
             ppCPC = this;
         }
 
-        public void FindConnectionPoint(ref Guid riid, out IOLECOMTYPES.IConnectionPoint ppCP)
+        public void FindConnectionPoint(ref Guid riid, out ComTypes.IConnectionPoint ppCP)
         {
             // Only the HDA data callback interface is offered. Any other IID throws a
             // COMException, which COM interop turns into that HRESULT for the caller.
@@ -2902,11 +2905,11 @@ namespace ZalviLor.OPC.DA.Core
             ppCP = HdaCallbackConnectionPoint;
         }
 
-        public void EnumConnectionPoints(out IOLECOMTYPES.IEnumConnectionPoints ppEnum)
+        public void EnumConnectionPoints(out ComTypes.IEnumConnectionPoints ppEnum)
         {
             // The enumerator always holds exactly one connection point, which this call creates if
             // it does not exist yet.
-            ppEnum = new ConnectionPointEnumerator(new IOLECOMTYPES.IConnectionPoint[] { HdaCallbackConnectionPoint });
+            ppEnum = new ConnectionPointEnumerator(new ComTypes.IConnectionPoint[] { HdaCallbackConnectionPoint });
         }
 
         public int RemoveGroup(int hServerGroup, int bForce)
@@ -2981,8 +2984,8 @@ namespace ZalviLor.OPC.DA.Core
         public int CreateGroupEnumerator(int dwScope, ref Guid riid, out object ppUnk)
         {
             CaptureClientAddressFromCurrentCall();
-            Guid enumStringGuid = typeof(IOLECOMTYPES.IEnumString).GUID;
-            Guid opcEnumGuid = typeof(IOpcEnumUnknown).GUID;
+            Guid enumStringGuid = typeof(ComTypes.IEnumString).GUID;
+            Guid enumUnknownGuid = typeof(IOpcEnumUnknown).GUID;
             // The scope is checked before the interface. The groups are a copy sorted by name, so
             // later changes do not affect an enumerator already handed out.
             OpcDaGroup[] groups = GetGroupsForScope(dwScope);
@@ -2998,10 +3001,9 @@ namespace ZalviLor.OPC.DA.Core
                 return (int)OpcResultCode.S_OK;
             }
 
-            // The inline GUID is the same value as AeUnknownGuid. It and Guid.Empty are accepted
-            // alongside the OPC unknown-enumerator interface, and all three return the group
-            // objects.
-            if (riid == opcEnumGuid || riid == new Guid("00000000-0000-0000-C000-000000000046") || riid == Guid.Empty)
+            // IUnknown and Guid.Empty are accepted alongside the unknown-enumerator interface, and
+            // all three return the group objects.
+            if (riid == enumUnknownGuid || riid == IUnknownGuid || riid == Guid.Empty)
             {
                 ppUnk = new UnknownEnumerator(groups.Cast<object>().ToArray());
                 return (int)OpcResultCode.S_OK;
@@ -5232,7 +5234,7 @@ namespace ZalviLor.OPC.DA.Core
             string szFilterCriteria,
             short vtDataTypeFilter,
             int dwAccessRightsFilter,
-            out IOLECOMTYPES.IEnumString ppIEnumString)
+            out ComTypes.IEnumString ppIEnumString)
         {
             CaptureClientAddressFromCurrentCall();
             string currentPosition = _browsePosition ?? string.Empty;
@@ -5394,7 +5396,7 @@ namespace ZalviLor.OPC.DA.Core
             return (int)OpcResultCode.S_OK;
         }
 
-        public int BrowseAccessPaths(string szItemID, out IOLECOMTYPES.IEnumString ppIEnumString)
+        public int BrowseAccessPaths(string szItemID, out ComTypes.IEnumString ppIEnumString)
         {
             CaptureClientAddressFromCurrentCall();
             // Known items have no access paths, so an empty enumerator is returned.

@@ -49,10 +49,10 @@ namespace ZalviLor.OPC.DA.Core
         {
             // An empty but successful COM listing is returned as is. Only an exception leads to
             // the registry scan, and the COM error is kept just for the combined message.
-            Exception lastOpc = null;
-            try { return EnumerateViaCom(categoryIds); } catch (Exception e) { lastOpc = e; }
+            Exception opcEnumError = null;
+            try { return EnumerateViaCom(categoryIds); } catch (Exception e) { opcEnumError = e; }
             try { return EnumerateViaRegistry(categoryIds); }
-            catch (Exception regEx) { throw new InvalidOperationException("本机 OPC 服务器枚举不可用：OpcEnum=" + lastOpc.Message + "；注册表=" + regEx.Message, regEx); }
+            catch (Exception regEx) { throw new InvalidOperationException("本机 OPC 服务器枚举不可用：OpcEnum=" + opcEnumError.Message + "；注册表=" + regEx.Message, regEx); }
         }
 
         private static List<OpcServerInfo> EnumerateViaCom(Guid[] categoryIds)

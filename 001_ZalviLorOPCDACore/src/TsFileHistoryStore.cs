@@ -101,12 +101,12 @@ namespace ZalviLor.OPC.DA.Core
         {
             // The conversion truncates sub-microsecond ticks, so two entries less than 1 µs apart
             // within the same microsecond count as the same instant.
-            long tu = ToTimeUs(entry.TimestampUtc);
+            long timeUs = ToTimeUs(entry.TimestampUtc);
             // Compares only against the last successfully written time for this tag, so a repeat
             // of any earlier instant is still written.
-            if (IsSameAsLastRecorded(tag, tu))
+            if (IsSameAsLastRecorded(tag, timeUs))
             {
-                OpcDaServerCom.Log(CoreLogLevel.Info, "历史存储(engine) 同刻去重: " + tag + " @" + tu.ToString(CultureInfo.InvariantCulture) +
+                OpcDaServerCom.Log(CoreLogLevel.Info, "历史存储(engine) 同刻去重: " + tag + " @" + timeUs.ToString(CultureInfo.InvariantCulture) +
                     "（该时刻已有记录，本条丢弃）", null);
                 return;
             }
@@ -116,7 +116,7 @@ namespace ZalviLor.OPC.DA.Core
                 PostWrite(BuildWriteBody(tag, entry, sync: false));
                 // The time is remembered only after the POST returns success, so a failed write
                 // does not block a later retry at the same instant.
-                RememberRecordedTime(tag, tu);
+                RememberRecordedTime(tag, timeUs);
             }
             catch (Exception ex)
             {
@@ -130,31 +130,31 @@ namespace ZalviLor.OPC.DA.Core
         {
             // Unlike Append, this path skips the duplicate check and lets HTTP failures propagate
             // to the caller.
-            long tu = ToTimeUs(entry.TimestampUtc);
+            long timeUs = ToTimeUs(entry.TimestampUtc);
             // sync=true 为同步写入；replace=true 时先删除该时刻已有的点再写入。
             if (replace)
             {
                 // The delete and the write are two separate requests. The delete removes every
                 // point at exactly this microsecond.
-                DeleteExactTime(tag, tu);
+                DeleteExactTime(tag, timeUs);
             }
 
             PostWrite(BuildWriteBody(tag, entry, sync: true));
-            RememberRecordedTime(tag, tu);
+            RememberRecordedTime(tag, timeUs);
         }
 
         /// <summary>
-        /// Counts the points at [tu, tu] with a range read, sends the DELETE only when that count
-        /// is positive, and returns the count taken before deletion. Like DeleteRange, a delete
-        /// clears the remembered time, so a later Append at the same instant is written.
+        /// Counts the points at [timeUs, timeUs] with a range read, sends the DELETE only when that
+        /// count is positive, and returns the count taken before deletion. Like DeleteRange, a
+        /// delete clears the remembered time, so a later Append at the same instant is written.
         /// </summary>
         public int DeleteAtTime(string tag, DateTime timestampUtc)
         {
-            long tu = ToTimeUs(timestampUtc);
-            int count = CountRange(tag, tu, tu);
+            long timeUs = ToTimeUs(timestampUtc);
+            int count = CountRange(tag, timeUs, timeUs);
             if (count > 0)
             {
-                DeleteRangeRequest(tag, tu, tu);
+                DeleteRangeRequest(tag, timeUs, timeUs);
                 ForgetRecordedTime(tag);
             }
 
@@ -321,8 +321,8 @@ namespace ZalviLor.OPC.DA.Core
             string path = SeriesPath(tag) + "/aggregate";
             var body = "{\"db\":null,\"from\":0,\"to\":" + MaxTimeUs.ToString(CultureInfo.InvariantCulture)
                      + ",\"intervalUs\":" + MaxTimeUs.ToString(CultureInfo.InvariantCulture) + ",\"funcs\":[\"count\"]}";
-            string body2 = PostOrEmptyOnUnknown(path, body);
-            Dictionary<string, object> root = GetRoot(body2);
+            string response = PostOrEmptyOnUnknown(path, body);
+            Dictionary<string, object> root = GetRoot(response);
             int count = 0;
             object value;
             if (!root.TryGetValue("buckets", out value) || value == null)
