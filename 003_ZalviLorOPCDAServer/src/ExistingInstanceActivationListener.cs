@@ -80,7 +80,7 @@ namespace ZalviLor.OPC.DAServer
                     // A new server instance is created on each pass and disposed at its end, so
                     // each instance serves at most one connection.
                     using (var pipeServer = new NamedPipeServerStream(
-                        Program.ExistingInstanceActivationPipeNameAccessor,
+                        Program.ExistingInstanceActivationPipeName,
                         PipeDirection.InOut,
                         NamedPipeServerStream.MaxAllowedServerInstances,
                         PipeTransmissionMode.Byte,
@@ -123,13 +123,13 @@ namespace ZalviLor.OPC.DAServer
                             var request = reader.ReadLine();
                             // The line is compared ordinally. Any other text, or null when the
                             // client closes first, is ignored and gets no reply.
-                            if (string.Equals(request, Program.ExistingInstanceActivationRequestAccessor, StringComparison.Ordinal))
+                            if (string.Equals(request, Program.ExistingInstanceActivationRequest, StringComparison.Ordinal))
                             {
                                 // The callback runs on this listener thread before the
                                 // acknowledgement is sent, so the client waits until the callback
                                 // returns.
                                 _onActivationRequested();
-                                writer.WriteLine(Program.ExistingInstanceActivationAckAccessor);
+                                writer.WriteLine(Program.ExistingInstanceActivationAck);
                             }
                         }
                     }

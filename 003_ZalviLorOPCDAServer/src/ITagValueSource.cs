@@ -243,7 +243,7 @@ namespace ZalviLor.OPC.DAServer
                 { "device", key.Substring(0, dot) },
                 { "measurement", key.Substring(dot + 1) },
                 { "timeUs", (DateTime.UtcNow - UnixEpoch).Ticks / 10L },
-                { "status", 192 },
+                { "status", QualityGood },
                 { "value", ToNativeJsonValue(value) }
             };
             var payload = new Dictionary<string, object>

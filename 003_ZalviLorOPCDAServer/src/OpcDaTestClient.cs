@@ -333,7 +333,7 @@ namespace ZalviLor.OPC.DAServer
                 // An unknown item must give HRESULT 0xC0040007 and leave the count at 0.
                 int unknownHr = itemProps.QueryAvailableProperties("No.Such.Item", ref unknownCount, out unknownIds, out unknownDescriptions, out unknownDataTypes);
                 report.Check("QueryAvailableProperties 未知位号返回 OPC_E_UNKNOWNITEMID",
-                    unknownHr == unchecked((int)0xC0040007) && unknownCount == 0,
+                    unknownHr == HResults.OPC_E_UNKNOWNITEMID && unknownCount == 0,
                     "HRESULT=0x" + unknownHr.ToString("X8", CultureInfo.InvariantCulture));
             }
 
@@ -362,7 +362,7 @@ namespace ZalviLor.OPC.DAServer
                 int unknownHr = browse.GetProperties(1, new[] { "No.Such.Item" }, false, 0, new int[0], out unknownListPtr);
                 int unknownItemError = unknownListPtr == IntPtr.Zero ? -1 : Marshal.ReadInt32(unknownListPtr);
                 report.Check("IOPCBrowse.GetProperties 未知位号记为 S_FALSE + OPC_E_UNKNOWNITEMID",
-                    unknownHr == OpcHr.S_FALSE && unknownItemError == unchecked((int)0xC0040007),
+                    unknownHr == OpcHr.S_FALSE && unknownItemError == HResults.OPC_E_UNKNOWNITEMID,
                     "HRESULT=0x" + unknownHr.ToString("X8", CultureInfo.InvariantCulture));
             }
 

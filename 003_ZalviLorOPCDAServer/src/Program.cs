@@ -26,10 +26,10 @@ namespace ZalviLor.OPC.DAServer
 {
     internal static class Program
     {
-        internal const string ExistingInstanceActivationRequestAccessor = "ACTIVATE";
-        internal const string ExistingInstanceActivationAckAccessor = "ACTIVATED";
+        internal const string ExistingInstanceActivationRequest = "ACTIVATE";
+        internal const string ExistingInstanceActivationAck = "ACTIVATED";
 
-        internal static string ExistingInstanceActivationPipeNameAccessor
+        internal static string ExistingInstanceActivationPipeName
         {
             get { return "ZalviLor.OPC.DAServer.Activation." + Process.GetCurrentProcess().SessionId.ToString(CultureInfo.InvariantCulture); }
         }
@@ -192,15 +192,15 @@ namespace ZalviLor.OPC.DAServer
         {
             try
             {
-                using (var pipe = new NamedPipeClientStream(".", ExistingInstanceActivationPipeNameAccessor, PipeDirection.InOut))
+                using (var pipe = new NamedPipeClientStream(".", ExistingInstanceActivationPipeName, PipeDirection.InOut))
                 {
                     pipe.Connect(500);
                     using (var reader = new StreamReader(pipe, Encoding.UTF8, false, 1024, true))
                     using (var writer = new StreamWriter(pipe, new UTF8Encoding(false), 1024, true))
                     {
                         writer.AutoFlush = true;
-                        writer.WriteLine(ExistingInstanceActivationRequestAccessor);
-                        return reader.ReadLine() == ExistingInstanceActivationAckAccessor;
+                        writer.WriteLine(ExistingInstanceActivationRequest);
+                        return reader.ReadLine() == ExistingInstanceActivationAck;
                     }
                 }
             }

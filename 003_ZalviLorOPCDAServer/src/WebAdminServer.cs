@@ -1365,7 +1365,7 @@ namespace ZalviLor.OPC.DAServer
                         Logger.Warning("Web 代理：连接 PID " + pid.ToString() + " 的控制管道失败。");
                         return new Dictionary<string, object> { { "ok", false }, { "error", "控制管道无应答（实例可能已退出）" } };
                     }
-                    Dictionary<string, object> result2 = ParseSummaryLines(resp[2]);
+                    Dictionary<string, object> summary = ParseSummaryLines(resp[2]);
                     return new Dictionary<string, object>
                     {
                         { "ok", true },
@@ -1374,8 +1374,8 @@ namespace ZalviLor.OPC.DAServer
                         { "authMode", string.Empty },
                         { "machine", Environment.MachineName },
                         { "pid", pid },
-                        { "uptime", result2.ContainsKey("uptime") ? result2["uptime"] : "-" },
-                        { "uptimeSec", result2.ContainsKey("uptimeSec") ? result2["uptimeSec"] : -1 },
+                        { "uptime", summary.ContainsKey("uptime") ? summary["uptime"] : "-" },
+                        { "uptimeSec", summary.ContainsKey("uptimeSec") ? summary["uptimeSec"] : -1 },
                         { "serverTime", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) },
                         { "serverTimeMs", (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds },
                         { "info", resp[0] },
@@ -1431,8 +1431,8 @@ namespace ZalviLor.OPC.DAServer
                 }
                 case "command":
                 {
-                    Dictionary<string, object> body2 = ParseJsonBody(ReadBody(context));
-                    string cmdLine = body2 != null && body2.ContainsKey("line") ? Convert.ToString(body2["line"], CultureInfo.InvariantCulture) : null;
+                    Dictionary<string, object> request = ParseJsonBody(ReadBody(context));
+                    string cmdLine = request != null && request.ContainsKey("line") ? Convert.ToString(request["line"], CultureInfo.InvariantCulture) : null;
                     if (String.IsNullOrWhiteSpace(cmdLine))
                     {
                         return new Dictionary<string, object> { { "ok", false }, { "error", "缺少命令" } };
