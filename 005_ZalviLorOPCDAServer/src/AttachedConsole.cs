@@ -125,7 +125,7 @@ namespace ZalviLor.OPC.DAServer
 							break;
 						}
 
-						if (unchecked(DateTime.UtcNow - lastInfoRefresh).TotalMilliseconds >= InfoRefreshMs)
+						if ((DateTime.UtcNow - lastInfoRefresh).TotalMilliseconds >= InfoRefreshMs)
 						{
 							string[] infoReply = client.Request("INFO");
 							if (infoReply != null)
@@ -447,10 +447,10 @@ namespace ZalviLor.OPC.DAServer
 				_lastFrame = frame;
 				_lastFrameWidth = containerWidth;
 
-				int prefixVisual = 3 + ConsoleFrame.DisplayWidth(visibleCaret > 0 ? visibleInput.Substring(0, Math.Min(visibleCaret, visibleInput.Length)) : string.Empty);
-				// The offset 3 matches the "│> " input prefix; the clamp keeps the cursor between
-				// column 3 and containerWidth - 3.
-				prefixVisual = Math.Min(containerWidth - 3, Math.Max(3, prefixVisual));
+				int prefixVisual = ConsoleFrame.InputTextColumn + ConsoleFrame.DisplayWidth(visibleCaret > 0 ? visibleInput.Substring(0, Math.Min(visibleCaret, visibleInput.Length)) : string.Empty);
+				// InputTextColumn (3) matches the "│> " input prefix; the clamp keeps the cursor
+				// between that column and containerWidth - 3.
+				prefixVisual = Math.Min(containerWidth - 3, Math.Max(ConsoleFrame.InputTextColumn, prefixVisual));
 				Console.SetCursorPosition(prefixVisual, ConsoleFrame.InputRowIndex(frame.Length));
 				Console.ForegroundColor = ConsoleColor.White;
 				Console.CursorVisible = true;

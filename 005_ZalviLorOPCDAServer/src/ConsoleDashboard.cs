@@ -165,7 +165,7 @@ namespace ZalviLor.OPC.DAServer
 
 			lock (_sync)
 			{
-				// R15：多行文本（扫描表/诊断结果等）展开为逐行，避免一行内夹 \n 把帧算坏
+				// 多行文本（扫描表/诊断结果等）展开为逐行，避免一行内夹 \n 把帧算坏
 				foreach (string part in line.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n'))
 					_logLines.Enqueue(part);
 				while (_logLines.Count > MaxLogLines)
@@ -387,14 +387,14 @@ namespace ZalviLor.OPC.DAServer
 					// 输入区回显窗口宽度 = containerWidth - 6，光标超出时只显示光标前的尾部
 					int maxBody = Math.Max(8, containerWidth - 6);
 					// Example: container 106 gives maxBody 100; with a 150-character input and
-					// caret 130, tailStart2 is 30, characters 30 to 129 are shown and the visible
+					// caret 130, tailStart is 30, characters 30 to 129 are shown and the visible
 					// caret is 100.
-					int tailStart2 = 0;
+					int tailStart = 0;
 					if (_caret > maxBody)
-						tailStart2 = _caret - maxBody;
-					int tailLength = Math.Min(maxBody, _input.Length - tailStart2);
-					string visibleInput = tailLength > 0 ? _input.Substring(tailStart2, tailLength) : string.Empty;
-					int visibleCaret = _caret - tailStart2;
+						tailStart = _caret - maxBody;
+					int tailLength = Math.Min(maxBody, _input.Length - tailStart);
+					string visibleInput = tailLength > 0 ? _input.Substring(tailStart, tailLength) : string.Empty;
+					int visibleCaret = _caret - tailStart;
 					string footer = "help 查看命令 · exit 退出 · 上下键历史";
 					string[] frame = ConsoleFrame.Build(
 						containerWidth,
@@ -497,10 +497,10 @@ namespace ZalviLor.OPC.DAServer
 					_lastFrameWidth = containerWidth;
 
 					// 光标落在当前 caret 之前文本的视觉宽度处（用 ConsoleFrame.DisplayWidth 而非 Substring.Length）
-					int prefixVisual = 3 + ConsoleFrame.DisplayWidth(visibleCaret > 0 ? visibleInput.Substring(0, Math.Min(visibleCaret, visibleInput.Length)) : string.Empty);
-					// The offset 3 matches the "│> " prefix that GetRowColor checks for; the clamp
-					// keeps the cursor between column 3 and containerWidth - 3.
-					prefixVisual = Math.Min(containerWidth - 3, Math.Max(3, prefixVisual));
+					int prefixVisual = ConsoleFrame.InputTextColumn + ConsoleFrame.DisplayWidth(visibleCaret > 0 ? visibleInput.Substring(0, Math.Min(visibleCaret, visibleInput.Length)) : string.Empty);
+					// InputTextColumn (3) matches the "│> " prefix that GetRowColor checks for; the
+					// clamp keeps the cursor between that column and containerWidth - 3.
+					prefixVisual = Math.Min(containerWidth - 3, Math.Max(ConsoleFrame.InputTextColumn, prefixVisual));
 					Console.SetCursorPosition(prefixVisual, ConsoleFrame.InputRowIndex(frame.Length));
 					Console.ForegroundColor = ConsoleColor.White;
 					Console.CursorVisible = true;
