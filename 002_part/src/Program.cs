@@ -453,17 +453,17 @@ internal sealed class HdaTesterForm : Form
         {
             int hrStatus;
             IntPtr ftStart, ftCurrent, vendorInfo, reservedPtr;
-            ushort mj, mn, bn;
+            ushort majorVersion, minorVersion, buildNumber;
             int reserved;
             // The two time outputs are pointers to FILETIME values; in this call's out order the
             // current time comes before the start time.
             int hr = _server.GetHistorianStatus(out hrStatus, out ftCurrent, out ftStart,
-                out mj, out mn, out bn, out reserved, out vendorInfo, out reservedPtr);
+                out majorVersion, out minorVersion, out buildNumber, out reserved, out vendorInfo, out reservedPtr);
             // Each time pointer is read as a 64-bit FILETIME only when both the pointer and the
             // value are non-zero, otherwise '-' is shown. The oldest time includes the date; the
             // current time shows only the clock.
             string text = Lang.T("历史库=", "Historian=") + HistorianStatusText(hrStatus) + " hr=0x" + hr.ToString("X8", CultureInfo.InvariantCulture) +
-                          Lang.T(" 版本=", " Ver=") + mj + "." + mn + "." + bn +
+                          Lang.T(" 版本=", " Ver=") + majorVersion + "." + minorVersion + "." + buildNumber +
                           Lang.T(" 最旧=", " Oldest=") + ((ftStart != IntPtr.Zero && System.Runtime.InteropServices.Marshal.ReadInt64(ftStart) != 0) ? DateTime.FromFileTimeUtc(System.Runtime.InteropServices.Marshal.ReadInt64(ftStart)).ToLocalTime().ToString("MM-dd HH:mm:ss") : "-") +
                           Lang.T(" 当前时刻=", " Now=") + ((ftCurrent != IntPtr.Zero) ? (System.Runtime.InteropServices.Marshal.ReadInt64(ftCurrent) != 0 ? DateTime.FromFileTimeUtc(System.Runtime.InteropServices.Marshal.ReadInt64(ftCurrent)).ToLocalTime().ToString("HH:mm:ss") : "-") : "-");
             SetStatus(text);
@@ -1006,9 +1006,9 @@ internal sealed class HdaTesterForm : Form
     private static string QualityText(int quality)
     {
         int major = (quality >> 6) & 0x3;
-        string base0 = major == 3 ? "Good" : (major == 0 ? "Bad" : "Uncertain");
+        string majorText = major == 3 ? "Good" : (major == 0 ? "Bad" : "Uncertain");
         string substatus = (quality & 0x40000) != 0 ? "RAW" : ((quality & 0x80000) != 0 ? "CALC" : "-");
-        return base0 + "/" + substatus;
+        return majorText + "/" + substatus;
     }
 
     /// <summary>
