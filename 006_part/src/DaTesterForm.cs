@@ -36,8 +36,8 @@ internal sealed class DaTesterForm : Form
     private IOPCServer _server;
     private IOPCBrowseServerAddressSpace _browse;
     /// <summary>
-    /// Group object returned by AddGroup. It is cast to IOPCItemMgt and IcpContainer2, and
-    /// ToggleSubscribe and DisconnectCore take a non-null value to mean a group exists.
+    /// Group object returned by AddGroup. It is cast to IOPCItemMgt and IConnectionPointContainer,
+    /// and ToggleSubscribe and DisconnectCore take a non-null value to mean a group exists.
     /// </summary>
     private object _groupUnk;
     /// <summary>
@@ -50,7 +50,7 @@ internal sealed class DaTesterForm : Form
     /// Set only when subscribing, and reset to null on failure or in StopSubscribe, so AddItems and
     /// ToggleSubscribe read it as the subscribed flag.
     /// </summary>
-    private Icp2 _connectionPoint;
+    private IConnectionPoint _connectionPoint;
     /// <summary>
     /// Kept in a field so the callback object stays referenced while the server may still call it.
     /// </summary>
@@ -961,13 +961,11 @@ internal sealed class DaTesterForm : Form
         }
         try
         {
-            // The cast to IcpContainer2 throws if the group object does not support it, and the
-            // catch below reports that.
-            IcpContainer2 container = (IcpContainer2)_groupUnk;
+            // The cast to IConnectionPointContainer throws if the group object does not support
+            // it, and the catch below reports that.
+            IConnectionPointContainer container = (IConnectionPointContainer)_groupUnk;
             Guid callbackIid = typeof(IOPCDataCallback).GUID;
-            object cp;
-            container.FindConnectionPoint(ref callbackIid, out cp);
-            _connectionPoint = (Icp2)cp;
+            container.FindConnectionPoint(ref callbackIid, out _connectionPoint);
             // The handler can run on any thread, so it only checks for disposal and posts the grid
             // update to the UI thread with BeginInvoke, which does not wait for it.
             _sink = new DaDataSink(delegate(int[] handles, object[] values, short[] qualities, OpcFileTime[] stamps)
