@@ -146,20 +146,20 @@ internal sealed class DaTesterForm : Form
         _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.None;
         // ApplyState writes column indexes 1, 2 and 3 directly, so this column order must stay;
         // only the ItemID column fills spare width.
-        _grid.Columns.Add(col("TAGNAME", "ItemID", 240));
+        _grid.Columns.Add(Col("TAGNAME", "ItemID", 240));
         DataGridViewColumn tagColumn = _grid.Columns[0];
         tagColumn.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
         ((DataGridViewTextBoxColumn)tagColumn).FillWeight = 100F;
         ((DataGridViewTextBoxColumn)tagColumn).MinimumWidth = 150;
-        _grid.Columns.Add(col("VALUE", "Value", 150));
-        _grid.Columns.Add(col("CONFIDENCE", "Quality", 130));
-        _grid.Columns.Add(col("TIMESTAMP", "Timestamp", 150));
+        _grid.Columns.Add(Col("VALUE", "Value", 150));
+        _grid.Columns.Add(Col("CONFIDENCE", "Quality", 130));
+        _grid.Columns.Add(Col("TIMESTAMP", "Timestamp", 150));
 
         const AnchorStyles TR = AnchorStyles.Top | AnchorStyles.Right;
-        AddButton2(Lang.T("读 Cache", "Read Cache"), Lang.En ? 540 : 558, 11, 92, TR, this, delegate { Read(true); });
-        AddButton2(Lang.T("读 Device", "Read Device"), Lang.En ? 636 : 652, 11, 94, TR, this, delegate { Read(false); });
-        _btnSubscribe = AddButton2(Lang.T("订阅", "Subscribe"), Lang.En ? 734 : 748, 11, Lang.En ? 94 : 86, TR, this, delegate { ToggleSubscribe(); });
-        AddButton2(Lang.T("写 Device", "Write Device"), Lang.En ? 834 : 836, 11, 96, TR, this, delegate { WriteSelected(); });
+        AddButtonIn(Lang.T("读 Cache", "Read Cache"), Lang.En ? 540 : 558, 11, 92, TR, this, delegate { Read(true); });
+        AddButtonIn(Lang.T("读 Device", "Read Device"), Lang.En ? 636 : 652, 11, 94, TR, this, delegate { Read(false); });
+        _btnSubscribe = AddButtonIn(Lang.T("订阅", "Subscribe"), Lang.En ? 734 : 748, 11, Lang.En ? 94 : 86, TR, this, delegate { ToggleSubscribe(); });
+        AddButtonIn(Lang.T("写 Device", "Write Device"), Lang.En ? 834 : 836, 11, 96, TR, this, delegate { WriteSelected(); });
         // Write Device turns this box's text into a typed value through ParseValue.
         _txtWriteValue = AddTextBoxIn(this, "42", Lang.En ? 936 : 934, 12, 66, TR);
 
@@ -1183,7 +1183,7 @@ internal sealed class DaTesterForm : Form
         return value == 0 ? DateTime.MinValue : DateTime.FromFileTimeUtc(value);
     }
 
-    private static DataGridViewTextBoxColumn col(string header, string name, int width)
+    private static DataGridViewTextBoxColumn Col(string header, string name, int width)
     {
         return new DataGridViewTextBoxColumn { HeaderText = header, Name = name, Width = width };
     }
@@ -1265,7 +1265,7 @@ internal sealed class DaTesterForm : Form
     /// Unlike AddButton, this returns the button, so the caller can keep it, as the constructor
     /// does for the subscribe button.
     /// </summary>
-    private Button AddButton2(string text, int x, int y, int w, AnchorStyles anchor, Control parent, EventHandler handler)
+    private Button AddButtonIn(string text, int x, int y, int w, AnchorStyles anchor, Control parent, EventHandler handler)
     {
         Button button = new Button();
         button.Text = text;
