@@ -169,10 +169,10 @@ namespace ZalviLor.OPC.DA.Core.Tests
             };
             var space = new OpcAddressSpace(new[] { tag });
 
-            // Write returns an HRESULT as an int. The error codes have the high bit set, so they
-            // are negative as int and are compared through unchecked casts.
+            // Write returns an HRESULT as an int, 0 for success; errors are compared with the
+            // HResults codes.
             int hr = space.Write("Test.Counter", 123);
-            Check("写入返回 S_OK", hr == unchecked((int)0x00000000));
+            Check("写入返回 S_OK", hr == 0);
             Check("写入值被数据源接收", Convert.ToInt32(stored, CultureInfo.InvariantCulture) == 123);
             Check(
                 "回读等于写入值",
@@ -181,7 +181,7 @@ namespace ZalviLor.OPC.DA.Core.Tests
             int unknownHr = space.Write("Test.Missing", 1);
             Check(
                 "写入未知位号返回 OPC_E_UNKNOWNITEMID",
-                unknownHr == unchecked((int)0xC0040007));
+                unknownHr == HResults.OPC_E_UNKNOWNITEMID);
 
             // 客户端写回的历史记录默认由 OPC 层记账；
             // ValueHistoryPersistedByWriter 为 true 时不再记账，AE 事件仍然发布
@@ -268,7 +268,7 @@ namespace ZalviLor.OPC.DA.Core.Tests
             object missing;
             Check(
                 "未知位号属性返回 OPC_E_UNKNOWNITEMID",
-                space.TryGetProperty("Properties.Missing", 2, out missing) == unchecked((int)0xC0040007));
+                space.TryGetProperty("Properties.Missing", 2, out missing) == HResults.OPC_E_UNKNOWNITEMID);
         }
 
         /// <summary>
@@ -300,9 +300,9 @@ namespace ZalviLor.OPC.DA.Core.Tests
             // ids.
             var space = new OpcAddressSpace(new[]
             {
-                new OpcTagDefinition { ItemId = "Simulation.Random.Int32", CanonicalDataType = 3, Reader = () => (object)1 },
-                new OpcTagDefinition { ItemId = "Simulation.Random.Double", CanonicalDataType = 5, Reader = () => (object)1.0 },
-                new OpcTagDefinition { ItemId = "Plant.Line1.Temp", CanonicalDataType = 5, Reader = () => (object)1.0 },
+                new OpcTagDefinition { ItemId = "Simulation.Random.Int32", CanonicalDataType = 3, Reader = () => 1 },
+                new OpcTagDefinition { ItemId = "Simulation.Random.Double", CanonicalDataType = 5, Reader = () => 1.0 },
+                new OpcTagDefinition { ItemId = "Plant.Line1.Temp", CanonicalDataType = 5, Reader = () => 1.0 },
             });
 
             // Browse results are copied into arrays so they can be searched and joined into the
@@ -330,7 +330,7 @@ namespace ZalviLor.OPC.DA.Core.Tests
             // An item id defined with surrounding spaces is kept trimmed, as every lookup trims.
             var padded = new OpcAddressSpace(new[]
             {
-                new OpcTagDefinition { ItemId = " Plant.Pad.Level ", CanonicalDataType = 5, Reader = () => (object)2.5 },
+                new OpcTagDefinition { ItemId = " Plant.Pad.Level ", CanonicalDataType = 5, Reader = () => 2.5 },
             });
             Check(
                 "定义时带首尾空格的位号按去空格的 ID 可查、可读、可浏览",
@@ -349,10 +349,10 @@ namespace ZalviLor.OPC.DA.Core.Tests
 
             var space = new OpcAddressSpace(new[]
             {
-                new OpcTagDefinition { ItemId = "Runtime.A", CanonicalDataType = 3, Reader = () => (object)1 },
+                new OpcTagDefinition { ItemId = "Runtime.A", CanonicalDataType = 3, Reader = () => 1 },
             });
 
-            var added = new OpcTagDefinition { ItemId = "Runtime.B", CanonicalDataType = 3, Reader = () => (object)2 };
+            var added = new OpcTagDefinition { ItemId = "Runtime.B", CanonicalDataType = 3, Reader = () => 2 };
             // Adding the same definition a second time must fail because Runtime.B is already
             // present. The removal afterwards makes Contains false again.
             Check("TryAddTag 成功", space.TryAddTag(added));
@@ -371,7 +371,7 @@ namespace ZalviLor.OPC.DA.Core.Tests
 
             var space = new OpcAddressSpace(new[]
             {
-                new OpcTagDefinition { ItemId = "Path.A", CanonicalDataType = 3, Reader = () => (object)1 },
+                new OpcTagDefinition { ItemId = "Path.A", CanonicalDataType = 3, Reader = () => 1 },
             });
 
             // Only an empty access path is accepted for a known item, and a non-empty one gives
@@ -380,10 +380,10 @@ namespace ZalviLor.OPC.DA.Core.Tests
             Check("空访问路径合法", space.ValidateAccessPath("Path.A", string.Empty) == 0);
             Check(
                 "非空访问路径报 OPC_E_UNKNOWNPATH",
-                space.ValidateAccessPath("Path.A", "device") == unchecked((int)0xC004000A));
+                space.ValidateAccessPath("Path.A", "device") == HResults.OPC_E_UNKNOWNPATH);
             Check(
                 "未知位号报 OPC_E_UNKNOWNITEMID",
-                space.ValidateAccessPath("Path.Missing", string.Empty) == unchecked((int)0xC0040007));
+                space.ValidateAccessPath("Path.Missing", string.Empty) == HResults.OPC_E_UNKNOWNITEMID);
         }
 
         // ------------------------------------------------------------------
@@ -471,7 +471,7 @@ namespace ZalviLor.OPC.DA.Core.Tests
                 {
                     ItemId = "Hist.Tag",
                     CanonicalDataType = 4, // VT_R4
-                    Reader = () => (object)1,
+                    Reader = () => 1,
                 },
             });
 
@@ -1386,11 +1386,6 @@ namespace ZalviLor.OPC.DA.Core.Tests
         }
 
         /// <summary>
-        /// 测试用假数据回调 sink：Fail=true 时抛 COMException（远端死亡在发送端的体现）。
-        /// 用于覆盖连接点「连续失败达阈值 → 自动 Unadvise」的死亡 sink 自动清理，
-        /// 以及「成功一次即清零计数」与「重复 Unadvise 抛 CONNECT_E_NOCONNECTION」。
-        /// </summary>
-        /// <summary>
         /// Keeps the errors and values of the last data-change and read-complete callbacks and
         /// signals each arrival.
         /// </summary>
@@ -1429,6 +1424,11 @@ namespace ZalviLor.OPC.DA.Core.Tests
             }
         }
 
+        /// <summary>
+        /// 测试用假数据回调 sink：Fail=true 时抛 COMException（远端死亡在发送端的体现）。
+        /// 用于覆盖连接点「连续失败达阈值 → 自动 Unadvise」的死亡 sink 自动清理，
+        /// 以及「成功一次即清零计数」与「重复 Unadvise 抛 CONNECT_E_NOCONNECTION」。
+        /// </summary>
         private sealed class FlakyCallbackSink : IOPCDataCallback
         {
             /// <summary>
