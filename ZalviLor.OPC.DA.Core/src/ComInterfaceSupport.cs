@@ -30,7 +30,7 @@ namespace ZalviLor.OPC.DA.Core
         private static readonly Guid ItemDeadbandMgtGuid     = new Guid("5946DA93-8B39-4EC8-AB3D-AA73DF5BC86F");
         private static readonly Guid ItemSamplingMgtGuid     = new Guid("3E22D313-F08B-41A5-86C8-95E95CB49FFC");
         private static readonly Guid ConnectionPointContainerGuid = new Guid("B196B284-BAB4-101A-B69C-00AA00341D07");
-        private static readonly Guid IUnknownGuid            = new Guid("00000000-0000-0000-C000-000000000046");
+        internal static readonly Guid IUnknownGuid           = new Guid("00000000-0000-0000-C000-000000000046");
 
         /// <summary>
         /// Returns true only for Guid.Empty or an exact match with one of the twelve fields; every

@@ -1017,7 +1017,7 @@ namespace ZalviLor.OPC.DA.Core
 
             if (riid == typeof(IEnumOPCItemAttributes).GUID
                 || riid == Guid.Empty
-                || riid == new Guid("00000000-0000-0000-C000-000000000046"))
+                || riid == ComInterfaceSupport.IUnknownGuid)
             {
                 ppUnk = new OpcItemAttributesEnumerator(GetItemAttributesSnapshot());
                 return (int)OpcResultCodes.S_OK;

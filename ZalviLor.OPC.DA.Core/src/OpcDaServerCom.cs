@@ -83,12 +83,6 @@ namespace ZalviLor.OPC.DA.Core
         private const string ConditionSubBad = "Bad";
 
         /// <summary>
-        /// IUnknown's interface ID: one of the three that CreateEventSubscription accepts, and one
-        /// of those CreateAreaBrowser and CreateGroupEnumerator accept.
-        /// </summary>
-        private static readonly Guid IUnknownGuid = new Guid("00000000-0000-0000-C000-000000000046");
-
-        /// <summary>
         /// Process-wide HDA server-handle table. GetItemHandles adds entries, ReleaseItemHandles
         /// removes them, and every HDA read, edit and delete resolves handles through it. It is
         /// guarded by HdaHandleSyncRoot, not SyncRoot, and handles are not tied to the COM instance
@@ -346,7 +340,7 @@ namespace ZalviLor.OPC.DA.Core
 
             // Only three requested interfaces are accepted. Any other riid fails with
             // E_NOINTERFACE before a subscription object is created.
-            if (riid != IUnknownGuid &&
+            if (riid != ComInterfaceSupport.IUnknownGuid &&
                 riid != typeof(ComTypes.IConnectionPointContainer).GUID &&
                 riid != typeof(IOPCEventSubscriptionMgt).GUID)
             {
@@ -676,7 +670,7 @@ namespace ZalviLor.OPC.DA.Core
             ppUnk = null;
             // Unlike CreateEventSubscription, Guid.Empty is also accepted here. Each call returns
             // a new area browser object.
-            if (riid != IUnknownGuid &&
+            if (riid != ComInterfaceSupport.IUnknownGuid &&
                 riid != Guid.Empty &&
                 riid != typeof(IOPCEventAreaBrowser).GUID)
             {
@@ -3003,7 +2997,7 @@ namespace ZalviLor.OPC.DA.Core
 
             // IUnknown and Guid.Empty are accepted alongside the unknown-enumerator interface, and
             // all three return the group objects.
-            if (riid == enumUnknownGuid || riid == IUnknownGuid || riid == Guid.Empty)
+            if (riid == enumUnknownGuid || riid == ComInterfaceSupport.IUnknownGuid || riid == Guid.Empty)
             {
                 ppUnk = new UnknownEnumerator(groups.Cast<object>().ToArray());
                 return (int)OpcResultCode.S_OK;
